@@ -46,6 +46,13 @@ namespace Quanorix.API.Definitions
         ORIENTATION_7 = 0x7,
         [Description("180 deg, sensor 180° rotated with respect to codewheel")]
         ORIENTATION_9 = 0x9,
+        // Orientation codes that select the tap pair (MemoryMapping.TapsPresent); values assumed.
+        TF2 = 0x12,
+        TF3 = 0x13,
+        TF4 = 0x14,
+        TF6 = 0x16,
+        TF8 = 0x18,
+        TF9 = 0x19,
     }
 
     /// <summary>

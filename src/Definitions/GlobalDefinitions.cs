@@ -49,19 +49,19 @@ namespace Quanorix.API.Definitions
             return (dividend % divider + divider) % divider;
         }
 
-        public static double Mod(double dividend, int divider)
+        public static double Mod(this double dividend, int divider)
         {
             return (dividend % divider + divider) % divider;
         }
 
-        public static int ModToSigned(int dividend, int divider)
+        public static int ModToSigned(this int dividend, int divider)
         {
             //assumes that divider is positive and even
             //input is any int
             return Mod(dividend + divider / 2, divider) - divider / 2;
         }
 
-        public static double ModToSigned(double dividend, int divider)
+        public static double ModToSigned(this double dividend, int divider)
         {
             // divider / 2 is integer division, so an odd divider is off by half.
             return Mod(dividend + divider / 2, divider) - divider / 2;

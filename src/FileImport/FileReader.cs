@@ -1,8 +1,6 @@
 using csem.Log;
-using Quanorix.API.Importer;
 using System;
 using Quanorix.API.Test;
-using Quanorix.API.Test.Criteria;
 using System.IO;
 
 namespace Quanorix.API.FileImport

@@ -1,15 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
-using Quanorix.API.Test.Criteria;
 using System;
-using Quanorix.API.Importer;
 using System.Globalization;
 using System.Linq;
 using Quanorix.API.Test;
 using System.Reflection;
 using Quanorix.API.Definitions;
 using Quanorix.API.Database;
-using Quanorix.API.Database.IO;
 using csem.Log;
 
 namespace Quanorix.API.FileImport

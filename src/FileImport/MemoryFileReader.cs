@@ -1,4 +1,3 @@
-using Quanorix.API.Importer;
 using Quanorix.API.Product;
 using System;
 using System.Globalization;

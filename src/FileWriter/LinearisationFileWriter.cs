@@ -2,7 +2,6 @@ using Quanorix.API.Exceptions;
 using Quanorix.API.Hardware;
 using Quanorix.API.Linearisation;
 using Quanorix.API.Product;
-using Quanorix.API.Product.Inspector.Evaluation;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -93,7 +92,7 @@ namespace Quanorix.API.FileWriter
             char deltaSymbol = '±';
             // In linearisation runs both the prior and post non-linearity are reported. Every
             // other goal writes a single evaluation row from NonLinearityPost.
-            if (result != null && result.Configuration.Goal == LinearisationConfiguration.GoalEnum.LINEARISATION)
+            if (result != null && result.Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
             {
                 CSVStringBuilder.AppendLine($"Non-linearity before linearisation, {deltaSymbol}{result?.NonLinearityPrior(0).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}], " +
                     ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPrior(1).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "") + "," +

@@ -3,7 +3,7 @@ using Quanorix.API.Definitions;
 using Quanorix.API.Exceptions;
 using Quanorix.API.PicProduct;
 using Quanorix.API.Product;
-using Quanorix.API.Product.MemoryMapping;
+using static Quanorix.API.Product.MemoryMapping;
 using Quanorix.API.Results;
 using Quanorix.API.Test;
 using csem.Log;
@@ -19,7 +19,7 @@ using csem.Extensions;
 
 namespace Quanorix.API.Hardware
 {
-    [ParameterNode(isRootCandidate: true, isSimple: true, version: ParameterNode.Version.v2)]
+    [ParameterNode(true, true, ParameterNode.Version.V2)]
     public class InterfaceBoard : NotifyPropertyChanged, IParameterNodeSerializable
     {
         private static InterfaceBoard _instance;
@@ -135,6 +135,11 @@ namespace Quanorix.API.Hardware
         {
             POWER_OFF, POWER_VALUESET, AP_MODE, CT_MODE, DAQ_ON, P6_MODE, QT_MODE
         }
+
+        /// <summary>Index direction of a triggered measurement point (HIDCommunication.ReadABI).</summary>
+        public enum FirstIndexDirection : sbyte { POSITIVE = 1 }
+
+        public enum SecondIndexDirection : sbyte { NEGATIVE = -1 }
 
         public ModeEnum Mode
         {

@@ -1,6 +1,5 @@
 using csem.Collections;
 using LMDotNet;
-using Quanorix.API.Configuration;
 using Quanorix.API.Definitions;
 using Quanorix.API.Exceptions;
 using Quanorix.API.Hardware;
@@ -131,7 +130,7 @@ namespace Quanorix.API.Linearisation {
 					}
 
 					// Prepare for starting encoder
-					if (Configuration.Mode == LinearisationModeEnum.AUTOMATIC) {
+					if (Configuration.Mode == LinearisationConfiguration.ModeEnum.AUTOMATIC) {
 						// set measurement mode
 						if (!InterfaceBoard.Instance.IsPicModule) {
 							InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.NORMAL;
@@ -207,7 +206,7 @@ namespace Quanorix.API.Linearisation {
 						actualTravelDistance = Math.Abs(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength + startQuanorixPos - newMeasurementPoint.QuanorixPosition);
 					}
 					var desiredTravelDistance = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
-					if(Configuration.Mode == LinearisationModeEnum.AUTOMATIC) {
+					if(Configuration.Mode == LinearisationConfiguration.ModeEnum.AUTOMATIC) {
 						Progress = actualTravelDistance / desiredTravelDistance;
 						// The lead track covering the full sweep ends the run. stop() only moves
 						// ONGOING to FINISHING, and that point is not clustered.
@@ -266,9 +265,9 @@ namespace Quanorix.API.Linearisation {
 			var stopWatchVar = new Stopwatch();
 			var readTime = new Stopwatch();
 			stopWatchVar.Start();
-			// Runs until a status at or above STOPPING is set, from Cancel, from a failure here,
+			// Runs until a status at or above FINISHING is set, from Cancel, from a failure here,
 			// or from FINISHING via stop().
-			while (Status < LinearisationStatus.STOPPING) {
+			while (Status < LinearisationStatus.FINISHING) {
 
 				if (InterfaceBoard.Instance?.ActiveConfiguration != null) {	//no null exception if thread is still running but module no longer connected
 					readTime.Restart();

@@ -8,7 +8,6 @@ using csem.Collections;
 using Quanorix.API.Results;
 
 using Quanorix.API.Definitions;
-using Quanorix.API.Configuration;
 using Quanorix.API.Communication;
 using Quanorix.API.Hardware;
 using Quanorix.API.Product;
@@ -88,8 +87,8 @@ namespace Quanorix.API.Linearisation
 			this._lastQuanorixCount = int.MaxValue;
 
 			this._oldResetUponIndex = InterfaceBoard.Instance.ResetUponIndex;
-			this._oldIndexPosition[0] = EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition1].RAMData;
-			this._oldIndexPosition[1] = EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition2].RAMData;
+			this._oldIndexPosition[0] = EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x11].RAMData;
+			this._oldIndexPosition[1] = EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x12].RAMData;
 
 			// clear measurementclusters
 			this.MeasurementClusters.Clear();
@@ -107,8 +106,8 @@ namespace Quanorix.API.Linearisation
 						EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.LUT.CopyFrom(emptyLUT);
 					}
 
-					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition1].RAMData = 0;
-					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition2].RAMData = 0;
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x11].RAMData = 0;
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x12].RAMData = 0;
 					break;
 
 				case LinearisationConfiguration.GoalEnum.VERIFICATION:
@@ -123,7 +122,7 @@ namespace Quanorix.API.Linearisation
 			if (EncoderManager.Instance.ActiveProduct.Code.IsITSensor && this.Configuration.IndexConnection == LinearisationConfiguration.IndexConnectionEnum.CONNECTED)
 			{
 				// Set while the linearisation runs and restored to 0b1111_1111 when polling ends.
-				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.WeightSelection].RAMData = 0b1111_1101;
+				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[6].RAMData = 0b1111_1101;
 			}
 
 
@@ -833,11 +832,11 @@ namespace Quanorix.API.Linearisation
 				// The board and chip settings changed in Start are restored here, whether the run
 				// finished or was cancelled.
 				InterfaceBoard.Instance.ResetUponIndex = this._oldResetUponIndex;
-				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition1].RAMData = this._oldIndexPosition[0];
-				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.IndexPosition2].RAMData = this._oldIndexPosition[1];
+				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x11].RAMData = this._oldIndexPosition[0];
+				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x12].RAMData = this._oldIndexPosition[1];
 
 				// reset error setting
-				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[MemoryMap.EntryName.WeightSelection].RAMData = 0b1111_1111;
+				EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[6].RAMData = 0b1111_1111;
 
 				if (this.Status != LinearisationStatus.CANCELING)
 				{

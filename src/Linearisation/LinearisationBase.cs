@@ -1,5 +1,4 @@
 using csem.DataBinding;
-using csem.Enumerations;
 using csem.Log;
 using LMDotNet;
 using Quanorix.API.Hardware;
@@ -296,7 +295,7 @@ namespace Quanorix.API.Linearisation
 					{
 						if (Configuration.Mode == LinearisationConfiguration.ModeEnum.CONTINUOUS)
 						{
-							if (EncoderManager.Instance.ActiveProduct.ChipVersion < ChipVersionType.Micron5s)
+							if (EncoderManager.Instance.ActiveProduct.ChipVersion < Definitions.ChipVersion.V4A)
 							{
 								if (Configuration.SingleTrackDirection == LinearisationConfiguration.LinearisationDirectionEnum.POSITIVE)
 								{
@@ -321,7 +320,7 @@ namespace Quanorix.API.Linearisation
 						}
 						else if (Configuration.Mode == LinearisationConfiguration.ModeEnum.TRIGGERED)
 						{
-							if (EncoderManager.Instance.ActiveProduct.ChipVersion < ChipVersionType.Micron5s)
+							if (EncoderManager.Instance.ActiveProduct.ChipVersion < Definitions.ChipVersion.V4A)
 							{
 								indexOffset *= 0;
 							}

@@ -75,7 +75,10 @@ namespace Quanorix.API.Linearisation
         public enum ModeEnum
         {
             CONTINUOUS,     // true continuous motion
-            TRIGGERED       // resetUponIndex triggered continuous motion
+            TRIGGERED,      // resetUponIndex triggered continuous motion
+            AUTOCALIB,      // self-calibration of two tracks, no reference
+            IN_RANGE,       // verification inside the measuring range
+            AUTOMATIC       // absolute automatic linearisation
         };
 
         public enum LinearisationDirectionEnum

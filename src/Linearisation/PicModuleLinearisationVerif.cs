@@ -1,4 +1,3 @@
-using csem.API;
 using csem.Collections;
 using Quanorix.API.Definitions;
 using Quanorix.API.Exceptions;
@@ -67,7 +66,7 @@ namespace Quanorix.API.Linearisation
       for (int i = 0; i < Configuration.TrackDirection.Count; i++)
         Configuration.TrackDirection[i] = LinearisationConfiguration.LinearisationDirectionEnum.UNDEFINED;
 
-      if (Configuration.Mode == LinearisationConfiguration.LinearisationModeEnum.IN_RANGE)
+      if (Configuration.Mode == LinearisationConfiguration.ModeEnum.IN_RANGE)
       {
         InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.NORMAL;
         _repetitions = Configuration.LeadTrackRepetitions;
@@ -133,7 +132,7 @@ namespace Quanorix.API.Linearisation
           pathTravelled = Math.Abs(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength + (startQuanorixPos - nmp.QuanorixPosition));
         double totalPath = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
 
-        if (Configuration.Mode == LinearisationConfiguration.LinearisationModeEnum.IN_RANGE)
+        if (Configuration.Mode == LinearisationConfiguration.ModeEnum.IN_RANGE)
         {
           Progress = pathTravelled / totalPath;
           // Reaching the full range only asks the loop to finish; the point that reached it is not
@@ -191,7 +190,7 @@ namespace Quanorix.API.Linearisation
           continue;
 
         stopWatch.Restart();
-        ReadPicProductResult res = InterfaceBoard.Instance.ReadSingleMeasurement(channel: 1) as ReadPicProductResult;
+        ReadPicProductResult res = InterfaceBoard.Instance.ReadSingleMeasurement(nbrOfChips: 1) as ReadPicProductResult;
 
         // Drops samples with a failed CRC or with a zero position flagged as both error and
         // warning.

@@ -1,5 +1,6 @@
 using csem.Serialization.ParameterNodes;
 using Quanorix.API.Definitions;
+using Quanorix.API.Hardware;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

@@ -247,7 +247,7 @@ namespace Quanorix.API.Product
       if (MemoryEntries.Count > 0 && voltage != null)
       {
         ushort[] addresses;
-        if (voltage.Code == (short)VoltageEnum.VOLTAGE_3V)
+        if (voltage.Code == (short)VoltageOption.CodeEnum.V3V3)
         {
           addresses = Addressing.RANGE_OTP_3V_TAPS;
         }
@@ -298,13 +298,13 @@ namespace Quanorix.API.Product
         List<ushort> taps = new List<ushort>();
 
         // A null voltage checks both the 3 V and the 5 V tap tables.
-        if (voltage == null || voltage.Code == (short)VoltageEnum.VOLTAGE_3V)
+        if (voltage == null || voltage.Code == (short)VoltageOption.CodeEnum.V3V3)
           for (int i = 0; i < 2; i++)
           {
             taps.Add(Addressing.RANGE_OTP_3V_TAPS[tapNr[i]]);
           }
 
-        if (voltage == null || voltage.Code == (short)VoltageEnum.VOLTAGE_5V)
+        if (voltage == null || voltage.Code == (short)VoltageOption.CodeEnum.V5)
           for (int i = 0; i < 2; i++)
           {
             taps.Add(Addressing.RANGE_OTP_5V_TAPS[tapNr[i]]);
@@ -437,7 +437,7 @@ namespace Quanorix.API.Product
       {
         // A LUT already burned with an undefined option is normalised to the shared
         // LUTOption.Undefined instance.
-        if (ConfigurationOTP?.LUT?.LUTOption?.Code == (short)LUTOptionEnum.Undefined)
+        if (ConfigurationOTP?.LUT?.LUTOption?.Code == (short)LUTOptionCodeEnum.NOT_DEFINED)
         {
           ConfigurationOTP.LUT.LUTOption = LUTOption.Undefined;
         }

@@ -33,7 +33,7 @@ namespace Quanorix.API.Product
             get
             {
                 // Only chip versions below V3 multiply index pulses. Example: option 12 gives 4.
-                if (Option > 10 && (int)_chipVersion < (int)ChipVersion.V3) { return (int)Math.Pow(2, Option - 10); }
+                if (Option > 10 && (int)_chipVersion < (int)ChipVersion.V3A) { return (int)Math.Pow(2, Option - 10); }
                 else { return 1; }
             }
         }

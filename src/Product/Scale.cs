@@ -1,4 +1,3 @@
-using csem.Database;
 using csem.DataBinding;
 using System;
 using System.Linq;

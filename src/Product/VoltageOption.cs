@@ -6,7 +6,7 @@ namespace Quanorix.API.Product
     [ParameterNode(true, true, ParameterNode.Version.V2)]
     public class VoltageOption : ConfigurationOption
     {
-        private enum CodeEnum
+        internal enum CodeEnum
         {
             V3V3_AND_V5 = 0xFF,
             V3V3 = 51,

@@ -197,7 +197,7 @@ namespace Quanorix.API.Test
 								InterfaceBoard.Instance.SetVDDValue(5.0, true);
 								BoardResult = InterfaceBoard.Instance.StartCT();
 
-								if (BoardResult.Status == SupplyResult.StatusEnum.OK)
+								if (BoardResult.Status == ResultStatus.Success)
 								{
 									InterfaceBoard.Instance.SetSensor(1);
 									ReadParameterResult ver1 = InterfaceBoard.Instance.GetVersion();
@@ -231,7 +231,7 @@ namespace Quanorix.API.Test
 								InterfaceBoard.Instance.SetVDDValue(3.3, true);
 								BoardResult = InterfaceBoard.Instance.StartCT();
 
-								if (BoardResult.Status == SupplyResult.StatusEnum.OK)
+								if (BoardResult.Status == ResultStatus.Success)
 								{
 									InterfaceBoard.Instance.SetSensor(1);
 									ReadParameterResult ver1 = InterfaceBoard.Instance.GetVersion();
@@ -260,7 +260,7 @@ namespace Quanorix.API.Test
 						break;
 				}
 
-				if (BoardResult != null && BoardResult.Status == SupplyResult.StatusEnum.OK)
+				if (BoardResult != null && BoardResult.Status == ResultStatus.Success)
 				{
 					if (condition == StartupConditionEnum.CT5V || condition == StartupConditionEnum.CT3V3)
 					{

@@ -1,5 +1,4 @@
 using csem.Log;
-using Quanorix.API.Attributes;
 using Quanorix.API.Definitions;
 using Quanorix.API.Hardware;
 using System;

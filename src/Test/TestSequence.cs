@@ -1,6 +1,5 @@
 using Quanorix.API.Definitions;
 using Quanorix.API.FileImport;
-using Quanorix.API.Serialization;
 using System.Collections.ObjectModel;
 
 namespace Quanorix.API.Test

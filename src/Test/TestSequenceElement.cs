@@ -4,7 +4,6 @@ using csem.Serialization.ParameterNodes;
 using Quanorix.API.Definitions;
 using Quanorix.API.Exceptions;
 using Quanorix.API.Hardware;
-using Quanorix.API.TestSequences;
 using System.ComponentModel;
 
 namespace Quanorix.API.Test
