@@ -184,7 +184,7 @@ namespace Quanorix.API.Hardware
                             case ModeEnum.POWER_VALUESET:
                                 if (this.VDD == 0) // came from Power off, if argument not defined --> find a proper argument
                                 {
-                                    this.DetectEncoderMinVoltage();
+                                    this.VDD = this.DetectEncoderMinVoltage();
                                 }
                                 this._supplyResult = this._setVdd(this.VDD);
                                 this._requestedMode = ModeEnum.POWER_VALUESET;
@@ -305,11 +305,11 @@ namespace Quanorix.API.Hardware
                                 {
                                     if (!this.IsPicModule)
                                     {
-                                        this._calibrate();
+                                        this._supplyResult = this._calibrate();
                                     }
                                     else
                                     {
-                                        _picProductToApp();
+                                        this._supplyResult = _picProductToApp();
                                     }
                                 }
                                 else
@@ -439,8 +439,6 @@ namespace Quanorix.API.Hardware
         public InterfaceBoard() : base(null)
         {
             this.EncoderCommunicator = new HIDCommunication();
-            this.EncoderCommunicator.ConnectionChanged += this.EncoderCommunicator_ConnectionChanged;
-            this.EncoderCommunicator.TriggeredMeasurementPointsReceived += this.EncoderCommunicator_TriggeredMeasurementPointsReceived;
             _logger = new Logger("InterfaceBoard");
         }
 
@@ -741,7 +739,6 @@ namespace Quanorix.API.Hardware
             }
             else
             {
-                readFW.Status = ResultStatus.Success;
                 this.HwOk = true;
             }
 
