@@ -39,19 +39,18 @@ namespace Quanorix.API.Product
       return false;
     }
     /// <summary>
-    /// A null left operand is never equal, even to null, so comparing two nulls with == gives false
-    /// and != gives true.
+    /// A null left operand equals only null.
     /// </summary>
     public static bool operator ==(ConfigurationOption oo1, ConfigurationOption oo2)
     {
       if (oo1 is null)
-        return false;
+        return oo2 is null;
       else
         return oo1.Equals(oo2);
     }
     public static bool operator !=(ConfigurationOption oo1, ConfigurationOption oo2)
     {
-      return oo1 is null ? true : !oo1.Equals(oo2);
+      return oo1 is null ? !(oo2 is null) : !oo1.Equals(oo2);
     }
   }
 }
