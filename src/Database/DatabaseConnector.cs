@@ -34,7 +34,8 @@ namespace Quanorix.API.Database
 
         public void Connect(string dbFile)
         {
-            _connection = new SqliteConnection("Data Source=" + dbFile);
+            // Not pooled: a pooled connection comes back with the databases attached to it before.
+            _connection = new SqliteConnection("Data Source=" + dbFile + ";Pooling=False");
             _connection.Open();
             // DefaultTimeout is in seconds, so commands created from now on wait up to 30 seconds.
             _connection.DefaultTimeout = 30;
