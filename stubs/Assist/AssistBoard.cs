@@ -45,7 +45,7 @@ namespace Assist
         private readonly ushort[] _picFlash = new ushort[512];
         private readonly Queue<byte[]> _answers = new Queue<byte[]>();
         private int _selected;
-        private double _vdd;
+        private double _vdd = 5; // on start the encoder is supplied at 5 V, as InterfaceBoard assumes
         private bool _turbo;
         private bool _z0Reset;
         private double _position;
