@@ -396,7 +396,14 @@ namespace Quanorix.API.Communication
         /// <summary>Data: hardware type, hardware interface type, firmware type, firmware version.</summary>
         public PicProductFWResult GetPicProductFWVersion() => Send(Command.PIC_FW_VERSION, d => new PicProductFWResult(d[0], d[1], d[2], d[3]));
 
-        public CommandResult ResetPicProduct() => Command0(Command.RESET_PIC);
+        /// <summary>A board with no pic module does not execute it: the result is then a Warning.</summary>
+        public CommandResult ResetPicProduct()
+        {
+            CommandResult result = Command0(Command.RESET_PIC);
+            if (result.ErrorCode == (int)AssistErrorCodes.NOT_EXECUTED)
+                result.Status = ResultStatus.Warning;
+            return result;
+        }
 
         public ReadParameterResult ReadPicProductParam(ushort address) => Send(Command.READ_PIC_PARAM, d => Parameter(address, d), Bytes(address));
 

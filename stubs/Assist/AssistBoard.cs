@@ -46,6 +46,7 @@ namespace Assist
         private readonly Queue<byte[]> _answers = new Queue<byte[]>();
         private int _selected;
         private double _vdd = 5; // on start the encoder is supplied at 5 V, as InterfaceBoard assumes
+        private bool _application;
         private bool _turbo;
         private bool _z0Reset;
         private double _position;
@@ -97,9 +98,10 @@ namespace Assist
         public string Firmware { get; set; } = "v_5.4.5";
         public double BoosterVoltage { get; set; } = 8.2;
         public ushort Version { get; set; } = 0x800;
-        /// <summary>Lowest supply (V) at which the encoder powers up and draws Current (mA).</summary>
+        /// <summary>Lowest supply (V) at which the encoder powers up and draws Current (mA), in application mode ApplicationCurrent.</summary>
         public double MinVoltage { get; set; } = 4.5;
         public double Current { get; set; } = 12;
+        public double ApplicationCurrent { get; set; } = 15;
         /// <summary>Status byte answered to INIT_MODE (0xFB current error, 0xFE no sensor); 0 executes it.</summary>
         public byte InitError { get; set; }
         /// <summary>Hardware type, interface type, firmware type, firmware version of the pic module; null: no pic module.</summary>
@@ -155,7 +157,7 @@ namespace Assist
 
         private byte[] Supply(double voltage)
         {
-            double current = voltage >= MinVoltage ? Current : 0;
+            double current = voltage < MinVoltage ? 0 : _application ? ApplicationCurrent : Current;
             return Cat(Word((int)Math.Round(voltage / SUPPLY_V_MULTI)), Word((int)Math.Round(current / SUPPLY_A_MULTI)), new[] { (byte)(PicCode != null ? 2 : 0) });
         }
 
@@ -175,19 +177,26 @@ namespace Assist
                     break;
                 case Command.SET_VDD:
                     _vdd = address * VDD_MULTI;
+                    _application = false;
                     Answer(command, Supply(_vdd));
                     break;
                 case Command.INIT_MODE:
                     byte flags = (byte)((_chips.Count == 1 ? 1 : 0) | (_turbo ? 2 : 0) | (PicCode != null ? 4 : 0));
                     Answer(command, InitError, Supply(_vdd), new[] { flags });
                     break;
-                case Command.SET_CT_MODE:
-                case Command.SET_P6_MODE:
-                case Command.READ_POWER:
                 case Command.CALIBRATE:
                 case Command.APPLICATION_MODE:
-                case Command.ELECTRIC_TEST:
                 case Command.PIC_TO_APP_MODE:
+                    _application = true;
+                    Answer(command, Supply(_vdd));
+                    break;
+                case Command.SET_CT_MODE:
+                case Command.SET_P6_MODE:
+                case Command.ELECTRIC_TEST:
+                    _application = false;
+                    Answer(command, Supply(_vdd));
+                    break;
+                case Command.READ_POWER:
                     Answer(command, Supply(_vdd));
                     break;
                 case Command.CHECK_2V:
@@ -198,12 +207,14 @@ namespace Assist
                     break;
                 case Command.RESET_SENSOR:
                     _vdd = 0;
+                    _application = false;
                     Answer(command);
                     break;
                 case Command.RESET_PIC:
                     if (ok = PicCode != null)
                     {
                         _vdd = 0;
+                        _application = false;
                         _picFlash.CopyTo(_picDraft, 0);
                         Answer(command);
                     }
