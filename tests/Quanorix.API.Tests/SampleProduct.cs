@@ -23,6 +23,8 @@ namespace Quanorix.API.Tests
         public const string Name = "PO_0001-000000";
         public static readonly ProductCode Code = new ProductCode(0x0012, 0x01, 0x30, 0x01);
         public static readonly PicProductCode PicCode = new PicProductCode(4, 1, 3, 1);
+        /// <summary>PO_0004-000000: the sample product on two chips, the second of type 0x02.</summary>
+        public static readonly ProductCode TwinCode = new ProductCode(0x0012, 0x01, 0x30, 0x01, true, 0x02, 0x01);
 
         static readonly string OutputDirectory = Path.GetDirectoryName(typeof(SampleProduct).Assembly.Location);
         public static readonly string DataDirectory = Path.Combine(OutputDirectory, "Data");
@@ -79,6 +81,10 @@ namespace Quanorix.API.Tests
             product.MemoryFile = File.ReadAllText(MemoryFile);
             ProductDatabase.Instance.Update(product);
             ID = product.ID;
+            var twin = new Product.Product { Name = "PO_0004-000000", ProductFile = TwinText(File.ReadAllText(ProductFile)) };
+            twin.ID = ProductDatabase.Instance.Insert(twin);
+            twin.MemoryFile = TwinText(File.ReadAllText(MemoryFile));
+            ProductDatabase.Instance.Update(twin);
 
             Execute(PicDatabaseFile, "INSERT INTO PicProduct (Name, AttachedProductID, PicProductFile) VALUES (@p0, @p1, @p2)",
                 "AP9600-000000", ID, File.ReadAllText(PicProductFile));
@@ -93,6 +99,14 @@ namespace Quanorix.API.Tests
             EncoderManager.Instance.SetProduct(Code);
             EncoderManager.Instance.SetTarget(EncoderManager.Instance.ActiveProduct.Targets[0]);
             return EncoderManager.Instance.ActiveProduct;
+        }
+
+        /// <summary>A text of the sample product with a second chip column: option codes and memory data repeated, type 0x02.</summary>
+        static string TwinText(string text)
+        {
+            return string.Join("\n", text.Split('\n').Select(line => line.Split('\t')).Select(t =>
+                t[0] == "CHIP" ? "CHIP\t2" : t[0] == "CONST" ? string.Join("\t", t) + (t[1] == "ENC_TYPE" ? "\t0x02" : "\t" + t[2])
+                : t[0].StartsWith("0x") ? t[0] + "\t" + string.Join("\t", t) : t.Length == 4 && t[1].StartsWith("0x") ? string.Join("\t", t) + "\t\t" + t[3] : string.Join("\t", t)));
         }
 
         static void Execute(string file, string sql, params object[] values)
