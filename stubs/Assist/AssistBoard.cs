@@ -117,7 +117,7 @@ namespace Assist
         /// <summary>The one place the position moves: the true position in lead-track periods.</summary>
         private void Advance(double step) => _position += step;
 
-        /// <summary>What an encoder chip reads at the true position x (in periods).</summary>
+        /// <summary>What an encoder chip reads at the true position x (in periods); a non-linearity between encoder and reference goes here.</summary>
         private double Reading(double x) => x;
 
         private int Reference => (int)Math.Round((_position - _start) * ReferenceCountsPerPeriod);
