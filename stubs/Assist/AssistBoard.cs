@@ -114,23 +114,30 @@ namespace Assist
         public int PicPeriods { get; set; } = 16;
 
         #region Motion model
-        /// <summary>The one place the position moves: the true position in lead-track periods.</summary>
+        /// <summary>
+        /// Non-linearity of the encoder: its reading y (in lead-track periods) is ahead of the reference by
+        /// e(y) = ErrorAmplitude (periods) · sin(2π(y + ErrorPhase)), a harmonic error of the reading's phase.
+        /// </summary>
+        public double ErrorAmplitude { get; set; }
+        public double ErrorPhase { get; set; }
+
+        /// <summary>The one place the position moves: the encoder's reading in lead-track periods.</summary>
         private void Advance(double step) => _position += step;
 
-        /// <summary>What an encoder chip reads at the true position x (in periods); a non-linearity between encoder and reference goes here.</summary>
-        private double Reading(double x) => x;
+        /// <summary>The true (reference) position at the encoder reading y.</summary>
+        private double True(double y) => y - ErrorAmplitude * Math.Sin(2 * Math.PI * (y + ErrorPhase));
 
-        private int Reference => (int)Math.Round((_position - _start) * ReferenceCountsPerPeriod);
+        private int Reference => (int)Math.Round((True(_position) - True(_start)) * ReferenceCountsPerPeriod);
 
-        private short ReferenceIndexes => (short)(Math.Floor(_position) - Math.Floor(_start));
+        private short ReferenceIndexes => (short)(Math.Floor(True(_position)) - Math.Floor(True(_start)));
 
         /// <summary>16-bit phase within the period.</summary>
-        private int Phase => (int)((Reading(_position) - Math.Floor(Reading(_position))) * 65536);
+        private int Phase => (int)((_position - Math.Floor(_position)) * 65536);
 
         /// <summary>AB counts since the start, or since the last index passed when reset upon index is on; indexes passed.</summary>
         private byte[] Counter()
         {
-            double y = Reading(_position), y0 = Reading(_start);
+            double y = _position, y0 = _start;
             int indexes = (int)(Math.Floor(y) - Math.Floor(y0));
             int counts = (int)Math.Floor(y * CountsPerPeriod) - (int)Math.Floor(y0 * CountsPerPeriod);
             if (_z0Reset && indexes != 0)
@@ -145,7 +152,7 @@ namespace Assist
         /// <summary>Pic SSI frame: 23-bit position, reference counter, control bits nE nW (set: no error, no warning) and the inverted CRC.</summary>
         private byte[] PicFrame()
         {
-            double turns = Reading(_position) / PicPeriods;
+            double turns = _position / PicPeriods;
             int position = (int)((turns - Math.Floor(turns)) * 0x800000) & 0x7FFFFF;
             long message = (1L << 24 | (long)position << 1 | 1) << 6;
             for (int bit = 30; bit >= 6; bit--)
@@ -323,9 +330,9 @@ namespace Assist
                     Answer(command);
                     for (int edge = 0; edge < address; edge++)
                     {
-                        double before = Math.Floor(Reading(_position));
+                        double before = Math.Floor(_position);
                         Advance(Math.Sign(Speed) / (double)CountsPerPeriod);
-                        double after = Math.Floor(Reading(_position));
+                        double after = Math.Floor(_position);
                         Answer(command, Int(edge), Int(Reference), new[] { (byte)(sbyte)Math.Sign(after - before) });
                     }
                     break;
