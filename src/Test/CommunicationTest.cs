@@ -81,7 +81,7 @@ namespace Quanorix.API.Test
 		{
 			// A device that already failed an earlier enabled limit is not queried; the abort
 			// reason lets Execute skip flagging it as an exception.
-			if (protocol.AllInLimits)
+			if (protocol == null || protocol.AllInLimits)
 			{
 				this.DIDataResult = new DeviceChipWaferData();
 

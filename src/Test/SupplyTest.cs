@@ -319,8 +319,8 @@ namespace Quanorix.API.Test
 
 								// The dictionary key has no condition suffix, which lets the AP
 								// step look up IDD_CAL; the result name carries the suffix.
-								TestResult vr = new TestResult(calVolName + GetConditionString(), protocol.ID, Limits.ContainsKey(calVolName) ? Limits[calVolName] : null, ChipCondition);
-								TestResult cr = new TestResult(calCurName + GetConditionString(), protocol.ID, Limits.ContainsKey(calCurName) ? Limits[calCurName] : null, ChipCondition);
+								TestResult vr = new TestResult(calVolName + GetConditionString(), protocol?.ID ?? -1, Limits.ContainsKey(calVolName) ? Limits[calVolName] : null, ChipCondition);
+								TestResult cr = new TestResult(calCurName + GetConditionString(), protocol?.ID ?? -1, Limits.ContainsKey(calCurName) ? Limits[calCurName] : null, ChipCondition);
 								vr.Value = vdd_cal;
 								cr.Value = cur_cal;
 								Results.Add(calVolName, vr);
@@ -348,7 +348,7 @@ namespace Quanorix.API.Test
 						if (Calibrated && Results.ContainsKey("IDD_CAL"))
 						{
 							string diffCurName = "dIDD_AP-CAL";
-							TestResult cr = new TestResult(diffCurName + GetConditionString(), protocol.ID, Limits.ContainsKey(diffCurName) ? Limits[diffCurName] : null, ChipCondition);
+							TestResult cr = new TestResult(diffCurName + GetConditionString(), protocol?.ID ?? -1, Limits.ContainsKey(diffCurName) ? Limits[diffCurName] : null, ChipCondition);
 							// AP current minus calibrated current, for example 12.5 - 10.0 = 2.5
 							// in the limit's unit.
 							cr.Value = cur - Results["IDD_CAL"].Value;
@@ -374,12 +374,13 @@ namespace Quanorix.API.Test
 				// conditions still run and the finally block records 0 values.
 				_logger.Error(ex);
 				InterfaceBoard.Instance.ResetSensor();
-				protocol.HasThrownException = true;
+				if (protocol != null)
+					protocol.HasThrownException = true;
 			}
 			finally
 			{
-				TestResult vr = new TestResult(voltageName + GetConditionString(), protocol.ID, Limits.ContainsKey(voltageName) ? Limits[voltageName] : null, ChipCondition);
-				TestResult cr = new TestResult(currentName + GetConditionString(), protocol.ID, Limits.ContainsKey(currentName) ? Limits[currentName] : null, ChipCondition);
+				TestResult vr = new TestResult(voltageName + GetConditionString(), protocol?.ID ?? -1, Limits.ContainsKey(voltageName) ? Limits[voltageName] : null, ChipCondition);
+				TestResult cr = new TestResult(currentName + GetConditionString(), protocol?.ID ?? -1, Limits.ContainsKey(currentName) ? Limits[currentName] : null, ChipCondition);
 				vr.Value = vdd;
 				cr.Value = cur;
 

@@ -363,10 +363,11 @@ namespace Quanorix.API.Test
 				catch (Exception e)
 				{
 					_logger.Error($"Test failed! {e}");
-					protocol.AllInLimits = false;
+					if (protocol != null)
+						protocol.AllInLimits = false;
 
 					// A deliberate abort on earlier limits is kept apart from unexpected errors.
-					if (protocol.Abort != TestAbortReasonEnum.LimitsNotMet)
+					if (protocol != null && protocol.Abort != TestAbortReasonEnum.LimitsNotMet)
 						protocol.HasThrownException = true;
 					try
 					{

@@ -21,10 +21,10 @@ namespace Quanorix.API.Tests
     public class InterfaceBoardTests : IDisposable
     {
         /// <summary>The sample chip's OTP as dump lines, with ABI position 0x21E = 0x01 (V4 interface technology, which DAQ needs).</summary>
-        static readonly string Otp = string.Join("\n", File.ReadLines(SampleProduct.MemoryFile).Skip(2)
+        internal static readonly string Otp = string.Join("\n", File.ReadLines(SampleProduct.MemoryFile).Skip(2)
             .Select(line => line.Split('\t')).Select(t => t[1] + "\t" + (t[1] == "0x021E" ? "0x01" : t[3])));
 
-        static string Dump(int encoders, string otp = null) =>
+        internal static string Dump(int encoders, string otp = null) =>
             string.Concat(Enumerable.Range(1, encoders).Select(i => $"Encoder {i}\nAddress\tValue\n{otp ?? Otp}\n"));
 
         static AssistBoard Board(string otp = null) => new AssistBoard(Dump(1, otp), 0x30, 0x0012, 0x01);
