@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 namespace Assist
 {
@@ -106,7 +107,7 @@ namespace Assist
         public byte InitError { get; set; }
         /// <summary>Hardware type, interface type, firmware type, firmware version of the pic module; null: no pic module.</summary>
         public byte[] PicCode { get; set; }
-        /// <summary>Motion in periods of the lead track per measurement read (per edge in an ABI capture one count).</summary>
+        /// <summary>Motion in periods of the lead track per measurement read (an ABI capture moves one count an edge, |Speed| periods per 10 ms).</summary>
         public double Speed { get; set; } = 0.01;
         public int CountsPerPeriod { get; set; } = 1024;
         public int ReferenceCountsPerPeriod { get; set; } = 4000;
@@ -159,6 +160,24 @@ namespace Assist
                 if ((message >> bit & 1) != 0)
                     message ^= 0x43L << (bit - 6);
             return Cat(Int(position), Int(Reference), new[] { (byte)(0xC0 | (message & 0x3F) ^ 0x3F) });
+        }
+
+        private int _edge, _edges;
+        private bool _atIndex;
+
+        /// <summary>
+        /// The next point of an ABI capture, on the next edge as the encoder moves |Speed| periods per 10 ms: edge number,
+        /// reference count, index direction (1 on the edge at the index, -1 on the edge after it when moving backward).
+        /// </summary>
+        private void AbiPoint()
+        {
+            if (_edge % Math.Max(1, (int)(Math.Abs(Speed) * CountsPerPeriod)) == 0)
+                Thread.Sleep(10);
+            bool afterIndex = _atIndex;
+            double before = Math.Floor(_position);
+            Advance(Math.Sign(Speed) / (double)CountsPerPeriod);
+            _atIndex = Math.Floor(_position) != before;
+            Answer(Command.READ_ABI, Int(_edge++), Int(Reference), new[] { (byte)(sbyte)(_atIndex ? 1 : afterIndex && Speed < 0 ? -1 : 0) });
         }
         #endregion
 
@@ -326,15 +345,10 @@ namespace Assist
                     Answer(command, PicFrame());
                     break;
                 case Command.READ_ABI:
-                    // The confirmation, then one report per point: edge number, reference count, index passed (1 forward, -1 backward).
+                    // The confirmation; the points follow one report each as the encoder moves (AbiPoint).
                     Answer(command);
-                    for (int edge = 0; edge < address; edge++)
-                    {
-                        double before = Math.Floor(_position);
-                        Advance(Math.Sign(Speed) / (double)CountsPerPeriod);
-                        double after = Math.Floor(_position);
-                        Answer(command, Int(edge), Int(Reference), new[] { (byte)(sbyte)Math.Sign(after - before) });
-                    }
+                    _edge = 0;
+                    _edges = address;
                     break;
                 case Command.PIC_FW_VERSION:
                     if (ok = PicCode != null)
@@ -388,6 +402,8 @@ namespace Assist
 
         public override int Read(byte[] buffer, int offset, int count)
         {
+            if (_answers.Count == 0 && _edge < _edges)
+                AbiPoint();
             if (_answers.Count == 0)
                 return 0;
             byte[] answer = _answers.Dequeue();
