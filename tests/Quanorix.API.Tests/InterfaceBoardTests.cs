@@ -27,7 +27,7 @@ namespace Quanorix.API.Tests
         static string Dump(int encoders, string otp = null) =>
             string.Concat(Enumerable.Range(1, encoders).Select(i => $"Encoder {i}\nAddress\tValue\n{otp ?? Otp}\n"));
 
-        static AssistBoard Board(string otp = null) => new AssistBoard(Dump(1, otp), 0x30, 0x0012, 0x01);
+        internal static AssistBoard Board(string otp = null) => new AssistBoard(Dump(1, otp), 0x30, 0x0012, 0x01);
 
         static AssistBoard PicBoard() => new AssistBoard(Dump(1), 0x30, 0x0012, 0x01) { PicCode = new byte[] { 4, 1, 3, 1 } };
 
@@ -48,18 +48,18 @@ namespace Quanorix.API.Tests
             SampleProduct.Activate().Name = SampleProduct.Name;
         }
 
-        AssistBoard Plug(AssistBoard board)
+        internal static AssistBoard Plug(AssistBoard board)
         {
-            assist.EncoderCommunicator = new HIDCommunication(board);
-            assist.OpenUSB().Wait();
+            InterfaceBoard.Instance.EncoderCommunicator = new HIDCommunication(board);
+            InterfaceBoard.Instance.OpenUSB().Wait();
             return board;
         }
 
         /// <summary>Identifies and reads the chip, then sets its RAM configuration to its first choice at 5 V.</summary>
-        Product.MemoryMapping Prepare()
+        internal static Product.MemoryMapping Prepare()
         {
-            assist.EncoderStatus();
-            assist.PrepareConfig();
+            InterfaceBoard.Instance.EncoderStatus();
+            InterfaceBoard.Instance.PrepareConfig();
             var memory = EncoderManager.Instance.DefaultActiveChip.MemoryMap;
             memory.ConfigurationRAM.Core.CopyFromWOTarget(memory.ConfigurationFirstChoice.Core);
             memory.ConfigurationRAM.Core.Voltage = EncoderManager.Instance.GetVoltageOption(5.0, 0);

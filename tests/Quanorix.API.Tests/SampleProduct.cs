@@ -13,7 +13,7 @@ namespace Quanorix.API.Tests
     /// <summary>
     /// The sample product of Data/: PO_0001-000000, one counter-type V4A chip whose OTP 0x200-0x3FF is unburned
     /// (0xFF) but for the first-choice bytes (0x20A max speed 0x15 = option code 0x57, 0x20F/0x210 orientation
-    /// code 0x00, 0x217 resolution code 0x05) and the IO config C1 0x213 = 0x01; target SCALE_1000 (one 1000 um
+    /// code 0x00, 0x217 resolution code 0x05; resolution options 5 and 10) and the IO config C1 0x213 = 0x01; target SCALE_1000 (one 1000 um
     /// track with a standard LUT); pic product AP9600-000000 attached to it. Connect stores them once per run,
     /// through the library, in fresh copies of the bundled databases, after a product row that does not parse.
     /// Call it before EncoderManager.Instance is first touched: its static initialiser reads the databases once.
