@@ -382,7 +382,7 @@ namespace Quanorix.API.Linearisation
 				this.Logger.Warning($"While stopping triggered linearisation: {e}");
 			}
 
-			if(this.Status != LinearisationStatus.CANCELING)
+			if(this.Status < LinearisationStatus.CANCELING)
 			{
 				if (this.Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
 				{
