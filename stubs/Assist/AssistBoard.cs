@@ -116,23 +116,52 @@ namespace Assist
         #region Motion model
         /// <summary>
         /// Non-linearity of the encoder: its reading y (in lead-track periods) is ahead of the reference by
-        /// e(y) = ErrorAmplitude (periods) · sin(2π(y + ErrorPhase)), a harmonic error of the reading's phase.
+        /// e(y) = ErrorAmplitude (periods) · sin(2π(y / ErrorCycle + ErrorPhase)), a harmonic error of the reading's
+        /// phase; ErrorCycle lead periods long (1, or the lead periods of a revolution for an eccentricity).
         /// </summary>
         public double ErrorAmplitude { get; set; }
         public double ErrorPhase { get; set; }
+        public double ErrorCycle { get; set; } = 1;
+
+        /// <summary>
+        /// The track a chip reads when it is not the lead track: Ratio of its periods to the lead's, its reading
+        /// (periods) Offset at reference 0, and its own harmonic error ErrorAmplitude · sin(2π(y + ErrorPhase)) of its reading y.
+        /// </summary>
+        public class Track
+        {
+            public double Ratio { get; set; } = 1;
+            public double Offset { get; set; }
+            public double ErrorAmplitude { get; set; }
+            public double ErrorPhase { get; set; }
+        }
+
+        /// <summary>By chip index, the chips that read another track; every other chip reads the lead track.</summary>
+        public Dictionary<int, Track> Tracks { get; } = new Dictionary<int, Track>();
 
         /// <summary>The one place the position moves: the encoder's reading in lead-track periods.</summary>
         private void Advance(double step) => _position += step;
 
         /// <summary>The true (reference) position at the encoder reading y.</summary>
-        private double True(double y) => y - ErrorAmplitude * Math.Sin(2 * Math.PI * (y + ErrorPhase));
+        private double True(double y) => y - ErrorAmplitude * Math.Sin(2 * Math.PI * (y / ErrorCycle + ErrorPhase));
+
+        /// <summary>A chip's reading in periods of its track: y with y - e(y) = Ratio · True(position) + Offset (by iteration).</summary>
+        private double Reading(int chip)
+        {
+            if (!Tracks.TryGetValue(chip, out Track track))
+                return _position;
+            double x = track.Ratio * True(_position) + track.Offset, y = x;
+            for (int i = 0; i < 30; i++)
+                y = x + track.ErrorAmplitude * Math.Sin(2 * Math.PI * (y + track.ErrorPhase));
+            return y;
+        }
 
         private int Reference => (int)Math.Round((True(_position) - True(_start)) * ReferenceCountsPerPeriod);
 
         private short ReferenceIndexes => (short)(Math.Floor(True(_position)) - Math.Floor(True(_start)));
 
-        /// <summary>16-bit phase within the period.</summary>
-        private int Phase => (int)((_position - Math.Floor(_position)) * 65536);
+        /// <summary>16-bit phase within the period (of a chip's track).</summary>
+        private int Phase => PhaseOf(0);
+        private int PhaseOf(int chip) => (int)((Reading(chip) - Math.Floor(Reading(chip))) * 65536);
 
         /// <summary>AB counts since the start, or since the last index passed when reset upon index is on; indexes passed.</summary>
         private byte[] Counter()
@@ -147,7 +176,7 @@ namespace Assist
 
         /// <summary>Count, that many 16-bit phases, reference counter, reference indexes.</summary>
         private byte[] Positions(int count) =>
-            Cat(new[] { (byte)count }, Cat(Enumerable.Repeat(Int(Phase), count).ToArray()), Int(Reference), Word(ReferenceIndexes));
+            Cat(new[] { (byte)count }, Cat(Enumerable.Range(0, count).Select(chip => Int(PhaseOf(chip))).ToArray()), Int(Reference), Word(ReferenceIndexes));
 
         /// <summary>Pic SSI frame: 23-bit position, reference counter, control bits nE nW (set: no error, no warning) and the inverted CRC.</summary>
         private byte[] PicFrame()
