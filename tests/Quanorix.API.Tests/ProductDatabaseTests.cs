@@ -37,7 +37,7 @@ namespace Quanorix.API.Tests
                 GC.WaitForPendingFinalizers();
             }
 
-            Assert.Single(ProductDatabase.Instance.Select("* FROM PICPROD.PicProduct").Rows);
+            Assert.Equal(2, ProductDatabase.Instance.Select("* FROM PICPROD.PicProduct").Rows.Count);
         }
 
         [Fact]

@@ -25,6 +25,14 @@ namespace Quanorix.API.Tests
         public static readonly PicProductCode PicCode = new PicProductCode(4, 1, 3, 1);
         /// <summary>PO_0004-000000: the sample product on two chips, the second of type 0x02.</summary>
         public static readonly ProductCode TwinCode = new ProductCode(0x0012, 0x01, 0x30, 0x01, true, 0x02, 0x01);
+        /// <summary>PO_0005-000000: the sample product as an SSI encoder (type 0x0C).</summary>
+        public static readonly ProductCode SSICode = new ProductCode(0x0012, 0x0C, 0x30, 0x01);
+        /// <summary>
+        /// AP9601-000000: a pic module on PO_0006-000000, the twin sample with a second chip of type 0x03 on target
+        /// CODEWHEEL_16_1 (track 1: 16 periods a revolution, the lead; track 2: 1 period, the spiral), with the
+        /// parameters of the track ratio (NInc, NSpiral, DefaultOrientation at 0, 1, 6), zero offsets and eccentricity.
+        /// </summary>
+        public static readonly PicProductCode TwoTrackPicCode = new PicProductCode(4, 2, 3, 1);
 
         static readonly string OutputDirectory = Path.GetDirectoryName(typeof(SampleProduct).Assembly.Location);
         public static readonly string DataDirectory = Path.Combine(OutputDirectory, "Data");
@@ -88,6 +96,21 @@ namespace Quanorix.API.Tests
 
             Execute(PicDatabaseFile, "INSERT INTO PicProduct (Name, AttachedProductID, PicProductFile) VALUES (@p0, @p1, @p2)",
                 "AP9600-000000", ID, File.ReadAllText(PicProductFile));
+
+            var ssi = new Product.Product { Name = "PO_0005-000000", ProductFile = File.ReadAllText(ProductFile).Replace("ENC_TYPE\t0x01", "ENC_TYPE\t0x0C") };
+            ssi.ID = ProductDatabase.Instance.Insert(ssi);
+            ssi.MemoryFile = File.ReadAllText(MemoryFile);
+            ProductDatabase.Instance.Update(ssi);
+            Execute(DatabaseFile, "INSERT INTO Targets (TargetName, TargetTypeID, TargetFile) VALUES (@p0, @p1, @p2)", "CODEWHEEL_16_1", 2, "T1\t2\nT2\t3");
+            Execute(DatabaseFile, "INSERT INTO TargetTracks (TrackID, TrackName, PeriodValue) VALUES (2, 'Track16', 16), (3, 'Spiral1', 1)");
+            var twoTrack = new Product.Product { Name = "PO_0006-000000", ProductFile = TwinText(File.ReadAllText(ProductFile))
+                .Replace("ENC_TYPE\t0x01\t0x02", "ENC_TYPE\t0x01\t0x03").Replace("SCALE_1000", "CODEWHEEL_16_1") };
+            twoTrack.ID = ProductDatabase.Instance.Insert(twoTrack);
+            twoTrack.MemoryFile = TwinText(File.ReadAllText(MemoryFile));
+            ProductDatabase.Instance.Update(twoTrack);
+            Execute(PicDatabaseFile, "INSERT INTO PicProduct (Name, AttachedProductID, PicProductFile) VALUES (@p0, @p1, @p2)",
+                "AP9601-000000", twoTrack.ID, File.ReadAllText(PicProductFile).Replace("HwIfType\t1", "HwIfType\t2").Replace("DefaultOrientation\t6\t0",
+                    "NInc\t0\t16\nNSpiral\t1\t1\nZeroEnc1\t2\nZeroEnc2\t3\nZeroAPMSB\t4\nZeroAPLSB\t5\nDefaultOrientation\t6\t0\nTargetType\t7\nPhaseEcc\t8\nAmpEcc\t9"));
         }
 
         /// <summary>Connects if needed, then makes the sample product active with its target and no pic product.</summary>
