@@ -99,7 +99,7 @@ namespace Quanorix.API.Linearisation
 
     /// <summary>
     /// Sets CANCELING before joining so the polling loop, which runs while Status is below
-    /// CANCELING, can exit; joining first would block forever.
+    /// FINISHING, can exit; joining first would block forever.
     /// </summary>
     private void _cancel()
     {
@@ -182,7 +182,7 @@ namespace Quanorix.API.Linearisation
       Thread.Sleep((int)(Math.Floor(Math.Max(30000, 30000.0 * (Result.SingleTrackConfiguration.Core.Resolution.Option - 8)) / Result.SingleTrackConfiguration.Core.MaxSpeed.MaxFrequency)));
 
       System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
-      while (Status < LinearisationStatus.CANCELING)
+      while (Status < LinearisationStatus.FINISHING)
       {
         // Skips cycles while no configuration is active; there is no sleep on this path, so it
         // spins.
@@ -256,12 +256,12 @@ namespace Quanorix.API.Linearisation
         else
         {
           // START OF LINEARISATION (SET ABSREFSTARTPOSITION)
-          if (!double.IsNaN(_absRefStartPosition))
+          if (!double.IsNaN(_absRefStartPosition) && Status == LinearisationStatus.READY)
             Status = LinearisationStatus.ONGOING;
 
           // The first sample after direction is known fixes the offset between encoder and
           // reference position; from the next cycle Status becomes ONGOING because the offset is
-          // no longer NaN.
+          // no longer NaN. Only READY moves on, so FINISHING and CANCELING are kept.
           if (Status == LinearisationStatus.READY)
           {
             // SET ABSREFSTARTPOSITION AND STARTPOSICPOS
@@ -362,7 +362,7 @@ namespace Quanorix.API.Linearisation
           // Tick difference converted to seconds at 1e7 ticks per second. An empty run gives zero
           // time and an infinite ratio.
           double totalTime = (_lastTick - _firstTick) / 1e7;
-          double persSPIOneSecond = MAXSPICODE * _spiToDistanceConversionFactor;
+          double persSPIOneSecond = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
           // Compares the average speed over the run with the maximum frequency times the period
           // length, divided by 60 from per-minute units; exceeding it only yields a warning.
           if (persSPIOneSecond / totalTime > InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(_leadTrackIndex) / 60.0)
