@@ -24,7 +24,7 @@ namespace Quanorix.API.Tests
         static readonly string Otp = string.Join("\n", File.ReadLines(SampleProduct.MemoryFile).Skip(2)
             .Select(line => line.Split('\t')).Select(t => t[1] + "\t" + (t[1] == "0x021E" ? "0x01" : t[3])));
 
-        static string Dump(int encoders, string otp = null) =>
+        internal static string Dump(int encoders, string otp = null) =>
             string.Concat(Enumerable.Range(1, encoders).Select(i => $"Encoder {i}\nAddress\tValue\n{otp ?? Otp}\n"));
 
         static AssistBoard Board(string otp = null) => new AssistBoard(Dump(1, otp), 0x30, 0x0012, 0x01);
