@@ -31,13 +31,8 @@ namespace Quanorix.API.Tests
 
         public void Dispose()
         {
-            assist.ResetSensor();
-            assist.SetVDDValue(5);
-            assist.MeasurementMode = MeasurementModeEnum.NORMAL;
-            assist.ReferenceAvailable = false;
             assist.ReferenceEncoderResolution = referenceResolution;
-            assist.CloseUSB();
-            SampleProduct.Activate().Name = SampleProduct.Name;
+            InterfaceBoardTests.Unplug();
         }
 
         AssistBoard Plug(AssistBoard board)

@@ -38,8 +38,12 @@ namespace Quanorix.API.Tests
             SampleProduct.Activate();
         }
 
-        public void Dispose()
+        public void Dispose() => Unplug();
+
+        /// <summary>Powers the encoder off, leaves the board's settings as a fresh one has them, closes it and re-activates the sample.</summary>
+        internal static void Unplug()
         {
+            var assist = InterfaceBoard.Instance;
             assist.ResetSensor();
             assist.SetVDDValue(5);
             assist.MeasurementMode = MeasurementModeEnum.NORMAL;

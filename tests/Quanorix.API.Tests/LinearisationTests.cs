@@ -34,15 +34,7 @@ namespace Quanorix.API.Tests
             SampleProduct.Activate();
         }
 
-        public void Dispose()
-        {
-            assist.ResetSensor();
-            assist.SetVDDValue(5);
-            assist.MeasurementMode = MeasurementModeEnum.NORMAL;
-            assist.ReferenceAvailable = false;
-            assist.CloseUSB();
-            SampleProduct.Activate();
-        }
+        public void Dispose() => InterfaceBoardTests.Unplug();
 
         /// <summary>Plugs in the board, sets the chip's RAM configuration, target and reference as a caller would, and builds the run.</summary>
         AutomaticLinearisation Linearisation(Mode mode)

@@ -29,12 +29,7 @@ namespace Quanorix.API.Tests
             assist.EncoderStatus();
         }
 
-        public void Dispose()
-        {
-            assist.ResetSensor();
-            assist.SetVDDValue(5);
-            assist.CloseUSB();
-        }
+        public void Dispose() => InterfaceBoardTests.Unplug();
 
         static TestSequence Sequence(string limits) => new LimitFileReader().Read(DataBlob.StringToBlobArray(limits), 0);
 
