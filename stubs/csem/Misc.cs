@@ -8,21 +8,12 @@ using System.Reflection;
 
 namespace csem
 {
-    /// <summary>Base of a library's initializer: OnInitialize runs once, when Initialize is first called.</summary>
+    /// <summary>Base of a library's initializer: the assembly it initializes and the step it runs.</summary>
     public abstract class ModuleInitializer
     {
-        private bool _initialized;
-
         protected Assembly Assembly => GetType().Assembly;
 
         protected abstract void OnInitialize();
-
-        public void Initialize()
-        {
-            if (_initialized) return;
-            _initialized = true;
-            OnInitialize();
-        }
     }
 }
 
