@@ -326,8 +326,8 @@ namespace Quanorix.API.Product
 
         /// <summary>
         /// ChipVersionCode is compared here but left out of GetHashCode. That still fits the hash
-        /// rule, because equal codes always hash the same. The second-chip fields count only when
-        /// this instance has Chip2Existant set, so a.Equals(b) can differ from b.Equals(a).
+        /// rule, because equal codes always hash the same. A code with a second chip never equals
+        /// one without, and the second-chip fields count only when both have it.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -336,7 +336,8 @@ namespace Quanorix.API.Product
                 ProductCode other = obj as ProductCode;
                 if (Chip2Existant)
                 {
-                    return other.Package == Package
+                    return other.Chip2Existant
+                        && other.Package == Package
                         && other.Chip1 == Chip1
                         && other.IOConfigCtrl1 == IOConfigCtrl1
                         && other.ChipVersionCode == ChipVersionCode
@@ -345,7 +346,8 @@ namespace Quanorix.API.Product
                 }
                 else
                 {
-                    return other.Package == Package
+                    return !other.Chip2Existant
+                        && other.Package == Package
                         && other.Chip1 == Chip1
                         && other.ChipVersionCode == ChipVersionCode
                         && other.IOConfigCtrl1 == IOConfigCtrl1;
