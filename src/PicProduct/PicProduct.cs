@@ -52,8 +52,7 @@ namespace Quanorix.API.PicProduct
 
         /// <summary>
         /// Layout: ShortName, then orientation (1 digit), max speed (2), interface type (2) and LUT
-        /// option (1). Missing parts become "00"/"0", so a missing orientation adds one extra
-        /// digit. Throws if Code is null.
+        /// option (1). Missing parts become zeros of the same width. Throws if Code is null.
         /// </summary>
         public string RamConfigurationString
         {
@@ -61,7 +60,7 @@ namespace Quanorix.API.PicProduct
             {
                 EncoderConfiguration c = EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM;
                 return ShortName
-                      + "-" + (c?.Core?.Orientation?.Option.ToString("0") ?? "00")
+                      + "-" + (c?.Core?.Orientation?.Option.ToString("0") ?? "0")
                       + (c?.Core?.MaxSpeed?.Option.ToString("00") ?? "00")
                       + ((int)this.Code.HwIfType).ToString("00")
                       + (c?.LUT?.LUTOption?.Option.ToString("0") ?? "0");

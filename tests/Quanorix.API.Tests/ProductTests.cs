@@ -46,5 +46,25 @@ namespace Quanorix.API.Tests
 
             Assert.Equal(io, Load(memory).Code.IOConfigCtrl1);
         }
+
+        [Fact]
+        public void CodesOfOneAndTwoChipsDifferAndThePicRamStringKeepsItsFieldWidths()
+        {
+            Assert.NotEqual(SampleProduct.Code, SampleProduct.TwinCode);
+            Assert.NotEqual(SampleProduct.TwinCode, SampleProduct.Code);
+
+            SampleProduct.Connect();
+            var pic = PicProduct.PicProduct.CreateFromDb(3, "AP9600-000000", 7, File.ReadAllText(SampleProduct.PicProductFile));
+            var active = Hardware.EncoderManager.Instance.ActiveProduct;
+            Hardware.EncoderManager.Instance.NullActiveProduct();
+            try
+            {
+                Assert.Equal("AP9600-000010", pic.RamConfigurationString);
+            }
+            finally
+            {
+                Hardware.EncoderManager.Instance.SetProduct(active);
+            }
+        }
     }
 }
