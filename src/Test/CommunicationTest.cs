@@ -96,7 +96,7 @@ namespace Quanorix.API.Test
 					// Results are only created with a protocol; the same reads still run without
 					// one so DIDataResult is filled.
 					if (protocol != null)
-						tr = new TestResult(res, protocol.ID, this.Limits[res], this.ChipCondition);
+						tr = new TestResult(res, protocol.ID, this.Limits.ContainsKey(res) ? this.Limits[res] : null, this.ChipCondition);
 
 					switch (res)
 					{

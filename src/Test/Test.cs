@@ -341,16 +341,15 @@ namespace Quanorix.API.Test
 							}
 
 							// Added after the loop so the block entry is not scored against
-							// itself; a missing BLOCK limit makes the logging below throw, which
-							// the catch treats as a failed test.
+							// itself; without a BLOCK limit it fails, as any result without a limit.
 							Results[BLOCK_KEY] = BlockResult;
 							if (BlockResult.ChipNbrInDevice <= 0)
 							{
-								_logger.Debug($"{BLOCK_KEY}: {BlockResult.Value} [{BlockResult.Unit}]. Limits {BlockResult.Limits.Minimum}/{BlockResult.Limits.Maximum} [{BlockResult.Unit}], {(BlockResult.IsOK ? "Succeeded" : "Failed")}, Duration: {sw.ElapsedMilliseconds} [ms]", "USER");
+								_logger.Debug($"{BLOCK_KEY}: {BlockResult.Value} [{BlockResult.Unit}]. Limits {BlockResult.Limits?.Minimum ?? 0}/{BlockResult.Limits?.Maximum ?? 0} [{BlockResult.Unit}], {(BlockResult.IsOK ? "Succeeded" : "Failed")}, Duration: {sw.ElapsedMilliseconds} [ms]", "USER");
 							}
 							else
 							{
-								_logger.Debug($"{BLOCK_KEY}@ENC{ BlockResult.ChipNbrInDevice}: {BlockResult.Value} [{BlockResult.Unit}]. Limits {BlockResult.Limits.Minimum}/{BlockResult.Limits.Maximum} [{BlockResult.Unit}], {(BlockResult.IsOK ? "Succeeded" : "Failed")}, Duration: {sw.ElapsedMilliseconds} [ms]", "USER");
+								_logger.Debug($"{BLOCK_KEY}@ENC{ BlockResult.ChipNbrInDevice}: {BlockResult.Value} [{BlockResult.Unit}]. Limits {BlockResult.Limits?.Minimum ?? 0}/{BlockResult.Limits?.Maximum ?? 0} [{BlockResult.Unit}], {(BlockResult.IsOK ? "Succeeded" : "Failed")}, Duration: {sw.ElapsedMilliseconds} [ms]", "USER");
 							}
 
 							if (!BlockResult.IsOK)

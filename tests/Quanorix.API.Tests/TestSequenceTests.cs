@@ -105,6 +105,21 @@ namespace Quanorix.API.Tests
         }
 
         [Fact]
+        public void AMissingLimitFailsItsResultButIsNotTakenForAnException()
+        {
+            var sequence = Sequence(Limits);
+            sequence.Tests[1].Limits.Remove(Test.Test.BLOCK_KEY);
+            sequence.Tests[1].Limits.Remove("COM_ChipX");
+
+            var protocol = Run(sequence);
+
+            Assert.False(protocol.HasThrownException);
+            Assert.False(sequence.Tests[1].Results["COM_ChipX"].IsOK);
+            Assert.Equal(4, sequence.Tests[1].Results[Test.Test.BLOCK_KEY].Value);
+            Assert.Equal("LOT_42", ((CommunicationTest)sequence.Tests[1]).DIDataResult.TSMC);
+        }
+
+        [Fact]
         public void ATestTheLibraryCannotRunFails()
         {
             var sequence = Sequence("Test\nTEST_Torque\t\t1\t1\nTORQUE\t\t0\t1\tNm\t1");
