@@ -11,6 +11,9 @@ namespace Quanorix.API.Product
     {
         private ChipVersion _chipVersion;
 
+        [ParameterNodeProperty(IgnoreReadingNonExistant = true)]
+        private ChipVersion ChipVersion { get { return _chipVersion; } set { _chipVersion = value; } }
+
         [ParameterNodeProperty]
         public short MaxBB { get; private set; }
 
@@ -40,8 +43,8 @@ namespace Quanorix.API.Product
 
 
         /// <summary>
-        /// Parameterless constructor for deserialization. That path never sets _chipVersion, so it
-        /// keeps its default value.
+        /// Parameterless constructor for deserialization, which sets the chip version from its
+        /// node; a node saved without one leaves its default value.
         /// </summary>
         private ResolutionOption() { }
         public ResolutionOption(byte code, byte option, short maxBB, ChipVersion chipVersion) : base(code, option) { MaxBB = maxBB; _chipVersion = chipVersion; }
