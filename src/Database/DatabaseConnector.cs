@@ -45,12 +45,12 @@ namespace Quanorix.API.Database
         {
             if (this.Connected)
             {
-                SqliteCommand sqlcmd = _connection.CreateCommand();
+                using SqliteCommand sqlcmd = _connection.CreateCommand();
                 // A parameter cannot stand for a schema name, so dbname is pasted into the text
                 // while the file path goes in as a parameter.
                 sqlcmd.CommandText = "ATTACH @dbFile AS " + dbname;
                 sqlcmd.Parameters.AddWithValue("@dbFile", (object)dbFile ?? string.Empty);
-                sqlcmd.ExecuteReader(CommandBehavior.SingleResult);
+                sqlcmd.ExecuteReader(CommandBehavior.SingleResult).Dispose();
             }
         }
 
@@ -58,11 +58,11 @@ namespace Quanorix.API.Database
         {
             if (this.Connected)
             {
-                SqliteCommand sqlcmd = _connection.CreateCommand();
+                using SqliteCommand sqlcmd = _connection.CreateCommand();
                 // The caller supplies everything after SELECT, for example "* FROM Products WHERE
                 // ProductID=3".
                 sqlcmd.CommandText = "SELECT " + cmd;
-                SqliteDataReader rdr = sqlcmd.ExecuteReader(CommandBehavior.SingleResult);
+                using SqliteDataReader rdr = sqlcmd.ExecuteReader(CommandBehavior.SingleResult);
                 DataTable dt = new DataTable();
 
                 try
@@ -122,7 +122,7 @@ namespace Quanorix.API.Database
                             // The first name is used because the prefixed name does not exist in
                             // the table.
                             command.CommandText = "select " + oldColumnName + " from " + tableName + " limit 1";
-                            var rd = command.ExecuteReader(CommandBehavior.SingleResult);
+                            using var rd = command.ExecuteReader(CommandBehavior.SingleResult);
                             oCol.DataType = rd.GetFieldType(0);
                         }
                     }
@@ -315,9 +315,9 @@ namespace Quanorix.API.Database
                     }
                     else
                     {
-                        // Adds up the waits that were planned so far. For example, iRetry=10 gives
-                        // 55, although only 1 to 9 minutes were slept.
-                        _logger.Error(string.Format("The path to the NAS is broken and could not be restored after {0} minutes. The test database can not be reached.", iRetry * (iRetry + 1) / 2), LogItemCategory.Database);
+                        // Adds up the waits slept so far. For example, iRetry=10 gives 45, the
+                        // 1 to 9 minutes slept before it.
+                        _logger.Error(string.Format("The path to the NAS is broken and could not be restored after {0} minutes. The test database can not be reached.", (iRetry - 1) * iRetry / 2), LogItemCategory.Database);
                         throw new DatabaseException("The connection with the NAS seems to be broken. The test database can not be reached.");
                     }
                 }
