@@ -2261,9 +2261,10 @@ namespace Quanorix.API.Hardware
 
         /// <summary>
         /// ChangeSensor moves to the next attached sensor and returns its zero-based index. The
-        /// loop keeps stepping until index + 1 equals sensorNbr; it has no other exit, so sensorNbr
-        /// must not exceed the attached count. Example: with 2 encoders, asking for 2 stops once
-        /// the reply is 1. Zero or negative numbers return success at once without switching.
+        /// loop keeps stepping until index + 1 equals sensorNbr, at most four times (no more than
+        /// four sensors are supported); a sensorNbr it does not reach gives a Failed result.
+        /// Example: with 2 encoders, asking for 2 stops once the reply is 1, asking for 3 fails.
+        /// Zero or negative numbers return success at once without switching.
         /// </summary>
         public ReadParameterResult SetSensor(int sensorNbr)
         {
@@ -2275,6 +2276,7 @@ namespace Quanorix.API.Hardware
                     // Starts out of range so that a failed first ChangeSensor call can never count
                     // as a match.
                     ushort i = ushort.MaxValue;  //throw it out of range
+                    int trials = 0;
 
                     do
                     {
@@ -2283,8 +2285,10 @@ namespace Quanorix.API.Hardware
                         if (result.Status == ResultStatus.Success)
                             i = (ushort)(result.Value + 1);
 
-                    } while (i != (ushort)sensorNbr);
+                    } while (i != (ushort)sensorNbr && ++trials < 4);
 
+                    if (i != (ushort)sensorNbr)
+                        result.Status = ResultStatus.Failed;
                     result.Value = i;
                     return result;
                 }

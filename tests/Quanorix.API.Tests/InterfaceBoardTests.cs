@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Assist;
 using Quanorix.API.Communication;
 using Quanorix.API.Definitions;
@@ -394,6 +395,17 @@ namespace Quanorix.API.Tests
             Assert.Equal(0, assist.SwitchSensor().Value);
             Assert.Equal(0xFF, assist.Read(0x10).Value);
             Assert.Equal(0xFF, assist.Read(0x3DE).Value);
+        }
+
+        [Fact]
+        public async Task ASensorBeyondThoseAttachedIsNotSelected()
+        {
+            Plug(Board());
+
+            Task<ReadParameterResult> select = Task.Run(() => assist.SetSensor(2));
+
+            Assert.Same(select, await Task.WhenAny(select, Task.Delay(10000)));
+            Assert.Equal(ResultStatus.Failed, select.Result.Status);
         }
     }
 }
