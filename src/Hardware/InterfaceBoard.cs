@@ -198,6 +198,10 @@ namespace Quanorix.API.Hardware
                                     this._setP6Mode();
                                     this._supplyResult = this._initMode();
                                 }
+                                else
+                                {
+                                    this._requestedMode = ModeEnum.POWER_VALUESET;
+                                }
                                 break;
                             case ModeEnum.CT_MODE:
                                 if (this._requestedMode != value)
@@ -300,7 +304,9 @@ namespace Quanorix.API.Hardware
                                 // _calibrate and _picProductToApp set _requestedMode to AP_MODE
                                 // before sending. On success they set Mode = AP_MODE from inside
                                 // this call. That nested call finds _requestedMode equal to
-                                // AP_MODE and takes the else branch, which clears the marker.
+                                // AP_MODE and takes the else branch, which clears the marker. On
+                                // failure the encoder stays in CT mode: the marker is cleared here
+                                // and CT_MODE is recorded below.
                                 if (this._requestedMode != ModeEnum.AP_MODE)
                                 {
                                     if (!this.IsPicModule)
@@ -310,6 +316,11 @@ namespace Quanorix.API.Hardware
                                     else
                                     {
                                         this._supplyResult = _picProductToApp();
+                                    }
+                                    if (this._supplyResult.Status != ResultStatus.Success)
+                                    {
+                                        this._requestedMode = ModeEnum.POWER_VALUESET;
+                                        value = ModeEnum.CT_MODE;
                                     }
                                 }
                                 else
@@ -371,8 +382,8 @@ namespace Quanorix.API.Hardware
                         break;
                 }
 
-                // Reached only when no branch threw. A redirect, such as the one in the DAQ_ON
-                // branch, has already changed value by this point.
+                // Reached only when no branch threw. A redirect, such as the ones in the DAQ_ON
+                // branch and after a failed calibration, has already changed value by this point.
                 this.ChangeProperty(ref this._mode, value);
             }
         }
@@ -1443,10 +1454,9 @@ namespace Quanorix.API.Hardware
                 this.IsPicModule = result.IsPicModule;
                 // This assigns Mode again from inside the outer setter, which is still in its
                 // POWER_VALUESET or POWER_OFF branch. Because _setCTMode or _setP6Mode already set
-                // _requestedMode to the target, the nested call sends nothing. From POWER_VALUESET
-                // it only resets _requestedMode to POWER_VALUESET; from POWER_OFF with P6 it does
-                // nothing at all. Then it records the new mode, and the outer setter records it
-                // once more.
+                // _requestedMode to the target, the nested call sends nothing and only resets
+                // _requestedMode to POWER_VALUESET. Then it records the new mode, and the outer
+                // setter records it once more.
                 if (_requestedMode == ModeEnum.P6_MODE || _requestedMode == ModeEnum.CT_MODE)
                     Mode = _requestedMode;
                 return result;

@@ -105,6 +105,8 @@ namespace Assist
         public double ApplicationCurrent { get; set; } = 15;
         /// <summary>Status byte answered to INIT_MODE (0xFB current error, 0xFE no sensor); 0 executes it.</summary>
         public byte InitError { get; set; }
+        /// <summary>Status byte answered to CALIBRATE (the encoder then stays in CT mode); 0 executes it.</summary>
+        public byte CalibrationError { get; set; }
         /// <summary>Hardware type, interface type, firmware type, firmware version of the pic module; null: no pic module.</summary>
         public byte[] PicCode { get; set; }
         /// <summary>Motion in periods of the lead track per measurement read (an ABI capture moves one count an edge, |Speed| periods per 10 ms).</summary>
@@ -242,8 +244,9 @@ namespace Assist
                 case Command.CALIBRATE:
                 case Command.APPLICATION_MODE:
                 case Command.PIC_TO_APP_MODE:
-                    _application = true;
-                    Answer(command, Supply(_vdd));
+                    byte error = command == Command.CALIBRATE ? CalibrationError : (byte)0;
+                    _application = error == 0;
+                    Answer(command, error, Supply(_vdd));
                     break;
                 case Command.SET_CT_MODE:
                 case Command.SET_P6_MODE:

@@ -318,6 +318,31 @@ namespace Quanorix.API.Tests
         }
 
         [Fact]
+        public void AFailedCalibrationLeavesTheEncoderInCTModeAndALaterRequestCalibrates()
+        {
+            var board = Plug(new AssistBoard(Dump(1), 0x30, 0x0012, 0x01) { CalibrationError = 0xFB });
+            assist.StartCT();
+
+            Assert.Equal(ResultStatus.Failed, assist.StartAP().Status);
+            Assert.Equal(InterfaceBoard.ModeEnum.CT_MODE, assist.Mode);
+            board.CalibrationError = 0;
+            Assert.Equal(15, assist.StartAP().SupplyCurrent, 1);
+            Assert.Equal(InterfaceBoard.ModeEnum.AP_MODE, assist.Mode);
+        }
+
+        [Fact]
+        public void AP6RequestAfterAResetIsSentAgain()
+        {
+            var board = Plug(Board());
+            assist.ResetSensor();
+            Assert.Equal(ResultStatus.Success, assist.StartP6().Status);
+            assist.ResetSensor();
+            board.InitError = 0xFB;
+
+            Assert.Equal(ResultStatus.Failed, assist.StartP6().Status);
+        }
+
+        [Fact]
         public void MeasuresPositions()
         {
             var board = Plug(Board());
