@@ -108,9 +108,9 @@ namespace Quanorix.API.Hardware
             {
                 if (lut.LUTOption != null)
                     this.LUTOption = lut.LUTOption;
-                // The entry array is shared with the source, not copied, so later edits to either
-                // show in both.
-                this.Entries = lut.Entries;
+                // The entries are copied, so later edits or loads of either table leave the other
+                // unchanged.
+                this.Entries = Array.ConvertAll(lut.Entries, e => new LUTEntry(e.Address, e.HexValue));
                 RaisePropertyChanged("LUTOption");
                 RaisePropertyChanged("Entries");
             }

@@ -33,6 +33,19 @@ namespace Quanorix.API.Tests
             Assert.Equal(lut.Entries.Select(e => e.HexValue), back.Entries.Select(e => e.HexValue));
         }
 
+        [Fact]
+        public void ALutCopiedFromAnotherKeepsItsOwnEntries()
+        {
+            var ram = new EncoderLUT(ConfigurationLocation.RAM);
+            var otp = new EncoderLUT(ConfigurationLocation.OTP);
+            otp.CopyFrom(ram);
+
+            otp.FromOTPDataArray(new byte[0x180]);
+
+            Assert.All(ram.Entries, e => Assert.Equal(4095, e.HexValue));
+            Assert.All(otp.Entries, e => Assert.Equal(0, e.HexValue));
+        }
+
         [Theory]
         [InlineData("deg", "0.5", 0x017)]
         [InlineData("dec", "-2", 0xFFE)]
