@@ -117,7 +117,8 @@ namespace Quanorix.API.Hardware
 
     /// <summary>
     /// Options are copied by reference, not cloned; the product configuration is copied into this
-    /// location's own configuration.
+    /// location's own configuration, if it has one (none for RAM, OTP or FILE without an active
+    /// pic product).
     /// </summary>
     public override void CopyFrom(EncoderConfigurationBase src)
     {
@@ -130,7 +131,7 @@ namespace Quanorix.API.Hardware
         Voltage = sysConfig.Voltage;
         Target = sysConfig.Target;
         if (sysConfig.PicProductConfig != null)
-          PicProductConfig.CopyFrom(sysConfig.PicProductConfig);
+          PicProductConfig?.CopyFrom(sysConfig.PicProductConfig);
       }
     }
 
@@ -148,7 +149,7 @@ namespace Quanorix.API.Hardware
         Voltage = sysConfig.Voltage;
 
         if (sysConfig.PicProductConfig != null)
-          PicProductConfig.CopyFrom(sysConfig.PicProductConfig);
+          PicProductConfig?.CopyFrom(sysConfig.PicProductConfig);
       }
     }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using Quanorix.API.Definitions;
 using Quanorix.API.Exceptions;
 using Quanorix.API.Hardware;
 using Quanorix.API.PicProduct;
@@ -79,6 +80,17 @@ namespace Quanorix.API.Tests
                 EncoderManager.Instance.NullActivePicProduct();
                 product.Name = SampleProduct.Name;
             }
+        }
+
+        [Fact]
+        public void ACoreConfigurationIsCopiedWithoutAnActivePicProduct()
+        {
+            SampleProduct.Activate();
+            var ram = new CoreEncoderConfiguration(ConfigurationLocation.RAM);
+
+            ram.CopyFrom(new CoreEncoderConfiguration(ConfigurationLocation.UNDEFINED) { Voltage = new VoltageOption(0x33, 3) });
+
+            Assert.Equal(3.3, ram.Voltage.Voltage);
         }
 
         [Fact]
