@@ -91,6 +91,18 @@ namespace Quanorix.API.Tests
         }
 
         [Fact]
+        public void ABoardForwardsEachConnectionChangeOnce()
+        {
+            var board = new InterfaceBoard();
+            int changes = 0;
+            board.PropertyChanged += (sender, e) => changes += e.PropertyName == nameof(InterfaceBoard.IsConnected) ? 1 : 0;
+
+            board.CloseUSB();
+
+            Assert.Equal(1, changes);
+        }
+
+        [Fact]
         public void AFirmwareOlderThanRequiredFailsAndTheBoosterCheckKeepsTheFailure()
         {
             Plug(new AssistBoard(Dump(1), 0x30, 0x0012, 0x01) { Firmware = "v_5.3.4" });
