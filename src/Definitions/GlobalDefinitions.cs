@@ -10,9 +10,9 @@ namespace Quanorix.API.Definitions
         public static bool IsValidComport(this string comPort)
         {
             if(string.IsNullOrWhiteSpace(comPort)) return false;
-            // The word boundaries allow extra text around the port name, so " com3 " and "COM3 x"
-            // both match.
-            return Regex.IsMatch(comPort.Trim().ToUpper(), @"\bCOM\d+\b");
+            // Surrounding white space is trimmed, so " com3 " matches; other text around the port
+            // name, as in "COM3 x", does not.
+            return Regex.IsMatch(comPort.Trim().ToUpper(), @"^COM\d+$");
         }
 
         public static string GetDescription<T>(this T enumValue)

@@ -25,7 +25,7 @@ namespace Quanorix.API.Hardware
         public EncoderOrientation Orientation { get; set; }
 
         [ParameterNodeProperty(IgnoreReadingNonExistant = true)]
-        private Dictionary<byte, EncoderOrientation> _orientations { get; set; }
+        private Dictionary<byte, EncoderOrientation> _orientations { get; set; } = new Dictionary<byte, EncoderOrientation>();
 
         /// <summary>
         /// Returns null for an unknown key instead of throwing.

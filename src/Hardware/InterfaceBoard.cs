@@ -123,7 +123,7 @@ namespace Quanorix.API.Hardware
                     cnttrial++;
                 }
                 while (actualValue != value && cnttrial < 2);
-                if (cnttrial > 2)
+                if (actualValue != value)
                 {
                     throw new AssistException("Could not set ResetUponIndex");
                 }
