@@ -46,8 +46,8 @@ namespace Quanorix.API.Hardware
 			set
 			{
 				// Input is trimmed and upper-cased first, so " com5 " is stored as "COM5". The
-				// match is not anchored, so any text containing such a whole word passes.
-				var regEx = new Regex (@"\bCOM\d+\b");
+				// match is anchored, so text around the port name, as in "COM5 x", is refused.
+				var regEx = new Regex (@"^COM\d+$");
 				value = value.Trim().ToUpper();
 				if(regEx.IsMatch(value))
 				{
