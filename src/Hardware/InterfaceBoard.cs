@@ -123,7 +123,7 @@ namespace Quanorix.API.Hardware
                     cnttrial++;
                 }
                 while (actualValue != value && cnttrial < 2);
-                if (cnttrial > 2)
+                if (actualValue != value)
                 {
                     throw new AssistException("Could not set ResetUponIndex");
                 }
@@ -197,6 +197,10 @@ namespace Quanorix.API.Hardware
                                 {
                                     this._setP6Mode();
                                     this._supplyResult = this._initMode();
+                                }
+                                else
+                                {
+                                    this._requestedMode = ModeEnum.POWER_VALUESET;
                                 }
                                 break;
                             case ModeEnum.CT_MODE:
@@ -300,7 +304,9 @@ namespace Quanorix.API.Hardware
                                 // _calibrate and _picProductToApp set _requestedMode to AP_MODE
                                 // before sending. On success they set Mode = AP_MODE from inside
                                 // this call. That nested call finds _requestedMode equal to
-                                // AP_MODE and takes the else branch, which clears the marker.
+                                // AP_MODE and takes the else branch, which clears the marker. On
+                                // failure the encoder stays in CT mode: the marker is cleared here
+                                // and CT_MODE is recorded below.
                                 if (this._requestedMode != ModeEnum.AP_MODE)
                                 {
                                     if (!this.IsPicModule)
@@ -310,6 +316,11 @@ namespace Quanorix.API.Hardware
                                     else
                                     {
                                         this._supplyResult = _picProductToApp();
+                                    }
+                                    if (this._supplyResult.Status != ResultStatus.Success)
+                                    {
+                                        this._requestedMode = ModeEnum.POWER_VALUESET;
+                                        value = ModeEnum.CT_MODE;
                                     }
                                 }
                                 else
@@ -371,8 +382,8 @@ namespace Quanorix.API.Hardware
                         break;
                 }
 
-                // Reached only when no branch threw. A redirect, such as the one in the DAQ_ON
-                // branch, has already changed value by this point.
+                // Reached only when no branch threw. A redirect, such as the ones in the DAQ_ON
+                // branch and after a failed calibration, has already changed value by this point.
                 this.ChangeProperty(ref this._mode, value);
             }
         }
@@ -1443,10 +1454,9 @@ namespace Quanorix.API.Hardware
                 this.IsPicModule = result.IsPicModule;
                 // This assigns Mode again from inside the outer setter, which is still in its
                 // POWER_VALUESET or POWER_OFF branch. Because _setCTMode or _setP6Mode already set
-                // _requestedMode to the target, the nested call sends nothing. From POWER_VALUESET
-                // it only resets _requestedMode to POWER_VALUESET; from POWER_OFF with P6 it does
-                // nothing at all. Then it records the new mode, and the outer setter records it
-                // once more.
+                // _requestedMode to the target, the nested call sends nothing and only resets
+                // _requestedMode to POWER_VALUESET. Then it records the new mode, and the outer
+                // setter records it once more.
                 if (_requestedMode == ModeEnum.P6_MODE || _requestedMode == ModeEnum.CT_MODE)
                     Mode = _requestedMode;
                 return result;
@@ -2261,9 +2271,10 @@ namespace Quanorix.API.Hardware
 
         /// <summary>
         /// ChangeSensor moves to the next attached sensor and returns its zero-based index. The
-        /// loop keeps stepping until index + 1 equals sensorNbr; it has no other exit, so sensorNbr
-        /// must not exceed the attached count. Example: with 2 encoders, asking for 2 stops once
-        /// the reply is 1. Zero or negative numbers return success at once without switching.
+        /// loop keeps stepping until index + 1 equals sensorNbr, at most four times (no more than
+        /// four sensors are supported); a sensorNbr it does not reach gives a Failed result.
+        /// Example: with 2 encoders, asking for 2 stops once the reply is 1, asking for 3 fails.
+        /// Zero or negative numbers return success at once without switching.
         /// </summary>
         public ReadParameterResult SetSensor(int sensorNbr)
         {
@@ -2275,6 +2286,7 @@ namespace Quanorix.API.Hardware
                     // Starts out of range so that a failed first ChangeSensor call can never count
                     // as a match.
                     ushort i = ushort.MaxValue;  //throw it out of range
+                    int trials = 0;
 
                     do
                     {
@@ -2283,8 +2295,10 @@ namespace Quanorix.API.Hardware
                         if (result.Status == ResultStatus.Success)
                             i = (ushort)(result.Value + 1);
 
-                    } while (i != (ushort)sensorNbr);
+                    } while (i != (ushort)sensorNbr && ++trials < 4);
 
+                    if (i != (ushort)sensorNbr)
+                        result.Status = ResultStatus.Failed;
                     result.Value = i;
                     return result;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Assist;
 using Quanorix.API.Communication;
 using Quanorix.API.Definitions;
@@ -87,6 +88,18 @@ namespace Quanorix.API.Tests
 
             assist.CloseUSB();
             Assert.False(assist.IsConnected);
+        }
+
+        [Fact]
+        public void ABoardForwardsEachConnectionChangeOnce()
+        {
+            var board = new InterfaceBoard();
+            int changes = 0;
+            board.PropertyChanged += (sender, e) => changes += e.PropertyName == nameof(InterfaceBoard.IsConnected) ? 1 : 0;
+
+            board.CloseUSB();
+
+            Assert.Equal(1, changes);
         }
 
         [Fact]
@@ -317,6 +330,31 @@ namespace Quanorix.API.Tests
         }
 
         [Fact]
+        public void AFailedCalibrationLeavesTheEncoderInCTModeAndALaterRequestCalibrates()
+        {
+            var board = Plug(new AssistBoard(Dump(1), 0x30, 0x0012, 0x01) { CalibrationError = 0xFB });
+            assist.StartCT();
+
+            Assert.Equal(ResultStatus.Failed, assist.StartAP().Status);
+            Assert.Equal(InterfaceBoard.ModeEnum.CT_MODE, assist.Mode);
+            board.CalibrationError = 0;
+            Assert.Equal(15, assist.StartAP().SupplyCurrent, 1);
+            Assert.Equal(InterfaceBoard.ModeEnum.AP_MODE, assist.Mode);
+        }
+
+        [Fact]
+        public void AP6RequestAfterAResetIsSentAgain()
+        {
+            var board = Plug(Board());
+            assist.ResetSensor();
+            Assert.Equal(ResultStatus.Success, assist.StartP6().Status);
+            assist.ResetSensor();
+            board.InitError = 0xFB;
+
+            Assert.Equal(ResultStatus.Failed, assist.StartP6().Status);
+        }
+
+        [Fact]
         public void MeasuresPositions()
         {
             var board = Plug(Board());
@@ -394,6 +432,17 @@ namespace Quanorix.API.Tests
             Assert.Equal(0, assist.SwitchSensor().Value);
             Assert.Equal(0xFF, assist.Read(0x10).Value);
             Assert.Equal(0xFF, assist.Read(0x3DE).Value);
+        }
+
+        [Fact]
+        public async Task ASensorBeyondThoseAttachedIsNotSelected()
+        {
+            Plug(Board());
+
+            Task<ReadParameterResult> select = Task.Run(() => assist.SetSensor(2));
+
+            Assert.Same(select, await Task.WhenAny(select, Task.Delay(10000)));
+            Assert.Equal(ResultStatus.Failed, select.Result.Status);
         }
     }
 }
