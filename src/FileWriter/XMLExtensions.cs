@@ -11,10 +11,10 @@ namespace Quanorix.API.FileWriter
         /// </summary>
         public static void MergeMultipleFiles(string directory, string inputFileNamePattern, string outputFile)
         {
-            // An ordinal sort puts name10 before name2, so more than ten parts merge out of
+            // Shorter names sort first, so name2 comes before name10 and the parts merge in
             // numeric order.
             var f = Directory.GetFiles(directory, inputFileNamePattern);
-            Array.Sort(f);
+            Array.Sort(f, (a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b));
 
             using (var output = File.Create(outputFile))
             {
@@ -50,7 +50,7 @@ namespace Quanorix.API.FileWriter
                 string readText;
                 // Output goes next to the input as pattern + index + ".xml", for example
                 // parts0.xml and parts1.xml.
-                StreamWriter writer = new StreamWriter(Path.GetDirectoryName(inputFile) + "\\" + outputFileNamePattern + count.ToString() + ".xml");
+                StreamWriter writer = new StreamWriter(Path.Combine(Path.GetDirectoryName(inputFile), outputFileNamePattern + count.ToString() + ".xml"));
 
                 while (!reader.EndOfStream)
                 {
@@ -63,7 +63,7 @@ namespace Quanorix.API.FileWriter
                         if (count > 0)
                         {
                             writer.Close();
-                            writer = new StreamWriter(Path.GetDirectoryName(inputFile) + "\\" + outputFileNamePattern + count.ToString() + ".xml");
+                            writer = new StreamWriter(Path.Combine(Path.GetDirectoryName(inputFile), outputFileNamePattern + count.ToString() + ".xml"));
                         }
                         count++;
                     }

@@ -43,19 +43,21 @@ namespace Quanorix.API.Tests
         [Fact]
         public void MergedXmlFilesSplitBackIntoTheirParts()
         {
-            File.WriteAllText(Path.Combine(_directory, "part0.xml"), "<?xml version=\"1.0\"?>\n<a>0</a>");
-            File.WriteAllText(Path.Combine(_directory, "part1.xml"), "<?xml version=\"1.0\"?>\n<b>1</b>");
+            // Eleven parts: part10 follows part9, not part1.
+            string[] parts = Enumerable.Range(0, 11).Select(i => "<?xml version=\"1.0\"?>\n<a>" + i + "</a>").ToArray();
+            for (int i = 0; i < parts.Length; i++)
+                File.WriteAllText(Path.Combine(_directory, "part" + i + ".xml"), parts[i]);
             string merged = Path.Combine(_directory, "merged.txt");
 
             XMLExtensions.MergeMultipleFiles(_directory, "part*.xml", merged);
 
             Assert.False(File.Exists(Path.Combine(_directory, "part0.xml")));
-            Assert.Equal("<?xml version=\"1.0\"?>\n<a>0</a>\r<?xml version=\"1.0\"?>\n<b>1</b>\r", File.ReadAllText(merged));
+            Assert.Equal(string.Concat(parts.Select(part => part + "\r")), File.ReadAllText(merged));
 
             XMLExtensions.SplitXMLFiles(merged, "split");
 
-            Assert.Equal(new[] { "<?xml version=\"1.0\"?>", "<a>0</a>" }, File.ReadAllLines(Path.Combine(_directory, "split0.xml")));
-            Assert.Equal(new[] { "<?xml version=\"1.0\"?>", "<b>1</b>" }, File.ReadAllLines(Path.Combine(_directory, "split1.xml")));
+            for (int i = 0; i < parts.Length; i++)
+                Assert.Equal(new[] { "<?xml version=\"1.0\"?>", "<a>" + i + "</a>" }, File.ReadAllLines(Path.Combine(_directory, "split" + i + ".xml")));
         }
     }
 }
