@@ -3,6 +3,7 @@ using Quanorix.API.Hardware;
 using Quanorix.API.Linearisation;
 using Quanorix.API.Product;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -69,12 +70,12 @@ namespace Quanorix.API.FileWriter
             // The header text and unit come from the target and fall back to "Target Period" and
             // "-". Each track's period column is written only when that track exists.
             CSVStringBuilder.AppendLine((result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionDescription ?? "Target Period") +
-                ", " + (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[0].PeriodValue.ToString() ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "],"
-                + ((dualSensor1) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[1].PeriodValue.ToString() ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
+                ", " + (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[0].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "],"
+                + ((dualSensor1) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[1].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
                 + ","
-                + ((dualSensor2) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[2].PeriodValue.ToString() ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
+                + ((dualSensor2) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[2].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
             );
-            CSVStringBuilder.AppendLine($"Reference Resolution, {InterfaceBoard.Instance?.ReferenceEncoderResolution} [{result?.Result.SingleTrackConfiguration.Core.Target.RefEncResolutionUnit}]");
+            CSVStringBuilder.AppendLine($"Reference Resolution, {InterfaceBoard.Instance?.ReferenceEncoderResolution.ToString(CultureInfo.InvariantCulture)} [{result?.Result.SingleTrackConfiguration.Core.Target?.RefEncResolutionUnit}]");
 
             CSVStringBuilder.AppendLine("Sampling, " + (result?.Configuration?.Mode.ToString() ?? "N/A"));
             CSVStringBuilder.AppendLine("Method, " + (result?.Configuration?.Method.ToString() ?? "N/A"));
@@ -94,26 +95,26 @@ namespace Quanorix.API.FileWriter
             // other goal writes a single evaluation row from NonLinearityPost.
             if (result != null && result.Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
             {
-                CSVStringBuilder.AppendLine($"Non-linearity before linearisation, {deltaSymbol}{result?.NonLinearityPrior(0).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}], " +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPrior(1).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPrior(2).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "")
+                CSVStringBuilder.AppendLine($"Non-linearity before linearisation, {deltaSymbol}{result?.NonLinearityPrior(0).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}], " +
+                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPrior(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPrior(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
-                CSVStringBuilder.AppendLine($"Non-linearity after linearisation, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3") ?? "0.0"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]," +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "")
+                CSVStringBuilder.AppendLine($"Non-linearity after linearisation, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3", CultureInfo.InvariantCulture) ?? "0.0"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]," +
+                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
             }
             else
             {
-                CSVStringBuilder.AppendLine($"Non-linearity evaluation result, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]," +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3") ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target.PositionUnit ?? "N/A"}]" : "")
+                CSVStringBuilder.AppendLine($"Non-linearity evaluation result, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]," +
+                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
             }
             // The row count comes from Parameters, and each row is indexed into every track's
             // AllTracksParameters, so each track's array must be at least that long.
             for (int i = 0; i < result?.Parameters.Length; i++)
-                CSVStringBuilder.AppendLine($"Fit Parameter {i}, {result?.AllTracksParameters[0][i]}, {((dualSensor1) ? result?.AllTracksParameters[1][i].ToString() ?? "" : "")}, {((dualSensor2) ? result?.AllTracksParameters[2][i].ToString() ?? "" : "")}");
+                CSVStringBuilder.AppendLine($"Fit Parameter {i}, {result?.AllTracksParameters[0][i].ToString(CultureInfo.InvariantCulture)}, {((dualSensor1) ? result?.AllTracksParameters[1][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}, {((dualSensor2) ? result?.AllTracksParameters[2][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}");
 
             int seriesPoint = 0;
             // With exactly one track result, the rows come from MeasurementClusters rather than
@@ -124,7 +125,7 @@ namespace Quanorix.API.FileWriter
                 CSVStringBuilder.AppendLine($"Sample, Reference Value, Sensor 1 Value, Sensor 2 Value, Sensor 3 Value");
                 foreach (var cluster in result?.MeasurementClusters.Values.OrderBy(x => x.QuanorixPosition))
                     foreach (var point in cluster.Points.OrderBy(x => x.ReferencePosition))
-                        CSVStringBuilder.AppendLine($"{seriesPoint++},{point.ReferencePosition},{point.QuanorixPosition}, 0, 0");
+                        CSVStringBuilder.AppendLine($"{seriesPoint++},{point.ReferencePosition.ToString(CultureInfo.InvariantCulture)},{point.QuanorixPosition.ToString(CultureInfo.InvariantCulture)}, 0, 0");
             }
             else
             {
@@ -153,9 +154,9 @@ namespace Quanorix.API.FileWriter
                     bool existSensor1 = i < dataSets[0].Count;
                     bool existSensor2 = dualSensor1 && i < dataSets[1].Count;
                     bool existSensor3 = dualSensor2 && i < dataSets[2].Count;
-                    CSVStringBuilder.AppendLine($"{i}, {(existSensor1 ? dataSets[0][i].refPos.ToString() : "")}, {(existSensor1 ? dataSets[0][i].measPos.ToString() : "")}, " +
-                        $"{(existSensor2 ? dataSets[1][i].refPos.ToString() : "")}, {(existSensor2 ? dataSets[1][i].measPos.ToString() : "")}, " +
-                        $"{(existSensor3 ? dataSets[2][i].refPos.ToString() : "")}, {(existSensor3 ? dataSets[2][i].measPos.ToString() : "")}");
+                    CSVStringBuilder.AppendLine($"{i}, {(existSensor1 ? dataSets[0][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor1 ? dataSets[0][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}, " +
+                        $"{(existSensor2 ? dataSets[1][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor2 ? dataSets[1][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}, " +
+                        $"{(existSensor3 ? dataSets[2][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor3 ? dataSets[2][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}");
                 }
             }
         }

@@ -1,6 +1,7 @@
 using Quanorix.API.Exceptions;
 using Quanorix.API.Results;
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace Quanorix.API.FileWriter
@@ -93,14 +94,14 @@ namespace Quanorix.API.FileWriter
             for (int i = 0; i < 4; ++i )
             {
                 if (i < (result?.SingleTrackConfiguration?.Core?.Target?.Tracks?.Count ?? 0))
-                    periods[i] = result?.SingleTrackConfiguration?.Core?.Target?.Tracks[i]?.PeriodValue.ToString() ?? "";
+                    periods[i] = result?.SingleTrackConfiguration?.Core?.Target?.Tracks[i]?.PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "";
                 else
                     periods[i] = "";
             }
 
             CSVStringBuilder.AppendLine((result?.SingleTrackConfiguration?.Core?.Target?.ResolutionDescription ?? "Target period") + " [" + 
                 (result?.SingleTrackConfiguration?.Core?.Target?.ResolutionUnit.ToString() ?? "-") + "], " + periods[0] + ", " + periods[1] + ", " + periods[2] + ", " + periods[3]);
-            CSVStringBuilder.AppendLine(string.Format("Reference Resolution, {0} [{1}]", result?.ReferenceEncoderResolution,
+            CSVStringBuilder.AppendLine(string.Format(CultureInfo.InvariantCulture, "Reference Resolution, {0} [{1}]", result?.ReferenceEncoderResolution,
                 result?.SingleTrackConfiguration?.Core?.Target?.RefEncResolutionUnit ?? ""));
             CSVStringBuilder.AppendLine("Sampling, " + (result != null ? result.MeasurementMode.ToString() : "N/A"));
             // The header names a reference and three sensors, but each sample row writes five
@@ -122,7 +123,7 @@ namespace Quanorix.API.FileWriter
                     firstDate = true;
                 }
 
-                CSVStringBuilder.AppendLine(string.Format("{0},{1},{2},{3}, {4}, {5}", i2++, (p.Item1-startDate).TotalSeconds, p.Item2, p.Item3, p.Item4, p.Item5));
+                CSVStringBuilder.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}, {4}, {5}", i2++, (p.Item1-startDate).TotalSeconds, p.Item2, p.Item3, p.Item4, p.Item5));
             }
         }
 
