@@ -22,17 +22,21 @@ namespace Quanorix.API.FileImport
         protected abstract T fromStreamReader(StreamReader reader, int chipid = 0);
 
         /// <summary>
-        /// chipid defaults to -1 here but to 0 in the byte overload.
+        /// chipid defaults to 0, the first chip, as in the byte overload.
         /// </summary>
-        public T Read(string filename, int chipid = -1)
+        public T Read(string filename, int chipid = 0)
         {
             var result = default(T);
 
             using (var reader = new StreamReader(filename))
             {
-                // The parser may stop early; only the lines it leaves unread are joined with '\n'
-                // and stored as Data, not the whole file.
+                // After parsing, the file is read again from its start; its lines are joined with
+                // '\n' and stored as Data.
                 result = fromStreamReader(reader, chipid);
+                if (result == null)
+                    throw new FileReaderException("File " + filename + " holds no definition.");
+                reader.BaseStream.Seek(0, SeekOrigin.Begin);
+                reader.DiscardBufferedData();
                 
                 string data = string.Empty;
                 while (!reader.EndOfStream)
@@ -53,8 +57,10 @@ namespace Quanorix.API.FileImport
             using (var reader = new StreamReader(new MemoryStream(data)))
             {
                 result = fromStreamReader(reader, chipid);
-                // Unlike the file overload, the full input bytes are kept regardless of how far
-                // parsing got.
+                if (result == null)
+                    throw new FileReaderException("The data holds no definition.");
+                // Unlike the file overload, the input bytes are kept as they are, line ends
+                // included.
                 result.Data = data;
             }
 

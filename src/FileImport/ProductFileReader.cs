@@ -38,9 +38,9 @@ namespace Quanorix.API.FileImport
                 var line = reader.ReadLine();
                 var d = line.Split('\t');
 
-                // Split always returns at least one element, so this check never skips a line; an
-                // empty line reaches the state handling with d[0] equal to "".
-                if (d.Length == 0)
+                // Blank lines and lines whose first column is empty are skipped in every state, so
+                // they may appear anywhere in the file.
+                if (d.Length == 0 || d[0] == String.Empty)
                 {
                     continue;
                 }
@@ -94,10 +94,9 @@ namespace Quanorix.API.FileImport
                             throw new FileReaderException("PRODUCT name should be followed by no. of chips.");
                         }
                         int noOfChips;
-                        // Unlike the other header lines, the column count is not checked, so a
-                        // CHIP line with no value throws IndexOutOfRangeException rather than a
-                        // FileReaderException.
-                        if (!Int32.TryParse(d[1], out noOfChips))
+                        // A CHIP line with no value column fails like one whose value does not
+                        // parse.
+                        if (d.Length < 2 || !Int32.TryParse(d[1], out noOfChips))
                         {
                             throw new FileReaderException("CHIP number could not be parsed.");
                         }

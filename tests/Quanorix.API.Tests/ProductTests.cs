@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Quanorix.API.Definitions;
+using Quanorix.API.FileImport;
 using Quanorix.API.Product;
 using Quanorix.API.Test;
 using Xunit;
@@ -45,6 +46,21 @@ namespace Quanorix.API.Tests
             string memory = File.ReadAllText(SampleProduct.MemoryFile).Replace("IOConfigCtrl_C2\t0x03D0\t\t0xFF", "IOConfigCtrl_C2\t0x03D0\t\t" + c2);
 
             Assert.Equal(io, Load(memory).Code.IOConfigCtrl1);
+        }
+
+        /// <summary>The J3 readers on plain definition texts: blank lines in a product text, and a memory file read by its name.</summary>
+        [Fact]
+        public void ReadersSkipBlankLinesAndKeepAFileReadByName()
+        {
+            SampleProduct.Connect();
+            string text = "\n" + File.ReadAllText(SampleProduct.ProductFile).Replace("MAPPING", "\nMAPPING");
+            var product = Product.Product.CreateFromDB(7, SampleProduct.Name, text, File.ReadAllText(SampleProduct.LimitFile), File.ReadAllText(SampleProduct.MemoryFile));
+            Assert.Equal(SampleProduct.Code, product.Code);
+            Assert.Single(product.Targets);
+
+            var memory = new MemoryFileReader().Read(SampleProduct.MemoryFile);
+            Assert.Equal(File.ReadAllText(SampleProduct.MemoryFile), memory.DataString);
+            Assert.Equal(0x01, memory.MemoryEntries[0x213].Data);
         }
     }
 }
