@@ -34,28 +34,35 @@ namespace Quanorix.API.FileImport {
                             Byte   primaryMask = 0xFF;
                             Byte   relatedMask = 0xFF;
 
-                            // A failed TryParse sets the value to 0 rather than keeping 0xFFFF, so
-                            // a malformed hex text becomes address 0.
-                            if (tokens[1].StartsWith("0x"))
-                                UInt16.TryParse(tokens[1].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out otpAddress);
+                            // A hex text that does not parse fails like a missing "0x" prefix.
+                            if (tokens[1].StartsWith("0x")) {
+                                if (!UInt16.TryParse(tokens[1].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out otpAddress))
+                                    throw new FileReaderException("Hex number representation awaited but not found.");
+                            }
                             else throw new FileReaderException("Hex number representation awaited but not found.");
 
                             // An empty related address keeps 0xFFFF, and empty mask cells keep
                             // 0xFF.
-                            if (tokens[2].StartsWith("0x"))
-                                UInt16.TryParse(tokens[2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out relatedAddress);
+                            if (tokens[2].StartsWith("0x")) {
+                                if (!UInt16.TryParse(tokens[2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out relatedAddress))
+                                    throw new FileReaderException("Hex number representation awaited but not found.");
+                            }
                             else if (tokens[2] != "")
                                 throw new FileReaderException("Hex number representation awaited but not found.");
 
-                            if (tokens[3 + chipIndex * 2].StartsWith("0x"))
-                                Byte.TryParse(tokens[3 + chipIndex * 2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out primaryMask);
+                            if (tokens[3 + chipIndex * 2].StartsWith("0x")) {
+                                if (!Byte.TryParse(tokens[3 + chipIndex * 2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out primaryMask))
+                                    throw new FileReaderException("Hex number representation awaited but not found.");
+                            }
                             else if (tokens[3 + chipIndex * 2] != "")
                                 throw new FileReaderException("Hex number representation awaited but not found.");
 
                             // The related-mask column may be missing for the last chip.
                             if (tokens.Length > 4 + chipIndex * 2) {
-                                if (tokens[4 + chipIndex * 2].StartsWith("0x"))
-                                    Byte.TryParse(tokens[4 + chipIndex * 2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out relatedMask);
+                                if (tokens[4 + chipIndex * 2].StartsWith("0x")) {
+                                    if (!Byte.TryParse(tokens[4 + chipIndex * 2].Remove(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out relatedMask))
+                                        throw new FileReaderException("Hex number representation awaited but not found.");
+                                }
                                 else if (tokens[4 + chipIndex * 2] != "")
                                     throw new FileReaderException("Hex number representation awaited but not found.");
                             }
@@ -69,7 +76,8 @@ namespace Quanorix.API.FileImport {
                                 throw new FileReaderException(string.Format("Adding memory entry to dictionary failed. OTP address not unique. {0}", e));
                             }
                         }
-                        else {
+                        // A blank line, such as a trailing one, has one column and is skipped.
+                        else if (line != "") {
                             throw new FileReaderException("Invalid column count for MemoryMap entry. Parsing file failed!");
                         }
                         break;

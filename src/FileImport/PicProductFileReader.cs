@@ -227,8 +227,12 @@ namespace Quanorix.API.FileImport
             }
 
 
-            // If the stream ends before the PICPRODUCT line, the result is null; if it ends in any
-            // later state, the partly filled product is returned without error.
+            // A stream that ends before the AutoCalEccLagForOr3IsPos line, the last that defines
+            // the product, fails; the PARAMS section may be missing or empty.
+            if (_state < StatesEnum.ECCLAGSIGN_OK)
+            {
+                throw new FileReaderException("PicProduct file ends before its AutoCalEccLagForOr3IsPos definition");
+            }
             return _picProduct;
         }
 
