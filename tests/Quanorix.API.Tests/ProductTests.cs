@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Quanorix.API.Definitions;
+using Quanorix.API.FileImport;
 using Quanorix.API.Product;
 using Quanorix.API.Test;
 using Xunit;
@@ -65,6 +66,21 @@ namespace Quanorix.API.Tests
             {
                 Hardware.EncoderManager.Instance.SetProduct(active);
             }
+        }
+
+        /// <summary>The J3 readers on plain definition texts: blank lines in a product text, and a memory file read by its name.</summary>
+        [Fact]
+        public void ReadersSkipBlankLinesAndKeepAFileReadByName()
+        {
+            SampleProduct.Connect();
+            string text = "\n" + File.ReadAllText(SampleProduct.ProductFile).Replace("MAPPING", "\nMAPPING");
+            var product = Product.Product.CreateFromDB(7, SampleProduct.Name, text, File.ReadAllText(SampleProduct.LimitFile), File.ReadAllText(SampleProduct.MemoryFile));
+            Assert.Equal(SampleProduct.Code, product.Code);
+            Assert.Single(product.Targets);
+
+            var memory = new MemoryFileReader().Read(SampleProduct.MemoryFile);
+            Assert.Equal(File.ReadAllText(SampleProduct.MemoryFile), memory.DataString);
+            Assert.Equal(0x01, memory.MemoryEntries[0x213].Data);
         }
     }
 }
