@@ -178,6 +178,7 @@ namespace Quanorix.API.Linearisation
 					try
 					{
 						InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.TRIGGERED;
+						this._tasks.Clear();
 						InterfaceBoard.Instance.NewTriggeredMeasurementPointReceived += this.Board_NewTriggeredMeasurementPointReceived;
 						InterfaceBoard.Instance.StartRAM();
 
@@ -300,7 +301,7 @@ namespace Quanorix.API.Linearisation
 								// invert when first index is reached back again
 								this.Configuration.SingleTrackInvert = true;
 								
-								absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (eventArgs.Value.Item2 - this._refStartCount) * InterfaceBoard.Instance.ReferenceEncoderResolution - this._absRefStartPosition;
+								absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (eventArgs.Value.Item2 - this._refStartCount) * this._refEncoderRes - this._absRefStartPosition;
 							}
 							else
 							{
@@ -487,6 +488,7 @@ namespace Quanorix.API.Linearisation
 			this._lastTick = 0;
 			this._indexValue = 0;
 			this._tasks.Clear();
+			this._dirAvg.Clear();
 			
 			int firstABCount = int.MinValue;
 			int lastABCount = int.MinValue;
@@ -606,7 +608,7 @@ namespace Quanorix.API.Linearisation
 									this._repetition = 0;
 
 									// detect increasing or decreasing reference counter for inverting
-									this.Configuration.SingleTrackInvert = refCounterFilter[0] + refCounterFilter[refCounterFilter.Count - 1] < -refCounterFilter.Count / 2;
+									this.Configuration.SingleTrackInvert = refCounterFilter[refCounterFilter.Count - 1] - refCounterFilter[0] < -refCounterFilter.Count / 2;
 								}
 								else if (movement < 0)
 								{
@@ -617,7 +619,7 @@ namespace Quanorix.API.Linearisation
 									this._repetition = this.Configuration.LeadTrackRepetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexesPerPeriod;
 
 									// detect increasing or decreasing reference counter for inverting
-									this.Configuration.SingleTrackInvert = refCounterFilter[0] + refCounterFilter[refCounterFilter.Count - 1] > refCounterFilter.Count / 2;
+									this.Configuration.SingleTrackInvert = refCounterFilter[refCounterFilter.Count - 1] - refCounterFilter[0] > refCounterFilter.Count / 2;
 								}
 							}
 						}

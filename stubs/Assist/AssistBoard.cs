@@ -111,6 +111,8 @@ namespace Assist
         public double Speed { get; set; } = 0.01;
         public int CountsPerPeriod { get; set; } = 1024;
         public int ReferenceCountsPerPeriod { get; set; } = 4000;
+        /// <summary>The reference counter's count when the counters start.</summary>
+        public int ReferenceStart { get; set; }
         /// <summary>Lead periods covered by the 23-bit position of a pic SSI frame.</summary>
         public int PicPeriods { get; set; } = 16;
 
@@ -156,7 +158,7 @@ namespace Assist
             return y;
         }
 
-        private int Reference => (int)Math.Round((True(_position) - True(_start)) * ReferenceCountsPerPeriod);
+        private int Reference => ReferenceStart + (int)Math.Round((True(_position) - True(_start)) * ReferenceCountsPerPeriod);
 
         private short ReferenceIndexes => (short)(Math.Floor(True(_position)) - Math.Floor(True(_start)));
 

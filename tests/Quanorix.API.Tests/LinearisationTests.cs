@@ -10,6 +10,7 @@ using Quanorix.API.Definitions;
 using Quanorix.API.FileWriter;
 using Quanorix.API.Hardware;
 using Quanorix.API.Linearisation;
+using Quanorix.API.Product;
 using Quanorix.API.Results;
 using Xunit;
 using Mode = Quanorix.API.Linearisation.LinearisationConfiguration.ModeEnum;
@@ -103,6 +104,36 @@ namespace Quanorix.API.Tests
             EncoderLUT lut = EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.LUT;
             for (int i = 0; i < 256; i++)
                 Assert.Equal(-360 * A * Math.Sin(2 * Math.PI * (i / 256.0 - indexOffsetCounts / 1024 + Phase)), lut.Entries[i].Angle, 180.0 / 1024);
+        }
+
+        /// <summary>
+        /// On a code wheel (one track, 16 periods a turn) whose reference counter counts backwards from a count far from
+        /// zero, a run and then a second one the other way on the same instance each take the reference as inverted and
+        /// measure the error.
+        /// </summary>
+        [Theory]
+        [InlineData(Mode.CONTINUOUS)]
+        [InlineData(Mode.TRIGGERED)]
+        public void RunsOnACodewheelWithABackwardReferenceMeasureTheErrorRunAfterRun(Mode mode)
+        {
+            var linearisation = Linearisation(mode);
+            Target wheel = Target.FromDatabase("CODEWHEEL_16_1");
+            wheel.Tracks.RemoveAt(1);
+            EncoderManager.Instance.SetTarget(wheel);
+            board.ReferenceCountsPerPeriod = -4000;
+            board.ReferenceStart = 100000;
+            assist.ReferenceEncoderResolution = 16 * 4000;
+
+            foreach (int direction in new[] { 1, -1 })
+            {
+                board.Speed = direction * Speed;
+                linearisation.Start();
+                Await(linearisation);
+
+                Assert.Equal(Status.DONE, linearisation.Status);
+                Assert.True(linearisation.Configuration.SingleTrackInvert);
+                Assert.Equal(A * 22.5, linearisation.NonLinearityPrior(), 22.5 / 1024);
+            }
         }
 
         [Fact]
