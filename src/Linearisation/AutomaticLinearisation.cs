@@ -186,7 +186,7 @@ namespace Quanorix.API.Linearisation
 
 						// Requests one extra repetition beyond the lead track, so the first index
 						// can be found before recording starts.
-						InterfaceBoard.Instance.ReadABI((ushort)(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount)).ContinueWith((x) => this.triggeredMeasurementFinished(x.Result));
+						InterfaceBoard.Instance.ReadABI((ushort)(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount)).ContinueWith((x) => this.triggeredMeasurementFinished(x.IsFaulted ? new CommandResult(x.Exception.GetBaseException()) : x.Result));
 					}
 					catch (AssistException e)
 					{
@@ -381,6 +381,14 @@ namespace Quanorix.API.Linearisation
 			catch (AssistNoCommunicatorException e)
 			{
 				this.Logger.Warning($"While stopping triggered linearisation: {e}");
+			}
+
+			// A capture that ended before all its points came fails the run.
+			if (res.Status != ResultStatus.Success && this.Status < LinearisationStatus.CANCELING)
+			{
+				this.Result.Message = res.Message;
+				this.Result.Status = ResultStatus.Failed;
+				this.Status = LinearisationStatus.CANCELING;
 			}
 
 			if(this.Status < LinearisationStatus.CANCELING)

@@ -113,6 +113,8 @@ namespace Assist
         public int ReferenceCountsPerPeriod { get; set; } = 4000;
         /// <summary>The reference counter's count when the counters start.</summary>
         public int ReferenceStart { get; set; }
+        /// <summary>Edges the encoder makes in an ABI capture before it stops: the capture gets no points after them.</summary>
+        public int EdgesBeforeStop { get; set; } = int.MaxValue;
         /// <summary>Lead periods covered by the 23-bit position of a pic SSI frame.</summary>
         public int PicPeriods { get; set; } = 16;
 
@@ -379,7 +381,7 @@ namespace Assist
                     // The confirmation; the points follow one report each as the encoder moves (AbiPoint).
                     Answer(command);
                     _edge = 0;
-                    _edges = address;
+                    _edges = Math.Min(address, EdgesBeforeStop);
                     break;
                 case Command.PIC_FW_VERSION:
                     if (ok = PicCode != null)

@@ -198,5 +198,19 @@ namespace Quanorix.API.Tests
             Assert.StartsWith(message, linearisation.Result.Message);
             AssertNoLut(linearisation);
         }
+
+        /// <summary>The encoder stops after two of the five periods a triggered capture asks for: the run fails.</summary>
+        [Fact]
+        public void ATriggeredRunWhoseEncoderStopsEarlyFailsWithoutALut()
+        {
+            var linearisation = Linearisation(Mode.TRIGGERED);
+            board.EdgesBeforeStop = 2 * board.CountsPerPeriod;
+            linearisation.Start();
+            Await(linearisation);
+
+            Assert.Equal(Status.CANCELED, linearisation.Status);
+            Assert.Equal(ResultStatus.Failed, linearisation.Result.Status);
+            AssertNoLut(linearisation);
+        }
     }
 }
