@@ -323,7 +323,7 @@ namespace Quanorix.API.Linearisation
 							// The ratio compares the reference movement with the device movement,
 							// converted with PeriodLength divided by IndexCount; above 3, points
 							// were missed, so the run is aborted.
-							double? expectedMoveInCountRatio = expectedMoveInCount / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.PeriodLength / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.IndexCount * Math.Abs(deviceCount - this._lastQuanorixCount)));
+							double? expectedMoveInCountRatio = expectedMoveInCount / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.PeriodLength / EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.IndexCount * Math.Abs(deviceCount - this._lastQuanorixCount));
 							
 							if (expectedMoveInCountRatio > 3)
 							{
@@ -333,8 +333,6 @@ namespace Quanorix.API.Linearisation
 								this._cancel();
 								break;
 							}
-
-							this._lastQuanorixCount = deviceCount;
 						}
 					}
 
@@ -348,6 +346,7 @@ namespace Quanorix.API.Linearisation
 
 					this._lastAbsRefPos = absRefPos;
 					this._lastRefCount = eventArgs.Value.Item2;
+					this._lastQuanorixCount = deviceCount;
 					this._lastTick = DateTime.Now.Ticks;
 
 					break;
@@ -981,7 +980,7 @@ namespace Quanorix.API.Linearisation
 					{
 						// On the first retry the wait grows by a power of two of the movement
 						// ratio, capped at 15 s, and more samples are taken.
-						sleepTime = Math.Min(sleepTime * (int)Math.Pow(2, movement / speed), 15000);
+						sleepTime = (int)Math.Min(sleepTime * Math.Pow(2, movement / speed), 15000);
 						readCount = (int)Math.Max(100, 100 * (this.Result.SingleTrackConfiguration.Core.Resolution.Option - 8));
 						retry = true;
 					}
