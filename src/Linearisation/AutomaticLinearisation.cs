@@ -137,6 +137,8 @@ namespace Quanorix.API.Linearisation
 
 				if(this.Status != LinearisationStatus.INITIALPOSITION)
 				{
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x11].RAMData = this._oldIndexPosition[0];
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x12].RAMData = this._oldIndexPosition[1];
 					return;
 				}
 

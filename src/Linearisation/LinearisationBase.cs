@@ -278,10 +278,9 @@ namespace Quanorix.API.Linearisation
 
 
 				//____  Setup linearisation fits for graph
+				AllTrackFits[trackIndex].Clear();
 				foreach (LinearizationCluster cluster in AllTracksMeasurementClusters[trackIndex].Values)
 				{
-					// Fits are appended on every call and never cleared, so repeated calls add
-					// duplicate entries.
 					AllTrackFits[trackIndex].Add(new Tuple<int, double>(cluster.Index, FitFun(cluster.QuanorixPosition / EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(trackIndex), AllTracksParameters[trackIndex])));
 				}
 
