@@ -137,6 +137,8 @@ namespace Quanorix.API.Linearisation
 
 				if(this.Status != LinearisationStatus.INITIALPOSITION)
 				{
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x11].RAMData = this._oldIndexPosition[0];
+					EncoderManager.Instance.DefaultActiveChip.MemoryMap.RAMConfigEntries[0x12].RAMData = this._oldIndexPosition[1];
 					return;
 				}
 
@@ -178,6 +180,7 @@ namespace Quanorix.API.Linearisation
 					try
 					{
 						InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.TRIGGERED;
+						this._tasks.Clear();
 						InterfaceBoard.Instance.NewTriggeredMeasurementPointReceived += this.Board_NewTriggeredMeasurementPointReceived;
 						InterfaceBoard.Instance.StartRAM();
 
@@ -185,7 +188,7 @@ namespace Quanorix.API.Linearisation
 
 						// Requests one extra repetition beyond the lead track, so the first index
 						// can be found before recording starts.
-						InterfaceBoard.Instance.ReadABI((ushort)(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount)).ContinueWith((x) => this.triggeredMeasurementFinished(x.Result));
+						InterfaceBoard.Instance.ReadABI((ushort)(_repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount)).ContinueWith((x) => this.triggeredMeasurementFinished(x.IsFaulted ? new CommandResult(x.Exception.GetBaseException()) : x.Result));
 					}
 					catch (AssistException e)
 					{
@@ -300,7 +303,7 @@ namespace Quanorix.API.Linearisation
 								// invert when first index is reached back again
 								this.Configuration.SingleTrackInvert = true;
 								
-								absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (eventArgs.Value.Item2 - this._refStartCount) * InterfaceBoard.Instance.ReferenceEncoderResolution - this._absRefStartPosition;
+								absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (eventArgs.Value.Item2 - this._refStartCount) * this._refEncoderRes - this._absRefStartPosition;
 							}
 							else
 							{
@@ -322,7 +325,7 @@ namespace Quanorix.API.Linearisation
 							// The ratio compares the reference movement with the device movement,
 							// converted with PeriodLength divided by IndexCount; above 3, points
 							// were missed, so the run is aborted.
-							double? expectedMoveInCountRatio = expectedMoveInCount / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.PeriodLength / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.IndexCount * Math.Abs(deviceCount - this._lastQuanorixCount)));
+							double? expectedMoveInCountRatio = expectedMoveInCount / (EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.PeriodLength / EncoderManager.Instance.DefaultActiveChip?.MemoryMap?.ConfigurationRAM?.Core?.IndexCount * Math.Abs(deviceCount - this._lastQuanorixCount));
 							
 							if (expectedMoveInCountRatio > 3)
 							{
@@ -332,8 +335,6 @@ namespace Quanorix.API.Linearisation
 								this._cancel();
 								break;
 							}
-
-							this._lastQuanorixCount = deviceCount;
 						}
 					}
 
@@ -347,6 +348,7 @@ namespace Quanorix.API.Linearisation
 
 					this._lastAbsRefPos = absRefPos;
 					this._lastRefCount = eventArgs.Value.Item2;
+					this._lastQuanorixCount = deviceCount;
 					this._lastTick = DateTime.Now.Ticks;
 
 					break;
@@ -380,6 +382,14 @@ namespace Quanorix.API.Linearisation
 			catch (AssistNoCommunicatorException e)
 			{
 				this.Logger.Warning($"While stopping triggered linearisation: {e}");
+			}
+
+			// A capture that ended before all its points came fails the run.
+			if (res.Status != ResultStatus.Success && this.Status < LinearisationStatus.CANCELING)
+			{
+				this.Result.Message = res.Message;
+				this.Result.Status = ResultStatus.Failed;
+				this.Status = LinearisationStatus.CANCELING;
 			}
 
 			if(this.Status < LinearisationStatus.CANCELING)
@@ -487,6 +497,7 @@ namespace Quanorix.API.Linearisation
 			this._lastTick = 0;
 			this._indexValue = 0;
 			this._tasks.Clear();
+			this._dirAvg.Clear();
 			
 			int firstABCount = int.MinValue;
 			int lastABCount = int.MinValue;
@@ -606,7 +617,7 @@ namespace Quanorix.API.Linearisation
 									this._repetition = 0;
 
 									// detect increasing or decreasing reference counter for inverting
-									this.Configuration.SingleTrackInvert = refCounterFilter[0] + refCounterFilter[refCounterFilter.Count - 1] < -refCounterFilter.Count / 2;
+									this.Configuration.SingleTrackInvert = refCounterFilter[refCounterFilter.Count - 1] - refCounterFilter[0] < -refCounterFilter.Count / 2;
 								}
 								else if (movement < 0)
 								{
@@ -617,7 +628,7 @@ namespace Quanorix.API.Linearisation
 									this._repetition = this.Configuration.LeadTrackRepetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.IndexesPerPeriod;
 
 									// detect increasing or decreasing reference counter for inverting
-									this.Configuration.SingleTrackInvert = refCounterFilter[0] + refCounterFilter[refCounterFilter.Count - 1] > refCounterFilter.Count / 2;
+									this.Configuration.SingleTrackInvert = refCounterFilter[refCounterFilter.Count - 1] - refCounterFilter[0] > refCounterFilter.Count / 2;
 								}
 							}
 						}
@@ -971,7 +982,7 @@ namespace Quanorix.API.Linearisation
 					{
 						// On the first retry the wait grows by a power of two of the movement
 						// ratio, capped at 15 s, and more samples are taken.
-						sleepTime = Math.Min(sleepTime * (int)Math.Pow(2, movement / speed), 15000);
+						sleepTime = (int)Math.Min(sleepTime * Math.Pow(2, movement / speed), 15000);
 						readCount = (int)Math.Max(100, 100 * (this.Result.SingleTrackConfiguration.Core.Resolution.Option - 8));
 						retry = true;
 					}
