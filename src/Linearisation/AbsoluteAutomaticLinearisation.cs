@@ -289,10 +289,8 @@ namespace Quanorix.API.Linearisation {
 
 								// Signed shortest-path difference between two raw readings on the
 								// 0..65535 period scale, so a wrap from near 65535 to near 0
-								// counts as a small positive step. C# % keeps the sign of the
-								// dividend, so a large negative raw difference can still fall
-								// outside +/-32768.
-								int d = (result.MultiEncoderPosition[i] - oldMultiEncPos[i] + POSRES / 2) % POSRES - POSRES / 2;
+								// counts as a small positive step.
+								int d = (result.MultiEncoderPosition[i] - oldMultiEncPos[i]).ModToSigned(POSRES);
 								var a = Math.Abs(d);
 
 								bool isSpiral = i == EncoderManager.Instance.ActiveProduct.ActiveTarget.SpiralTrackIndex;

@@ -230,10 +230,8 @@ public class AutoCalibration:LinearisationBase
                                 ;
                             // Signed wrap of the raw difference into [-POSRES/2, POSRES/2), so a
                             // step across the period boundary reads as a small move. Example:
-                            // start 65000, now 500 gives (500-65000+32768)%65536-32768 = 1036. C#
-                            // % keeps the sign of the dividend, so a large negative difference can
-                            // still fall below -POSRES/2.
-                            int movement = (data.MultiEncoderPosition[i] - startPosition + POSRES / 2) % POSRES - POSRES / 2;
+                            // start 65000, now 500 gives 1036.
+                            int movement = (data.MultiEncoderPosition[i] - startPosition).ModToSigned(POSRES);
 
                             // A track's direction is only fixed once it has moved more than 1/16
                             // of a period (4096 counts). Smaller moves leave it UNDEFINED and the

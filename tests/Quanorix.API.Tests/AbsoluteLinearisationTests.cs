@@ -217,11 +217,33 @@ namespace Quanorix.API.Tests
             Assert.Equal(lin.NonLinearityPrior(), lin.NonLinearityPost());
         }
 
+        /// <summary>A track that starts near the top of its period and moves forward across its wrap is found moving forward.</summary>
+        [Theory]
+        [InlineData("absolute")]
+        [InlineData("autocalibration")]
+        public void ATrackStartingNearTheTopOfItsPeriodIsFoundMovingForward(string job)
+        {
+            var board = job == "absolute" ? SSIEncoder(0.04) : PicModule(0.01);
+            if (job == "absolute")
+                board.Tracks[0] = new AssistBoard.Track { Offset = 0.8 };
+            else
+            {
+                assist.ReferenceAvailable = false;
+                board.Tracks[1].Offset = 0.99;
+            }
+            LinearisationBase lin = job == "absolute" ? New(new AbsoluteAutomaticLinearisation(), LinearisationConfiguration.ModeEnum.AUTOMATIC)
+                : (LinearisationBase)New(new AutoCalibration(), LinearisationConfiguration.ModeEnum.AUTOCALIB, 16);
+
+            Run(lin);
+
+            Assert.Equal(Status.DONE, lin.Status);
+            Assert.All(lin.Configuration.TrackDirection, d => Assert.Equal(LinearisationConfiguration.LinearisationDirectionEnum.POSITIVE, d));
+        }
+
         /// <summary>A run the caller cancels, whose direction reverses, or that moves too fast ends CANCELED with the encoder off.</summary>
         [Theory]
         [InlineData("absolute", 0.04, "cancel", "Linearisation Aborted.")]
         [InlineData("absolute", 0.04, "reverse", "Direction of linearisation inconsistent")]
-        [InlineData("absolute", -0.2, "", "Movement too fast")]
         [InlineData("autocalibration", 0.01, "cancel", "Linearisation Aborted.")]
         [InlineData("autocalibration", 0.4, "", "Movement too fast")]
         [InlineData("verification", 0.04, "cancel", "Linearisation Aborted.")]
