@@ -235,6 +235,11 @@ namespace Quanorix.API.Linearisation {
 			_lastTick = 0;                                              // Helper variable for speed calculation
 			_rawADCData.Clear();                                        // List for storing data;
 			_tasks.Clear();                                             // Task list for adding intermediate points
+			_numberOfCurrentPeriod.Clear();                             // Per-track state, filled again below for this run
+			_absRefStartPosition.Clear();
+			_lastAbsADC.Clear();
+			_dirAvg.Clear();
+			_lastAbsRefPos.Clear();
 
 			var oldEncPos = new List<int>();                            // List for storing the ADC values
 			var posStartPos = new List<List<double>>();					// List for storing the possible absolute offsets

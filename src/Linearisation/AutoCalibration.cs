@@ -190,6 +190,10 @@ public class AutoCalibration:LinearisationBase
         _trackSyncADCData.Clear();
 
         _tasks.Clear();
+        // A previous run's start values and period counts are not carried into this one.
+        _numberOfStartPeriod.Clear();
+        _incAsRefStartValue = double.NaN;
+        _firstTick = 0;
         double namelinepos = 0.0;
         double encoderpos = 0.0;
         List<int> startPeriods = new List<int>();

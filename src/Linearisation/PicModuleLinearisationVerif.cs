@@ -167,6 +167,9 @@ namespace Quanorix.API.Linearisation
       _firstTick = 0;
       _lastTick = 0;
       _tasks.Clear();
+      _absRefStartPosition = double.NaN;
+      _lastAbsSPI = int.MaxValue;
+      _dirAvg.Clear();
 
       int intialRefCount = int.MinValue;
       int lastQuanorixCount = int.MinValue;

@@ -240,6 +240,30 @@ namespace Quanorix.API.Tests
             Assert.All(lin.Configuration.TrackDirection, d => Assert.Equal(LinearisationConfiguration.LinearisationDirectionEnum.POSITIVE, d));
         }
 
+        /// <summary>A second run on the same instance starts afresh and measures what the first one measured.</summary>
+        [Theory]
+        [InlineData("absolute")]
+        [InlineData("autocalibration")]
+        [InlineData("verification")]
+        public void ASecondRunOnTheSameInstanceMeasuresAsTheFirst(string job)
+        {
+            var board = job == "absolute" ? SSIEncoder(0.04) : PicModule(job == "autocalibration" ? 0.01 : 0.04);
+            board.ErrorAmplitude = 0.01;
+            board.ErrorPhase = 0.1;
+            assist.ReferenceAvailable = job != "autocalibration";
+            LinearisationBase lin = job == "absolute" ? New(new AbsoluteAutomaticLinearisation(), LinearisationConfiguration.ModeEnum.AUTOMATIC)
+                : job == "autocalibration" ? New(new AutoCalibration(), LinearisationConfiguration.ModeEnum.AUTOCALIB, 16)
+                : (LinearisationBase)New(new PicModuleLinearisationVerif(), LinearisationConfiguration.ModeEnum.IN_RANGE);
+            Run(lin);
+            var first = lin.NonLinearityPrior(0);
+
+            Run(lin);
+
+            Assert.Equal(Status.DONE, lin.Status);
+            Assert.Equal(ResultStatus.Success, lin.Result.Status);
+            Assert.Equal(first, lin.NonLinearityPrior(0), first / 50);
+        }
+
         /// <summary>A run the caller cancels, whose direction reverses, or that moves too fast ends CANCELED with the encoder off.</summary>
         [Theory]
         [InlineData("absolute", 0.04, "cancel", "Linearisation Aborted.")]
