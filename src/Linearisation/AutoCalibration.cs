@@ -520,7 +520,14 @@ public class AutoCalibration:LinearisationBase
                     Status = LinearisationStatus.CANCELING;
                     Result.Message = "Failed to wait for all tasks. Canceling measurement.";
                 }
-                
+                // A cancel or a timeout in the second pass ends the run as in the first pass,
+                // before any incremental table or module offset is written.
+                if (Status == LinearisationStatus.CANCELING)
+                {
+                    Status = LinearisationStatus.CANCELED;
+                    InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.NORMAL;
+                    return;
+                }
 
                 if (Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
                 {
