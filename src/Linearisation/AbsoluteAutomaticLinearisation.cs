@@ -600,10 +600,10 @@ namespace Quanorix.API.Linearisation {
 							// shifted by half a period, because the values are written as
 							// unsigned.
 							if (result2.OptimizedParameters[1] > 0) {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2]);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2]).Mod(POSRES);
 								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(result2.OptimizedParameters[1] * ptr * 4);
 							} else {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2] + POSRES / 2);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2] + POSRES / 2).Mod(POSRES);
 								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-result2.OptimizedParameters[1] * ptr * 4);
 							}
 

@@ -628,12 +628,12 @@ public class AutoCalibration:LinearisationBase
                             // the ushort cast.
                             if (AllTracksParameters[_spiralIndex][1] > 0)
                             {
-                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES - eccOrientationOffset);
+                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES - eccOrientationOffset).Mod(POSRES);
                                 EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][1]*POSRES*eccAmpToRegValueFactor/90);
                             }
                             else
                             {
-                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES + eccOrientationOffset);
+                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES + eccOrientationOffset).Mod(POSRES);
                                 EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-AllTracksParameters[_spiralIndex][1]*POSRES*eccAmpToRegValueFactor/90);
                             }
                             EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPMSB").Value = 0;
