@@ -325,9 +325,10 @@ namespace Quanorix.API.Linearisation {
 
 										_numberOfCurrentPeriod[i] = 0;
 										// The first and last collected reference counts decide the
-										// inversion. A sum below minus half the sample count means
-										// the reference counted down while the track counted up.
-										Configuration.TrackInvert[i] = posStartPos[i][0] + posStartPos[i][posStartPos[i].Count - 1] < -posStartPos[i].Count / 2;
+										// inversion. A step from first to last below minus half the
+										// sample count means the reference counted down while the
+										// track counted up.
+										Configuration.TrackInvert[i] = posStartPos[i][posStartPos[i].Count - 1] - posStartPos[i][0] < -posStartPos[i].Count / 2;
 
 									} else if (d < 0) {
 										//Reference Encoder starts at the end of the periodic encoder
@@ -341,7 +342,7 @@ namespace Quanorix.API.Linearisation {
 										} else {	// Spiral Track
 											_numberOfCurrentPeriod[i] = (int)Math.Floor(Configuration.LeadTrackRepetitions * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[i].PeriodValue / EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[EncoderManager.Instance.ActiveProduct.ActiveTarget.LeadTrackIndex].PeriodValue);
 										}
-										Configuration.TrackInvert[i] = posStartPos[i][0] + posStartPos[i][posStartPos[i].Count - 1] > posStartPos[i].Count / 2;
+										Configuration.TrackInvert[i] = posStartPos[i][posStartPos[i].Count - 1] - posStartPos[i][0] > posStartPos[i].Count / 2;
 
 									}
 								}

@@ -240,10 +240,10 @@ namespace Quanorix.API.Linearisation
               {
                 Configuration.TrackDirection[_leadTrackIndex] = LinearisationConfiguration.LinearisationDirectionEnum.POSITIVE;
                 _numberOfCurrentPeriod = 0;
-                // Inversion is chosen from the sign of the first and last reference counts
+                // Inversion is chosen from the step from the first to the last reference count
                 // compared against half the sample count: the reference counting down while the
                 // encoder counts up means inverted.
-                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[0] + interpolationList[interpolationList.Count - 1] < -interpolationList.Count / 2);
+                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[interpolationList.Count - 1] - interpolationList[0] < -interpolationList.Count / 2);
               }
               else if (currentRead < 0)
               {
@@ -251,7 +251,7 @@ namespace Quanorix.API.Linearisation
                 // A negative run starts at the top period count so the absolute position counts
                 // down towards zero.
                 _numberOfCurrentPeriod = Configuration.LeadTrackRepetitions / EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value;
-                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[0] + interpolationList[interpolationList.Count - 1] > interpolationList.Count / 2);
+                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[interpolationList.Count - 1] - interpolationList[0] > interpolationList.Count / 2);
               }
             }
           }
