@@ -53,7 +53,7 @@ namespace Quanorix.API.Linearisation
 					DefaultLut.FromFile("ConfigurationFiles/DefaultLUT.xml");
 					// The default LUT is loaded before a new measurement, so points are taken
 					// without any earlier correction applied. Verification keeps the stored LUT.
-					if (!EncoderManager.Instance.ActiveChip.MemoryMap.ConfigurationRAM.LUT.Equals(DefaultLut))
+					if (EncoderManager.Instance.ActiveChip?.MemoryMap?.ConfigurationRAM.LUT.Equals(DefaultLut) == false)
 						EncoderManager.Instance.ActiveChip?.MemoryMap?.ConfigurationRAM.LUT.CopyFrom(DefaultLut);
 					break;
 				case LinearisationConfiguration.GoalEnum.VERIFICATION:
@@ -75,9 +75,8 @@ namespace Quanorix.API.Linearisation
         {
             CounterResult results = InterfaceBoard.Instance.ReadSingleMeasurement(1) as CounterResult;
 
-			// Every point is stored at encoder position 0, so all points go into a single cluster
-			// and the measurement read above is not used.
-			double QuanorixPos = 0;
+			// The encoder position of the point is the counter just read, in display units.
+			double QuanorixPos = InterfaceBoard.Instance.ActiveConfiguration.Core.CalculateDisplayUnitFromCount(results.ABCounter);
 
             LinearizationCluster newCluster = new LinearizationCluster(QuanorixPos);
             // This uses ReferencePosition, which nothing in this class assigns, so it stays at its
