@@ -235,6 +235,11 @@ namespace Quanorix.API.Linearisation {
 			_lastTick = 0;                                              // Helper variable for speed calculation
 			_rawADCData.Clear();                                        // List for storing data;
 			_tasks.Clear();                                             // Task list for adding intermediate points
+			_numberOfCurrentPeriod.Clear();                             // Per-track state, filled again below for this run
+			_absRefStartPosition.Clear();
+			_lastAbsADC.Clear();
+			_dirAvg.Clear();
+			_lastAbsRefPos.Clear();
 
 			var oldEncPos = new List<int>();                            // List for storing the ADC values
 			var posStartPos = new List<List<double>>();					// List for storing the possible absolute offsets
@@ -289,10 +294,8 @@ namespace Quanorix.API.Linearisation {
 
 								// Signed shortest-path difference between two raw readings on the
 								// 0..65535 period scale, so a wrap from near 65535 to near 0
-								// counts as a small positive step. C# % keeps the sign of the
-								// dividend, so a large negative raw difference can still fall
-								// outside +/-32768.
-								int d = (result.MultiEncoderPosition[i] - oldMultiEncPos[i] + POSRES / 2) % POSRES - POSRES / 2;
+								// counts as a small positive step.
+								int d = (result.MultiEncoderPosition[i] - oldMultiEncPos[i]).ModToSigned(POSRES);
 								var a = Math.Abs(d);
 
 								bool isSpiral = i == EncoderManager.Instance.ActiveProduct.ActiveTarget.SpiralTrackIndex;
@@ -322,9 +325,10 @@ namespace Quanorix.API.Linearisation {
 
 										_numberOfCurrentPeriod[i] = 0;
 										// The first and last collected reference counts decide the
-										// inversion. A sum below minus half the sample count means
-										// the reference counted down while the track counted up.
-										Configuration.TrackInvert[i] = posStartPos[i][0] + posStartPos[i][posStartPos[i].Count - 1] < -posStartPos[i].Count / 2;
+										// inversion. A step from first to last below minus half the
+										// sample count means the reference counted down while the
+										// track counted up.
+										Configuration.TrackInvert[i] = posStartPos[i][posStartPos[i].Count - 1] - posStartPos[i][0] < -posStartPos[i].Count / 2;
 
 									} else if (d < 0) {
 										//Reference Encoder starts at the end of the periodic encoder
@@ -338,7 +342,7 @@ namespace Quanorix.API.Linearisation {
 										} else {	// Spiral Track
 											_numberOfCurrentPeriod[i] = (int)Math.Floor(Configuration.LeadTrackRepetitions * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[i].PeriodValue / EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[EncoderManager.Instance.ActiveProduct.ActiveTarget.LeadTrackIndex].PeriodValue);
 										}
-										Configuration.TrackInvert[i] = posStartPos[i][0] + posStartPos[i][posStartPos[i].Count - 1] > posStartPos[i].Count / 2;
+										Configuration.TrackInvert[i] = posStartPos[i][posStartPos[i].Count - 1] - posStartPos[i][0] > posStartPos[i].Count / 2;
 
 									}
 								}
@@ -597,10 +601,10 @@ namespace Quanorix.API.Linearisation {
 							// shifted by half a period, because the values are written as
 							// unsigned.
 							if (result2.OptimizedParameters[1] > 0) {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2]);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2]).Mod(POSRES);
 								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(result2.OptimizedParameters[1] * ptr * 4);
 							} else {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2] + POSRES / 2);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2] + POSRES / 2).Mod(POSRES);
 								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-result2.OptimizedParameters[1] * ptr * 4);
 							}
 

@@ -190,6 +190,10 @@ public class AutoCalibration:LinearisationBase
         _trackSyncADCData.Clear();
 
         _tasks.Clear();
+        // A previous run's start values and period counts are not carried into this one.
+        _numberOfStartPeriod.Clear();
+        _incAsRefStartValue = double.NaN;
+        _firstTick = 0;
         double namelinepos = 0.0;
         double encoderpos = 0.0;
         List<int> startPeriods = new List<int>();
@@ -230,10 +234,8 @@ public class AutoCalibration:LinearisationBase
                                 ;
                             // Signed wrap of the raw difference into [-POSRES/2, POSRES/2), so a
                             // step across the period boundary reads as a small move. Example:
-                            // start 65000, now 500 gives (500-65000+32768)%65536-32768 = 1036. C#
-                            // % keeps the sign of the dividend, so a large negative difference can
-                            // still fall below -POSRES/2.
-                            int movement = (data.MultiEncoderPosition[i] - startPosition + POSRES / 2) % POSRES - POSRES / 2;
+                            // start 65000, now 500 gives 1036.
+                            int movement = (data.MultiEncoderPosition[i] - startPosition).ModToSigned(POSRES);
 
                             // A track's direction is only fixed once it has moved more than 1/16
                             // of a period (4096 counts). Smaller moves leave it UNDEFINED and the
@@ -518,7 +520,14 @@ public class AutoCalibration:LinearisationBase
                     Status = LinearisationStatus.CANCELING;
                     Result.Message = "Failed to wait for all tasks. Canceling measurement.";
                 }
-                
+                // A cancel or a timeout in the second pass ends the run as in the first pass,
+                // before any incremental table or module offset is written.
+                if (Status == LinearisationStatus.CANCELING)
+                {
+                    Status = LinearisationStatus.CANCELED;
+                    InterfaceBoard.Instance.MeasurementMode = MeasurementModeEnum.NORMAL;
+                    return;
+                }
 
                 if (Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
                 {
@@ -619,12 +628,12 @@ public class AutoCalibration:LinearisationBase
                             // the ushort cast.
                             if (AllTracksParameters[_spiralIndex][1] > 0)
                             {
-                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES - eccOrientationOffset);
+                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES - eccOrientationOffset).Mod(POSRES);
                                 EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][1]*POSRES*eccAmpToRegValueFactor/90);
                             }
                             else
                             {
-                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES + eccOrientationOffset);
+                                EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(AllTracksParameters[_spiralIndex][2]*POSRES + eccOrientationOffset).Mod(POSRES);
                                 EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-AllTracksParameters[_spiralIndex][1]*POSRES*eccAmpToRegValueFactor/90);
                             }
                             EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPMSB").Value = 0;
