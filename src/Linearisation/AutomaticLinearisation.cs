@@ -583,8 +583,8 @@ namespace Quanorix.API.Linearisation
 
 							// Folds the AB count to a signed offset from the first sample in the
 							// range -IndexCount/2 to IndexCount/2; with IndexCount 1000, counts 10
-							// then 995 give ((995-10+500)%1000)-500 = -15.
-							int movement = ((readResult.ABCounter - firstABCount + indexCount / 2) % indexCount) - indexCount / 2;
+							// then 995 give -15, and counts 995 then 10 give 15.
+							int movement = (readResult.ABCounter - firstABCount).ModToSigned(indexCount);
 							int movementAbs = Math.Abs(movement);
 
 							// Reference counts are collected while the sensor has moved less than

@@ -268,6 +268,7 @@ namespace Quanorix.API.Tests
         [Theory]
         [InlineData("absolute", 0.04, "cancel", "Linearisation Aborted.")]
         [InlineData("absolute", 0.04, "reverse", "Direction of linearisation inconsistent")]
+        [InlineData("absolute", -0.5, "", "Movement too fast")]
         [InlineData("autocalibration", 0.01, "cancel", "Linearisation Aborted.")]
         [InlineData("autocalibration", 0.4, "", "Movement too fast")]
         [InlineData("verification", 0.04, "cancel", "Linearisation Aborted.")]

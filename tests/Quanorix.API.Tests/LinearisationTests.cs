@@ -171,13 +171,13 @@ namespace Quanorix.API.Tests
         }
 
         /// <summary>
-        /// The motion turns back once the run is ONGOING, or is too fast from the start: backward at a fifth of a period
-        /// a read (too few reference steps to tell the direction), or, triggered, with the board taking every fourth edge.
+        /// The motion turns back once the run is ONGOING, or is too fast from the start: backward at half a period a read
+        /// (too few reference steps to tell the direction), or, triggered, with the board taking every fourth edge.
         /// </summary>
         [Theory]
         [InlineData(Mode.CONTINUOUS, Speed, 1, true, "Direction of linearisation inconsistent.")]
         [InlineData(Mode.TRIGGERED, Speed, 1, true, "Direction of linearisation inconsistent.")]
-        [InlineData(Mode.CONTINUOUS, -0.2, 1, false, "Movement too fast")]
+        [InlineData(Mode.CONTINUOUS, -0.5, 1, false, "Movement too fast")]
         [InlineData(Mode.TRIGGERED, 4 * Speed, 4, false, "Speed too high")]
         public void AMovementTheRunCannotFollowFailsIt(Mode mode, double speed, int edgesPerCapturedEdge, bool turnBack, string message)
         {
