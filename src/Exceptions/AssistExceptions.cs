@@ -1,5 +1,5 @@
 using Quanorix.API.Communication;
-using galverex.Extensions;
+using csem.Extensions;
 
 namespace Quanorix.API.Exceptions
 {
