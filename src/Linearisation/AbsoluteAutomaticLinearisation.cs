@@ -262,7 +262,7 @@ namespace Quanorix.API.Linearisation {
 
 			// Allocation Variables
 			var quanorix = 0d;
-			var repitions = EncoderManager.Instance.ActiveProduct.NumberOfChips;
+			var numberOfChips = EncoderManager.Instance.ActiveProduct.NumberOfChips;
 
 			// Wait for encoder to settle down
 			Thread.Sleep((int)Math.Floor(Math.Max(30000, 30000 * (Result.SingleTrackConfiguration.Core.Resolution.Option - 8)) / Result.SingleTrackConfiguration.Core.MaxSpeed.MaxFrequency));
@@ -278,10 +278,10 @@ namespace Quanorix.API.Linearisation {
 					readTime.Restart();
 
 					//Read Measurement
-                    var result = InterfaceBoard.Instance.ReadSingleMeasurement(repitions) as MultiEncoderPositionRefResult;
+                    var result = InterfaceBoard.Instance.ReadSingleMeasurement(numberOfChips) as MultiEncoderPositionRefResult;
 					// Raw readings are kept only for multi-chip products. They feed the offset and
 					// eccentricity fit.
-					if (repitions > 1) _rawADCData.Add(result.MultiEncoderPosition);
+					if (numberOfChips > 1) _rawADCData.Add(result.MultiEncoderPosition);
 
 					//Wait for change in periodic track
 					if (Configuration.TrackDirection.Contains(LinearisationConfiguration.LinearisationDirectionEnum.UNDEFINED)) {
@@ -467,10 +467,10 @@ namespace Quanorix.API.Linearisation {
 
 					if (Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION) {
 						for (int i = 0; i < EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks.Count(); i++) {
-							var tmpRam = CalculateLUT(i, i);
-							EncoderManager.Instance.ActiveProduct.Chips[i]?.MemoryMap?.ConfigurationRAM?.LUT.CopyFrom(tmpRam);
-							AllTracksResult[i].SingleTrackConfiguration.LUT.CopyFrom(tmpRam);
-							if (tmpRam.LutSaturatedAtLinearization) {
+							var lut = CalculateLUT(i, i);
+							EncoderManager.Instance.ActiveProduct.Chips[i]?.MemoryMap?.ConfigurationRAM?.LUT.CopyFrom(lut);
+							AllTracksResult[i].SingleTrackConfiguration.LUT.CopyFrom(lut);
+							if (lut.LutSaturatedAtLinearization) {
 								AllTracksResult[i].Status = ResultStatus.Warning;
 								AllTracksResult[i].Message = "The required linearization correction exceeded the maximum possible correction of +/-45°. Saturated to +/-45°. \nPlease verify the remaining non-linearity using the \"Validate RAM LUT\" function.";
 							} else {
@@ -518,11 +518,11 @@ namespace Quanorix.API.Linearisation {
 						for (int i = 0; i < _rawADCData.Count; i++) {
 							for (int j = 0; j < EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks.Count(); j++) {
 								//eccentricity error correction
-								var result2 = FitFun(_rawADCData[i][j] / (double)POSRES, _parametersNoOffset(j));
+								var eccentricityError = FitFun(_rawADCData[i][j] / (double)POSRES, _parametersNoOffset(j));
 								// The fitted eccentricity, given in length units, is converted
 								// back to raw counts and subtracted so the fit works on corrected
 								// angles.
-								var asAngle = result2 * POSRES / EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(j);
+								var asAngle = eccentricityError * POSRES / EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(j);
 								rawAngleAdjusted[j][i] = (_rawADCData[i][j] - asAngle).Mod(POSRES);
 							}
 						}
@@ -580,7 +580,7 @@ namespace Quanorix.API.Linearisation {
 
 							var x2 = rawAngleAdjusted[_spiralIndex];
 							var y2 = inc_spiralUnwrapped_Offset;
-							OptimizationResult result2 = new LMDotNet.LMSolver().Minimize(
+							OptimizationResult eccentricityFit = new LMDotNet.LMSolver().Minimize(
 							(p, r) => {
 								var offs = p[0];
 								var amp = p[1];
@@ -596,16 +596,16 @@ namespace Quanorix.API.Linearisation {
 							var streamLineWidth = EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue;
 							// The next power of two above the incremental period value. For
 							// example, a period value of 100 gives 128.
-							var ptr = Math.Pow(2, Math.Floor(Math.Log(streamLineWidth) / Math.Log(2)) + 1);
+							var nextPowerOfTwo = Math.Pow(2, Math.Floor(Math.Log(streamLineWidth) / Math.Log(2)) + 1);
 							// A negative amplitude is stored as a positive one with the phase
 							// shifted by half a period, because the values are written as
 							// unsigned.
-							if (result2.OptimizedParameters[1] > 0) {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2]).Mod(POSRES);
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(result2.OptimizedParameters[1] * ptr * 4);
+							if (eccentricityFit.OptimizedParameters[1] > 0) {
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(eccentricityFit.OptimizedParameters[2]).Mod(POSRES);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(eccentricityFit.OptimizedParameters[1] * nextPowerOfTwo * 4);
 							} else {
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(result2.OptimizedParameters[2] + POSRES / 2).Mod(POSRES);
-								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-result2.OptimizedParameters[1] * ptr * 4);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("PhaseEcc").Value = (ushort)(eccentricityFit.OptimizedParameters[2] + POSRES / 2).Mod(POSRES);
+								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-eccentricityFit.OptimizedParameters[1] * nextPowerOfTwo * 4);
 							}
 
 							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPMSB").Value = (ushort)0;
