@@ -194,8 +194,8 @@ public class AutoCalibration:LinearisationBase
         _numberOfStartPeriod.Clear();
         _incAsRefStartValue = double.NaN;
         _firstTick = 0;
-        double namelinepos = 0.0;
-        double encoderpos = 0.0;
+        double spiralStartPos = 0.0;
+        double incStartPos = 0.0;
         List<int> startPeriods = new List<int>();
         for (int i = 0; i < EncoderManager.Instance.ActiveProduct.NumberOfChips; i++)
         {
@@ -205,7 +205,7 @@ public class AutoCalibration:LinearisationBase
 
         double refPos = 0, quanorixPos = 0;
 
-        int channel = EncoderManager.Instance.ActiveProduct.NumberOfChips;
+        int numberOfChips = EncoderManager.Instance.ActiveProduct.NumberOfChips;
 
         // Settling delay before polling starts. It scales with resolution options above 8 and
         // shrinks as the maximum frequency grows. A frequency of zero makes this division
@@ -218,7 +218,7 @@ public class AutoCalibration:LinearisationBase
         {
             if (InterfaceBoard.Instance?.ActiveConfiguration != null)
             {
-                var data = InterfaceBoard.Instance.ReadSingleMeasurement(channel) as MultiEncoderPositionRefResult;
+                var data = InterfaceBoard.Instance.ReadSingleMeasurement(numberOfChips) as MultiEncoderPositionRefResult;
                 _rawADCData.Add((data.MultiEncoderPosition[_incIndex], data.MultiEncoderPosition[_spiralIndex]));
 
                 if (Configuration.TrackDirection.Contains(LinearisationConfiguration.LinearisationDirectionEnum.UNDEFINED))
@@ -322,11 +322,11 @@ public class AutoCalibration:LinearisationBase
                             
                             if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Scale)
                             {
-                                namelinepos = encoderPos * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_spiralIndex].PeriodValue / POSRES;
+                                spiralStartPos = encoderPos * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_spiralIndex].PeriodValue / POSRES;
                             }
                             else if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Codewheel)
                             {
-                                namelinepos = encoderPos * 360.0 / (POSRES * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_spiralIndex].PeriodValue);
+                                spiralStartPos = encoderPos * 360.0 / (POSRES * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_spiralIndex].PeriodValue);
                             }
 
                         }
@@ -379,7 +379,7 @@ public class AutoCalibration:LinearisationBase
                         // The arguments are passed as (refPos, quanorixPos) in swapped order. Each
                         // point is processed asynchronously. The tasks are collected so the loop
                         // can wait for all of them before the lookup tables are calculated.
-                        _tasks.Add(addMeasurementPointAsync(quanorixPos, refPos, namelinepos, _spiralIndex));
+                        _tasks.Add(addMeasurementPointAsync(quanorixPos, refPos, spiralStartPos, _spiralIndex));
                     }
                     _lastTick = data.TimeStamp.Ticks;
                     if (_firstTick == 0)
@@ -461,11 +461,11 @@ public class AutoCalibration:LinearisationBase
                 _spiralAsRefStartValue = encoder2ndpos * _incToSpiralRatio - nameline2ndpos;
                 if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Scale)
                 {
-                    encoderpos = nameline2ndpos * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue / POSRES;
+                    incStartPos = nameline2ndpos * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue / POSRES;
                 }
                 else if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Codewheel)
                 {
-                    encoderpos = nameline2ndpos * 360.0 / (POSRES * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue);
+                    incStartPos = nameline2ndpos * 360.0 / (POSRES * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue);
                 }
                 
                 for (int i = 1; i < _linADCData.Count(); i++)
@@ -511,7 +511,7 @@ public class AutoCalibration:LinearisationBase
                         quanorixPos = refPosition * 360.0 / (POSRES * EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks[_incIndex].PeriodValue);
                     }
 
-                    _tasks.Add(addMeasurementPointAsync(quanorixPos, refPos, encoderpos, _incIndex));
+                    _tasks.Add(addMeasurementPointAsync(quanorixPos, refPos, incStartPos, _incIndex));
                 }
                 allOK = Task.WaitAll(_tasks.ToArray(), 2000);
                 if (allOK==false)
