@@ -671,12 +671,12 @@ namespace Quanorix.API.Linearisation
 										}
 
 										// the count at the index is the nearest one to zero
-										int indexABCounterValue = InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount;
+										int indexCount = InterfaceBoard.Instance.ActiveConfiguration.Core.IndexCount;
 										// Brings the AB count at the index to the value nearest
 										// zero; with IndexCount 1000, a count of 998 becomes -2
 										// and -997 becomes 3.
-										int indexCount = readResult.ABCounter < -indexABCounterValue / 2 ? readResult.ABCounter + indexABCounterValue : readResult.ABCounter > indexABCounterValue / 2 ? readResult.ABCounter - indexABCounterValue : readResult.ABCounter;
-										this._absRefStartPosition += ((this.Configuration.SingleTrackInvert) ? 1 : -1) * InterfaceBoard.Instance.ActiveConfiguration.Core.CalculateDisplayUnitFromCount(indexCount);
+										int indexABCounterValue = readResult.ABCounter < -indexCount / 2 ? readResult.ABCounter + indexCount : readResult.ABCounter > indexCount / 2 ? readResult.ABCounter - indexCount : readResult.ABCounter;
+										this._absRefStartPosition += ((this.Configuration.SingleTrackInvert) ? 1 : -1) * InterfaceBoard.Instance.ActiveConfiguration.Core.CalculateDisplayUnitFromCount(indexABCounterValue);
 
 										if (this.Configuration.SingleTrackDirection == LinearisationConfiguration.LinearisationDirectionEnum.POSITIVE)
 										{
@@ -700,11 +700,11 @@ namespace Quanorix.API.Linearisation
 
 										// When the count at the index was wrapped to the nearer
 										// side, the repetition is shifted by one to match.
-										if(readResult.ABCounter < -indexABCounterValue / 2)
+										if(readResult.ABCounter < -indexCount / 2)
 										{
 											this._repetition++;
 										}
-										else if(readResult.ABCounter > indexABCounterValue / 2)
+										else if(readResult.ABCounter > indexCount / 2)
 										{
 											this._repetition--;
 										}
@@ -870,13 +870,13 @@ namespace Quanorix.API.Linearisation
 					}
 
 					// check if speed was too high
-					double traveledFrequency = (this._lastTick - this._firstTick) / (double)TimeSpan.TicksPerSecond;
+					double travelTime = (this._lastTick - this._firstTick) / (double)TimeSpan.TicksPerSecond;
 					// The allowed speed is MaxFrequency times PeriodLength divided by 60;
 					// exceeding it turns the result into a warning and reports the factor.
-					if (this._traveledDistance / traveledFrequency > InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength / 60)
+					if (this._traveledDistance / travelTime > InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength / 60)
 					{
 						this.Result.Status = ResultStatus.Warning;
-						this.Result.Message = $"The speed during the linearisation is {(this._traveledDistance / traveledFrequency) / (InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength / 60):F1} times too fast to guarantee optimal accuracy.\nPlease change the BB setting of the sensor or reduce the linearisation speed.";
+						this.Result.Message = $"The speed during the linearisation is {(this._traveledDistance / travelTime) / (InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength / 60):F1} times too fast to guarantee optimal accuracy.\nPlease change the BB setting of the sensor or reduce the linearisation speed.";
 					}
 					else if (this.Result.Status != ResultStatus.Warning)
 					{
@@ -944,9 +944,9 @@ namespace Quanorix.API.Linearisation
 						tempPos1.Add((pos + 32768) % 65536 - 32768);
 					}
 
-					double tempSum1 = tempPos1.Average();
+					double signedAverage1 = tempPos1.Average();
 
-					result1 = (tempSum1 < 0) ? tempSum1 + 65536 : tempSum1;
+					result1 = (signedAverage1 < 0) ? signedAverage1 + 65536 : signedAverage1;
 				}
 				else
 				{
@@ -962,8 +962,8 @@ namespace Quanorix.API.Linearisation
 						tempPos2.Add((pos + 32768) % 65536 - 32768);
 					}
 
-					double tempSum2 = tempPos2.Average();
-					result2 = (tempSum2 < 0) ? tempSum2 + 65536 : tempSum2;
+					double signedAverage2 = tempPos2.Average();
+					result2 = (signedAverage2 < 0) ? signedAverage2 + 65536 : signedAverage2;
 				}
 				else
 				{
