@@ -171,10 +171,10 @@ namespace Quanorix.API.Linearisation
       _lastAbsSPI = int.MaxValue;
       _dirAvg.Clear();
 
-      int intialRefCount = int.MinValue;
+      int initialPositionValue = int.MinValue;
       int lastQuanorixCount = int.MinValue;
 
-      List<double> interpolationList = new List<double>();
+      List<double> refCounterValues = new List<double>();
       double startQuanorixPos = 0;
 
       Configuration.TrackInvert[_leadTrackIndex] = false;
@@ -206,29 +206,29 @@ namespace Quanorix.API.Linearisation
         // BB AUTOMATIC DIRECTION DETECTION
         if (Configuration.TrackDirection[_leadTrackIndex] == LinearisationConfiguration.LinearisationDirectionEnum.UNDEFINED)
         {
-          if (intialRefCount == int.MinValue)
-            intialRefCount = res.PositionValue;
+          if (initialPositionValue == int.MinValue)
+            initialPositionValue = res.PositionValue;
 
           if (Configuration.TrackDirection[_leadTrackIndex] == LinearisationConfiguration.LinearisationDirectionEnum.UNDEFINED)
           {
             // Signed displacement since the first sample, wrapped into a half range of MAXSPICODE
             // so crossing zero does not look like a large jump.
-            int currentRead = (res.PositionValue - intialRefCount).ModToSigned(MAXSPICODE);
+            int currentRead = (res.PositionValue - initialPositionValue).ModToSigned(MAXSPICODE);
             int absCurrentRead = Math.Abs(currentRead);
 
             // While the displacement stays within half a period (or a sixteenth once 10 distinct
             // reference counts exist) the distinct reference counts are collected to see how the
             // reference moves.
-            if ((interpolationList.Count < 10 && absCurrentRead < MAXSPICODE / (2 * EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value)) || (absCurrentRead < MAXSPICODE / (16 * EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value)))
+            if ((refCounterValues.Count < 10 && absCurrentRead < MAXSPICODE / (2 * EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value)) || (absCurrentRead < MAXSPICODE / (16 * EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value)))
             {
-              if (!interpolationList.Contains(res.RefCounterValue))
-                interpolationList.Add(res.RefCounterValue);
+              if (!refCounterValues.Contains(res.RefCounterValue))
+                refCounterValues.Add(res.RefCounterValue);
             }
             else
             {
               // Fewer than 5 distinct reference counts before leaving the window means the
               // reference resolved too little of the motion to trust the direction.
-              if (interpolationList.Count < 5)
+              if (refCounterValues.Count < 5)
               {
                 Result.Message = "Movement too fast or resolution of the reference encoder too low for reliable linearization";
                 Result.Status = ResultStatus.Failed;
@@ -243,7 +243,7 @@ namespace Quanorix.API.Linearisation
                 // Inversion is chosen from the step from the first to the last reference count
                 // compared against half the sample count: the reference counting down while the
                 // encoder counts up means inverted.
-                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[interpolationList.Count - 1] - interpolationList[0] < -interpolationList.Count / 2);
+                Configuration.TrackInvert[_leadTrackIndex] = (refCounterValues[refCounterValues.Count - 1] - refCounterValues[0] < -refCounterValues.Count / 2);
               }
               else if (currentRead < 0)
               {
@@ -251,7 +251,7 @@ namespace Quanorix.API.Linearisation
                 // A negative run starts at the top period count so the absolute position counts
                 // down towards zero.
                 _numberOfCurrentPeriod = Configuration.LeadTrackRepetitions / EncoderManager.Instance.ActivePicProduct.GetPicProductParam("NInc").Value;
-                Configuration.TrackInvert[_leadTrackIndex] = (interpolationList[interpolationList.Count - 1] - interpolationList[0] > interpolationList.Count / 2);
+                Configuration.TrackInvert[_leadTrackIndex] = (refCounterValues[refCounterValues.Count - 1] - refCounterValues[0] > refCounterValues.Count / 2);
               }
             }
           }
@@ -365,13 +365,13 @@ namespace Quanorix.API.Linearisation
           // Tick difference converted to seconds at 1e7 ticks per second. An empty run gives zero
           // time and an infinite ratio.
           double totalTime = (_lastTick - _firstTick) / 1e7;
-          double persSPIOneSecond = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
+          double travelRange = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
           // Compares the average speed over the run with the maximum frequency times the period
           // length, divided by 60 from per-minute units; exceeding it only yields a warning.
-          if (persSPIOneSecond / totalTime > InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(_leadTrackIndex) / 60.0)
+          if (travelRange / totalTime > InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(_leadTrackIndex) / 60.0)
           {
             Result.Status = ResultStatus.Warning;
-            Result.Message = string.Format("The speed during the linearisation is {0:F1} times too fast to guarantee optimal accuracy.\nPlease change the BB setting of the sensor or reduce the linearisation speed.", persSPIOneSecond / totalTime / (InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(_leadTrackIndex) / 60.0));
+            Result.Message = string.Format("The speed during the linearisation is {0:F1} times too fast to guarantee optimal accuracy.\nPlease change the BB setting of the sensor or reduce the linearisation speed.", travelRange / totalTime / (InterfaceBoard.Instance.ActiveConfiguration.Core.MaxSpeed.MaxFrequency * EncoderManager.Instance.ActiveProduct.ActiveTarget.GetLengthPerPeriod(_leadTrackIndex) / 60.0));
           }
           else
           {
