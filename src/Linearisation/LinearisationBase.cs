@@ -244,13 +244,13 @@ namespace Quanorix.API.Linearisation
 		/// </summary>
 		protected double[] _parametersNoOffset(int trackIndex=0)
 		{
-			double[] params3_nooffset = new double[AllTracksParameters[trackIndex].Length];
-			params3_nooffset[0] = 0;
+			double[] parametersNoOffset = new double[AllTracksParameters[trackIndex].Length];
+			parametersNoOffset[0] = 0;
 			for (int i = 1; i < AllTracksParameters[trackIndex].Length; i++)
 			{
-				params3_nooffset[i] = AllTracksParameters[trackIndex][i];
+				parametersNoOffset[i] = AllTracksParameters[trackIndex][i];
 			}
-			return params3_nooffset;
+			return parametersNoOffset;
 		}
 
         public EncoderLUT CalculateLUT(int trackIndex=0, int chipIndex=0)
