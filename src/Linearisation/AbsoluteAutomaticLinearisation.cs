@@ -435,7 +435,7 @@ namespace Quanorix.API.Linearisation {
 
 									// Points are added on worker tasks and are not awaited here.
 									// They are all joined after the loop with a 2 s limit.
-									_tasks.Add(addMeasurementPointAsync((double)refEncoderPosition, quanorix, startRefEncPos, i));
+									_tasks.Add(addMeasurementPointAsync(refEncoderPosition, quanorix, startRefEncPos, i));
 								}
 							}
 							oldEncPos[i] = result.MultiEncoderPosition[i];
@@ -550,13 +550,13 @@ namespace Quanorix.API.Linearisation {
 							// The offset goes to the track that was scaled up, divided back by its
 							// multiplier. The other zero is set to 0.
 							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc1").Value = (ushort)(result.OptimizedParameters[0] / multT0).Mod(POSRES);
-							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc2").Value = (ushort)0;
+							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc2").Value = 0;
 						} else {
-							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc1").Value = (ushort)0;
+							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc1").Value = 0;
 							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroEnc2").Value = (ushort)((-result.OptimizedParameters[0] / multT1).Mod(POSRES));
 						}
 						if (EncoderManager.Instance.ActiveProduct.ActiveTarget is Codewheel && EncoderManager.Instance.ActiveProduct.ActiveTarget.SpiralTrackIndex >= 0) {
-							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("TargetType").Value = (ushort)(0x00);
+							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("TargetType").Value = 0x00;
 
 							int rep = 0;
 							var inc_spiral_unwrapped = new double[rawAngleAdjusted[0].Length];
@@ -608,8 +608,8 @@ namespace Quanorix.API.Linearisation {
 								EncoderManager.Instance.ActivePicProduct.GetPicProductParam("AmpEcc").Value = (ushort)(-eccentricityFit.OptimizedParameters[1] * nextPowerOfTwo * 4);
 							}
 
-							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPMSB").Value = (ushort)0;
-							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPLSB").Value = (ushort)0;
+							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPMSB").Value = 0;
+							EncoderManager.Instance.ActivePicProduct.GetPicProductParam("ZeroAPLSB").Value = 0;
 
 						}
 					}

@@ -226,7 +226,7 @@ namespace Quanorix.API.Linearisation
 						}
 						else if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Codewheel)
 						{
-							this._refEncoderRes = (double)360 / InterfaceBoard.Instance.ReferenceEncoderResolution;
+							this._refEncoderRes = 360d / InterfaceBoard.Instance.ReferenceEncoderResolution;
 						}
 
 						this._absRefStartPosition = (eventArgs.Value.Item2 - this._refStartCount) * this._refEncoderRes;
@@ -667,7 +667,7 @@ namespace Quanorix.API.Linearisation
 										else if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Codewheel)
 										{
 											// _absRefStartPosition equals the reference position at the index for angular coded wheels
-											this._absRefStartPosition = refResult.ABCounterRef * (double)360 / InterfaceBoard.Instance.ReferenceEncoderResolution;
+											this._absRefStartPosition = refResult.ABCounterRef * 360d / InterfaceBoard.Instance.ReferenceEncoderResolution;
 										}
 
 										// the count at the index is the nearest one to zero
@@ -742,7 +742,7 @@ namespace Quanorix.API.Linearisation
 								else if (InterfaceBoard.Instance.ActiveConfiguration.Core.Target is Codewheel)
 								{
 									// absRefPos is the angular reference position in degree of the coded wheel starting with 0 at the first index
-									absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (res.ABCounterRef * (double)360 / InterfaceBoard.Instance.ReferenceEncoderResolution - this._absRefStartPosition);
+									absRefPos = ((this.Configuration.SingleTrackInvert) ? -1 : 1) * (res.ABCounterRef * 360d / InterfaceBoard.Instance.ReferenceEncoderResolution - this._absRefStartPosition);
 								}
 							}
 
@@ -983,7 +983,7 @@ namespace Quanorix.API.Linearisation
 						// On the first retry the wait grows by a power of two of the movement
 						// ratio, capped at 15 s, and more samples are taken.
 						sleepTime = (int)Math.Min(sleepTime * Math.Pow(2, movement / speed), 15000);
-						readCount = (int)Math.Max(100, 100 * (this.Result.SingleTrackConfiguration.Core.Resolution.Option - 8));
+						readCount = Math.Max(100, 100 * (this.Result.SingleTrackConfiguration.Core.Resolution.Option - 8));
 						retry = true;
 					}
 					else

@@ -339,10 +339,10 @@ namespace Quanorix.API.Linearisation
           if (Status == LinearisationStatus.CANCELING)
             continue;
 
-          _lastTick = (long)res.TimeStamp.Ticks;
+          _lastTick = res.TimeStamp.Ticks;
 
           if (_firstTick == 0)
-            _firstTick = (long)res.TimeStamp.Ticks;
+            _firstTick = res.TimeStamp.Ticks;
         }
         stopWatch.Stop();
         Thread.Sleep((int)(Math.Max(1, 10 - stopWatch.Elapsed.TotalMilliseconds)));
