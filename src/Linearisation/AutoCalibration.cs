@@ -562,10 +562,8 @@ public class AutoCalibration:LinearisationBase
                         int j = 0;
                         foreach (var item in _trackSyncADCData)
                         {
-                            double X = item.IncPosition;
-                            double Y = item.SpiralPosition;
-                            x[j] = Y;
-                            y[j] = X;
+                            x[j] = item.SpiralPosition;
+                            y[j] = item.IncPosition;
                             j++;
                         }
 
