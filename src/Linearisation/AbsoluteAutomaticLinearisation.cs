@@ -480,7 +480,7 @@ namespace Quanorix.API.Linearisation {
 					}
 
 					// DateTime ticks are 100 ns, so this converts the run time to seconds.
-					double time = (_lastTick - _firstTick) / 10000000.0;
+					double time = (_lastTick - _firstTick) / (double)TimeSpan.TicksPerSecond;
 					double travelRange = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
 
 					for (int i=0; i < EncoderManager.Instance.ActiveProduct.ActiveTarget.Tracks.Count();i++) {

@@ -652,7 +652,7 @@ public class AutoCalibration:LinearisationBase
                     // Timestamps are in 100 ns ticks, so dividing by 1e7 gives seconds. If no
                     // sample ever reached the timestamp code, llTime is 0 and the computed speed
                     // becomes infinite.
-                    double llTime = (_lastTick - _firstTick) / 10000000.0;
+                    double llTime = (_lastTick - _firstTick) / (double)TimeSpan.TicksPerSecond;
                     double targetPhysicalLengthTraveled = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
                     // MaxFrequency is divided by 60, so it is taken per minute. This gives a speed
                     // limit in target length per second for each track.

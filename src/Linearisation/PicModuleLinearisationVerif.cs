@@ -364,7 +364,7 @@ namespace Quanorix.API.Linearisation
         {
           // Tick difference converted to seconds at 1e7 ticks per second. An empty run gives zero
           // time and an infinite ratio.
-          double totalTime = (_lastTick - _firstTick) / 1e7;
+          double totalTime = (_lastTick - _firstTick) / (double)TimeSpan.TicksPerSecond;
           double travelRange = _repetitions * InterfaceBoard.Instance.ActiveConfiguration.Core.PeriodLength;
           // Compares the average speed over the run with the maximum frequency times the period
           // length, divided by 60 from per-minute units; exceeding it only yields a warning.
