@@ -1549,14 +1549,14 @@ namespace Quanorix.API.Hardware
                 // at once with Value still 0.
                 for (int i = 1; i <= 4; i++)//nothing higher then 4 supported for now
                 {
-                    ReadParameterResult tmp = this.EncoderCommunicator.ChangeSensor();
-                    if (tmp.Status != ResultStatus.Success)
+                    ReadParameterResult sensorResult = this.EncoderCommunicator.ChangeSensor();
+                    if (sensorResult.Status != ResultStatus.Success)
                     {
-                        result.Status = tmp.Status;
+                        result.Status = sensorResult.Status;
                         return result;
                     }
-                    if (tmp.Value > result.Value)
-                        result.Value = tmp.Value;
+                    if (sensorResult.Value > result.Value)
+                        result.Value = sensorResult.Value;
                 }
                 result.Value++; //0 indexed at nodule, starts at one in software
 
@@ -1604,12 +1604,12 @@ namespace Quanorix.API.Hardware
         {
             this.SetSensor(1);
 
-            ushort msbDummy = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[0]).Value;
-            ushort lsbDummy = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[1]).Value;
+            ushort packageMsb = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[0]).Value;
+            ushort packageLsb = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[1]).Value;
 
             // Same packing as the check of attached encoders: MSB in the high byte. Example: 0x12
             // and 0x34 give 0x1234.
-            ushort packageId = (ushort)(((ushort)msbDummy << 8) | ((ushort)lsbDummy));
+            ushort packageId = (ushort)(((ushort)packageMsb << 8) | ((ushort)packageLsb));
 
             ReadParameterResult type = this.Read(HIDCommunication.ADDR_ENCODER_ID_TYPE);
 
