@@ -621,7 +621,7 @@ namespace Quanorix.API.Hardware
                     byte value = (byte)this.Read(addr).Value;
                     tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X2}", addr, value));
                 }
-                for (ushort addr = (ushort)(HIDCommunication.ADDR_OTP_LUT_START + HIDCommunication.ADDR_OTP_LUT_LENGTH); addr <= (ushort)(HIDCommunication.ADDR_OTP_END); addr++)
+                for (ushort addr = (ushort)(HIDCommunication.ADDR_OTP_LUT_START + HIDCommunication.ADDR_OTP_LUT_LENGTH); addr <= HIDCommunication.ADDR_OTP_END; addr++)
                 {
                     byte value = (byte)this.Read(addr).Value;
                     tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X2}", addr, value));
@@ -651,7 +651,7 @@ namespace Quanorix.API.Hardware
                     tekst.AppendLine($"Address\tValue");
                     for (ushort addr = Addressing.RAM_LUT_START; addr < Addressing.RAM_LUT_START + Addressing.RAM_LUT_LENGTH; addr++)
                     {
-                        ushort value = (ushort)this.ReadLUT(addr).Value;
+                        ushort value = this.ReadLUT(addr).Value;
                         tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X3}", addr, value));
                     }
                 }
@@ -906,8 +906,8 @@ namespace Quanorix.API.Hardware
                         // bits 8-11 of the second word in its high nibble. Example: 0xABC and
                         // 0x123 give 0xBC, 0x23, 0x1A. With i from 0 to 127, addresses 256-511
                         // fill 384 bytes.
-                        ushort lut12bits1 = (ushort)this.ReadLUT((ushort)(256 + 2 * i)).Value;
-                        ushort lut12bits2 = (ushort)this.ReadLUT((ushort)(257 + 2 * i)).Value;
+                        ushort lut12bits1 = this.ReadLUT((ushort)(256 + 2 * i)).Value;
+                        ushort lut12bits2 = this.ReadLUT((ushort)(257 + 2 * i)).Value;
 
                         byte byte3 = (byte)(lut12bits1);
                         byte byte4 = (byte)(lut12bits2);
@@ -1581,7 +1581,7 @@ namespace Quanorix.API.Hardware
                 // expected 0x0012, both 0x0012 and 0xFF12 pass. The returned status reflects only
                 // the MSB read. Any mismatch in package, type, chip version or IO control byte
                 // throws and names the chip.
-                ushort encoderPackageId = (ushort)(((ushort)msbResult.Value << 8) | lsb);
+                ushort encoderPackageId = (ushort)((msbResult.Value << 8) | lsb);
                 ushort encoderTypeId = this.Read(HIDCommunication.ADDR_ENCODER_ID_TYPE).Value;
                 ushort encoderChipVersion = this.Read(HIDCommunication.ADDR_CHIPVERSION).Value;
                 ushort encoderIOControl = this.Read(HIDCommunication.ADDR_OTP_C1_IOCONFIGCTRL).Value;
@@ -1609,7 +1609,7 @@ namespace Quanorix.API.Hardware
 
             // Same packing as the check of attached encoders: MSB in the high byte. Example: 0x12
             // and 0x34 give 0x1234.
-            ushort packageId = (ushort)(((ushort)packageMsb << 8) | ((ushort)packageLsb));
+            ushort packageId = (ushort)((packageMsb << 8) | packageLsb);
 
             ReadParameterResult type = this.Read(HIDCommunication.ADDR_ENCODER_ID_TYPE);
 
