@@ -533,9 +533,9 @@ namespace Quanorix.API.Hardware
             {
                 switch (this._supplyResult.ErrorCode)
                 {
-                    case 0x00FB: // ASSIST_ERROR_POWER_ERROR
+                    case (int)AssistErrorCodes.CURRENT_ERROR: // ASSIST_ERROR_POWER_ERROR
                         throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
-                    case 0x00FE: // ASSIST_ERROR_NO_DEVICE
+                    case (int)AssistErrorCodes.NO_SENSOR: // ASSIST_ERROR_NO_DEVICE
                         throw new AssistCommunicationException("No sensor detected. Check the connections between the Assist board and your sensor.");
                 }
             }
@@ -567,9 +567,9 @@ namespace Quanorix.API.Hardware
             {
                 switch (this._supplyResult.ErrorCode)
                 {
-                    case 0x00FB: // ASSIST_ERROR_POWER_ERROR
+                    case (int)AssistErrorCodes.CURRENT_ERROR: // ASSIST_ERROR_POWER_ERROR
                         throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
-                    case 0x00FE: // ASSIST_ERROR_NO_DEVICE
+                    case (int)AssistErrorCodes.NO_SENSOR: // ASSIST_ERROR_NO_DEVICE
                         throw new AssistCommunicationException("No sensor module detected. Check the connections between the Assist module driver board and your sensor.");
                 }
             }
@@ -708,7 +708,7 @@ namespace Quanorix.API.Hardware
             if (intFW[0] < majorVersion || (intFW[0] == majorVersion && intFW[1] < minorVersion) || ((intFW[0] == majorVersion) && (intFW[1] == minorVersion) && intFW[2] < dotVersion))
             {
                 readFW.Status = ResultStatus.Failed;
-                readFW.ErrorCode = 0x20;
+                readFW.ErrorCode = (int)ErrorMessage.CUSTOM;
                 readFW.Message = "The firmware of your evaluation board is not compatible. Please update the firmware to the latest version.";
                 this.FwOk = false;
             }
@@ -744,7 +744,7 @@ namespace Quanorix.API.Hardware
             if (readFW.BoosterVoltage < 7.5 || readFW.BoosterVoltage > 9.0)
             {
                 readFW.Status = ResultStatus.Failed;
-                readFW.ErrorCode = 0x20;
+                readFW.ErrorCode = (int)ErrorMessage.CUSTOM;
                 readFW.Message = "The booster voltage is outside expected bounds. There is a hardware issue with your evalutation board.";
                 this.HwOk = false;
             }
@@ -838,7 +838,7 @@ namespace Quanorix.API.Hardware
         {
             SupplyResult result = this.Check3V();
 
-            if (result.ErrorCode == 0x00FB) //ASSIST_ERROR_POWER_ERROR
+            if (result.ErrorCode == (int)AssistErrorCodes.CURRENT_ERROR) //ASSIST_ERROR_POWER_ERROR
                 throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
 
             this.ConnectedBoB = result.ConnectedBoB;
@@ -892,7 +892,7 @@ namespace Quanorix.API.Hardware
 
                     // Entries from 0x200 up to the OTP LUT start are read directly from the chip.
                     // The rest of the image is rebuilt from RAM and PIC flash further down.
-                    for (ushort i = 0x200; i < Addressing.OTP_LUT_START; i++)
+                    for (ushort i = HIDCommunication.ADDR_OTP_START; i < Addressing.OTP_LUT_START; i++)
                     {
                         chip.MemoryMap.MemoryEntries[i].Data = (byte)this.Read(chip.MemoryMap.MemoryEntries[i].OTPAddress).Value;
                     }
@@ -1033,7 +1033,7 @@ namespace Quanorix.API.Hardware
             #region Set voltage settings
             // A voltage code of 51 selects 3.3 V; every other code selects 5 V. The voltage is
             // applied before CT mode, because the write helpers below need CT mode.
-            if (EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.Core.Voltage.Code == 51)
+            if (EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.Core.Voltage.Code == (short)VoltageOption.CodeEnum.V3V3)
                 this.SetVDDValue(3.3);
             else
                 this.SetVDDValue(5);
