@@ -533,9 +533,9 @@ namespace Quanorix.API.Hardware
             {
                 switch (this._supplyResult.ErrorCode)
                 {
-                    case 0x00FB: // ASSIST_ERROR_POWER_ERROR
+                    case (int)AssistErrorCodes.CURRENT_ERROR: // ASSIST_ERROR_POWER_ERROR
                         throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
-                    case 0x00FE: // ASSIST_ERROR_NO_DEVICE
+                    case (int)AssistErrorCodes.NO_SENSOR: // ASSIST_ERROR_NO_DEVICE
                         throw new AssistCommunicationException("No sensor detected. Check the connections between the Assist board and your sensor.");
                 }
             }
@@ -567,9 +567,9 @@ namespace Quanorix.API.Hardware
             {
                 switch (this._supplyResult.ErrorCode)
                 {
-                    case 0x00FB: // ASSIST_ERROR_POWER_ERROR
+                    case (int)AssistErrorCodes.CURRENT_ERROR: // ASSIST_ERROR_POWER_ERROR
                         throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
-                    case 0x00FE: // ASSIST_ERROR_NO_DEVICE
+                    case (int)AssistErrorCodes.NO_SENSOR: // ASSIST_ERROR_NO_DEVICE
                         throw new AssistCommunicationException("No sensor module detected. Check the connections between the Assist module driver board and your sensor.");
                 }
             }
@@ -621,7 +621,7 @@ namespace Quanorix.API.Hardware
                     byte value = (byte)this.Read(addr).Value;
                     tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X2}", addr, value));
                 }
-                for (ushort addr = (ushort)(HIDCommunication.ADDR_OTP_LUT_START + HIDCommunication.ADDR_OTP_LUT_LENGTH); addr <= (ushort)(HIDCommunication.ADDR_OTP_END); addr++)
+                for (ushort addr = (ushort)(HIDCommunication.ADDR_OTP_LUT_START + HIDCommunication.ADDR_OTP_LUT_LENGTH); addr <= HIDCommunication.ADDR_OTP_END; addr++)
                 {
                     byte value = (byte)this.Read(addr).Value;
                     tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X2}", addr, value));
@@ -651,7 +651,7 @@ namespace Quanorix.API.Hardware
                     tekst.AppendLine($"Address\tValue");
                     for (ushort addr = Addressing.RAM_LUT_START; addr < Addressing.RAM_LUT_START + Addressing.RAM_LUT_LENGTH; addr++)
                     {
-                        ushort value = (ushort)this.ReadLUT(addr).Value;
+                        ushort value = this.ReadLUT(addr).Value;
                         tekst.AppendLine(string.Format("0x{0:X4}\t0x{1:X3}", addr, value));
                     }
                 }
@@ -708,7 +708,7 @@ namespace Quanorix.API.Hardware
             if (intFW[0] < majorVersion || (intFW[0] == majorVersion && intFW[1] < minorVersion) || ((intFW[0] == majorVersion) && (intFW[1] == minorVersion) && intFW[2] < dotVersion))
             {
                 readFW.Status = ResultStatus.Failed;
-                readFW.ErrorCode = 0x20;
+                readFW.ErrorCode = (int)ErrorMessage.CUSTOM;
                 readFW.Message = "The firmware of your evaluation board is not compatible. Please update the firmware to the latest version.";
                 this.FwOk = false;
             }
@@ -744,7 +744,7 @@ namespace Quanorix.API.Hardware
             if (readFW.BoosterVoltage < 7.5 || readFW.BoosterVoltage > 9.0)
             {
                 readFW.Status = ResultStatus.Failed;
-                readFW.ErrorCode = 0x20;
+                readFW.ErrorCode = (int)ErrorMessage.CUSTOM;
                 readFW.Message = "The booster voltage is outside expected bounds. There is a hardware issue with your evalutation board.";
                 this.HwOk = false;
             }
@@ -838,7 +838,7 @@ namespace Quanorix.API.Hardware
         {
             SupplyResult result = this.Check3V();
 
-            if (result.ErrorCode == 0x00FB) //ASSIST_ERROR_POWER_ERROR
+            if (result.ErrorCode == (int)AssistErrorCodes.CURRENT_ERROR) //ASSIST_ERROR_POWER_ERROR
                 throw new AssistEncoderSupplyException("Assist could not power up the encoder. Your application board may draw too much current.");
 
             this.ConnectedBoB = result.ConnectedBoB;
@@ -892,7 +892,7 @@ namespace Quanorix.API.Hardware
 
                     // Entries from 0x200 up to the OTP LUT start are read directly from the chip.
                     // The rest of the image is rebuilt from RAM and PIC flash further down.
-                    for (ushort i = 0x200; i < Addressing.OTP_LUT_START; i++)
+                    for (ushort i = HIDCommunication.ADDR_OTP_START; i < Addressing.OTP_LUT_START; i++)
                     {
                         chip.MemoryMap.MemoryEntries[i].Data = (byte)this.Read(chip.MemoryMap.MemoryEntries[i].OTPAddress).Value;
                     }
@@ -906,8 +906,8 @@ namespace Quanorix.API.Hardware
                         // bits 8-11 of the second word in its high nibble. Example: 0xABC and
                         // 0x123 give 0xBC, 0x23, 0x1A. With i from 0 to 127, addresses 256-511
                         // fill 384 bytes.
-                        ushort lut12bits1 = (ushort)this.ReadLUT((ushort)(256 + 2 * i)).Value;
-                        ushort lut12bits2 = (ushort)this.ReadLUT((ushort)(257 + 2 * i)).Value;
+                        ushort lut12bits1 = this.ReadLUT((ushort)(256 + 2 * i)).Value;
+                        ushort lut12bits2 = this.ReadLUT((ushort)(257 + 2 * i)).Value;
 
                         byte byte3 = (byte)(lut12bits1);
                         byte byte4 = (byte)(lut12bits2);
@@ -1033,7 +1033,7 @@ namespace Quanorix.API.Hardware
             #region Set voltage settings
             // A voltage code of 51 selects 3.3 V; every other code selects 5 V. The voltage is
             // applied before CT mode, because the write helpers below need CT mode.
-            if (EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.Core.Voltage.Code == 51)
+            if (EncoderManager.Instance.DefaultActiveChip.MemoryMap.ConfigurationRAM.Core.Voltage.Code == (short)VoltageOption.CodeEnum.V3V3)
                 this.SetVDDValue(3.3);
             else
                 this.SetVDDValue(5);
@@ -1549,14 +1549,14 @@ namespace Quanorix.API.Hardware
                 // at once with Value still 0.
                 for (int i = 1; i <= 4; i++)//nothing higher then 4 supported for now
                 {
-                    ReadParameterResult tmp = this.EncoderCommunicator.ChangeSensor();
-                    if (tmp.Status != ResultStatus.Success)
+                    ReadParameterResult sensorResult = this.EncoderCommunicator.ChangeSensor();
+                    if (sensorResult.Status != ResultStatus.Success)
                     {
-                        result.Status = tmp.Status;
+                        result.Status = sensorResult.Status;
                         return result;
                     }
-                    if (tmp.Value > result.Value)
-                        result.Value = tmp.Value;
+                    if (sensorResult.Value > result.Value)
+                        result.Value = sensorResult.Value;
                 }
                 result.Value++; //0 indexed at nodule, starts at one in software
 
@@ -1581,7 +1581,7 @@ namespace Quanorix.API.Hardware
                 // expected 0x0012, both 0x0012 and 0xFF12 pass. The returned status reflects only
                 // the MSB read. Any mismatch in package, type, chip version or IO control byte
                 // throws and names the chip.
-                ushort encoderPackageId = (ushort)(((ushort)msbResult.Value << 8) | lsb);
+                ushort encoderPackageId = (ushort)((msbResult.Value << 8) | lsb);
                 ushort encoderTypeId = this.Read(HIDCommunication.ADDR_ENCODER_ID_TYPE).Value;
                 ushort encoderChipVersion = this.Read(HIDCommunication.ADDR_CHIPVERSION).Value;
                 ushort encoderIOControl = this.Read(HIDCommunication.ADDR_OTP_C1_IOCONFIGCTRL).Value;
@@ -1604,12 +1604,12 @@ namespace Quanorix.API.Hardware
         {
             this.SetSensor(1);
 
-            ushort msbDummy = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[0]).Value;
-            ushort lsbDummy = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[1]).Value;
+            ushort packageMsb = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[0]).Value;
+            ushort packageLsb = this.Read(HIDCommunication.ADDR_ENCODER_ID_PACKAGE[1]).Value;
 
             // Same packing as the check of attached encoders: MSB in the high byte. Example: 0x12
             // and 0x34 give 0x1234.
-            ushort packageId = (ushort)(((ushort)msbDummy << 8) | ((ushort)lsbDummy));
+            ushort packageId = (ushort)((packageMsb << 8) | packageLsb);
 
             ReadParameterResult type = this.Read(HIDCommunication.ADDR_ENCODER_ID_TYPE);
 
