@@ -51,7 +51,7 @@ namespace Quanorix.API.Hardware
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
 
         public EncoderLUTEnum GetEnumerator()
@@ -73,9 +73,9 @@ namespace Quanorix.API.Hardware
                 ushort b11 = _entries[2 * i].HexValue;
                 ushort b12 = _entries[2 * i + 1].HexValue;
 
-                array[3 * i] = (byte)((ushort)(b11 & 0xFF));
-                array[3 * i + 1] = (byte)((ushort)(b12 & 0xFF));
-                array[3 * i + 2] = (byte)((ushort)((((b12 >> 8) & 0x0F) << 4) | ((b11 >> 8) & 0x0F)));
+                array[3 * i] = (byte)(b11 & 0xFF);
+                array[3 * i + 1] = (byte)(b12 & 0xFF);
+                array[3 * i + 2] = (byte)((((b12 >> 8) & 0x0F) << 4) | ((b11 >> 8) & 0x0F));
             }
 
             return array;
@@ -91,8 +91,8 @@ namespace Quanorix.API.Hardware
             {
                 // The third byte's low nibble becomes bits 8 to 11 of the even entry and its high
                 // nibble those of the odd entry.
-                ushort hexValue1 = (ushort)((((int)data[3 * i + 2] << 8) & 0x0F00) | (int)data[3 * i]);
-                ushort hexValue2 = (ushort)((((int)data[3 * i + 2] << 4) & 0x0F00) | (int)data[3 * i + 1]);
+                ushort hexValue1 = (ushort)(((data[3 * i + 2] << 8) & 0x0F00) | data[3 * i]);
+                ushort hexValue2 = (ushort)(((data[3 * i + 2] << 4) & 0x0F00) | data[3 * i + 1]);
 
                 _entries[2 * i] = new LUTEntry((ushort)(2 * i), hexValue1);
                 _entries[2 * i + 1] = new LUTEntry((ushort)(2 * i +1), hexValue2);

@@ -43,7 +43,7 @@ namespace Quanorix.API.Hardware
         /// </summary>
         public EncoderOrientation GetEncoderOrientationFromValue(byte value)
         {
-            foreach (EncoderOrientation o in this._orientations.Values.Cast<EncoderOrientation>())
+            foreach (EncoderOrientation o in this._orientations.Values)
             {
                 if (o.Value == value)
                     return o;
