@@ -260,8 +260,6 @@ namespace Quanorix.API.Hardware
 
         public OrientationOption GetOrientationOption(byte key, int chipIndex)
         {
-            OrientationOption ret = null;
-
             // Unlike the other lookups there is no null check; a missing product or A option set
             // makes foreach throw.
             foreach (OrientationOption o in ActiveProduct?.Chips[chipIndex].ConfigurationOptions[ConfigurationEnum.A])
@@ -270,7 +268,7 @@ namespace Quanorix.API.Hardware
                     return o;
             }
 
-            return ret;
+            return null;
         }
 
         /// <summary>
