@@ -22,7 +22,7 @@ namespace Quanorix.API.Results
     protected BaseResult(string message)
     {
       Message = message;
-      ErrorCode = 32;
+      ErrorCode = (int)ErrorMessage.CUSTOM;
       Status = ResultStatus.Failed;
     }
     /// <summary>
@@ -42,7 +42,7 @@ namespace Quanorix.API.Results
     {
       Exception = ex;
       Status = ResultStatus.Exception;
-      ErrorCode = 16;
+      ErrorCode = (int)ErrorMessage.EXCEPTION;
       Message = ex.Message;
     }
     public ResultStatus Status { get; set; }
