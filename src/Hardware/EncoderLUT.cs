@@ -70,12 +70,12 @@ namespace Quanorix.API.Hardware
             byte[] array = new byte[HIDCommunication.ADDR_OTP_LUT_LENGTH];
             for (int i = 0; i < LENGTH/2; i++)
             {
-                ushort b11 = _entries[2 * i].HexValue;
-                ushort b12 = _entries[2 * i + 1].HexValue;
+                ushort hexValue1 = _entries[2 * i].HexValue;
+                ushort hexValue2 = _entries[2 * i + 1].HexValue;
 
-                array[3 * i] = (byte)(b11 & 0xFF);
-                array[3 * i + 1] = (byte)(b12 & 0xFF);
-                array[3 * i + 2] = (byte)((((b12 >> 8) & 0x0F) << 4) | ((b11 >> 8) & 0x0F));
+                array[3 * i] = (byte)(hexValue1 & 0xFF);
+                array[3 * i + 1] = (byte)(hexValue2 & 0xFF);
+                array[3 * i + 2] = (byte)((((hexValue2 >> 8) & 0x0F) << 4) | ((hexValue1 >> 8) & 0x0F));
             }
 
             return array;
