@@ -51,7 +51,7 @@ namespace Quanorix.API.Hardware
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)GetEnumerator();
+            return GetEnumerator();
         }
 
         public EncoderLUTEnum GetEnumerator()
@@ -70,12 +70,12 @@ namespace Quanorix.API.Hardware
             byte[] array = new byte[HIDCommunication.ADDR_OTP_LUT_LENGTH];
             for (int i = 0; i < LENGTH/2; i++)
             {
-                ushort b11 = _entries[2 * i].HexValue;
-                ushort b12 = _entries[2 * i + 1].HexValue;
+                ushort hexValue1 = _entries[2 * i].HexValue;
+                ushort hexValue2 = _entries[2 * i + 1].HexValue;
 
-                array[3 * i] = (byte)((ushort)(b11 & 0xFF));
-                array[3 * i + 1] = (byte)((ushort)(b12 & 0xFF));
-                array[3 * i + 2] = (byte)((ushort)((((b12 >> 8) & 0x0F) << 4) | ((b11 >> 8) & 0x0F)));
+                array[3 * i] = (byte)(hexValue1 & 0xFF);
+                array[3 * i + 1] = (byte)(hexValue2 & 0xFF);
+                array[3 * i + 2] = (byte)((((hexValue2 >> 8) & 0x0F) << 4) | ((hexValue1 >> 8) & 0x0F));
             }
 
             return array;
@@ -91,8 +91,8 @@ namespace Quanorix.API.Hardware
             {
                 // The third byte's low nibble becomes bits 8 to 11 of the even entry and its high
                 // nibble those of the odd entry.
-                ushort hexValue1 = (ushort)((((int)data[3 * i + 2] << 8) & 0x0F00) | (int)data[3 * i]);
-                ushort hexValue2 = (ushort)((((int)data[3 * i + 2] << 4) & 0x0F00) | (int)data[3 * i + 1]);
+                ushort hexValue1 = (ushort)(((data[3 * i + 2] << 8) & 0x0F00) | data[3 * i]);
+                ushort hexValue2 = (ushort)(((data[3 * i + 2] << 4) & 0x0F00) | data[3 * i + 1]);
 
                 _entries[2 * i] = new LUTEntry((ushort)(2 * i), hexValue1);
                 _entries[2 * i + 1] = new LUTEntry((ushort)(2 * i +1), hexValue2);
