@@ -41,19 +41,19 @@ namespace Quanorix.API.FileWriter
             CSVStringBuilder.AppendLine("D - LUT, " + (result?.SingleTrackConfiguration?.LUT?.LUTOption?.ToString() ?? "N/A"));
             CSVStringBuilder.AppendLine("E - Supply, " + (result?.SingleTrackConfiguration?.Core?.Voltage?.ToString() ?? "N/A"));
 
-            string lutTitle = string.Empty;
-            string identTitle = string.Empty;
+            string sensor3Header = string.Empty;
+            string sensor4Header = string.Empty;
 
 
             // Header cells for sensors 3 and 4 stay empty unless that many chip configurations
             // exist, so the column count is always five.
             if ((result?.AllChipConfigurations?.Count ?? 0) > 1)
             {
-                lutTitle = (result?.AllChipConfigurations?.Count ?? 0) > 2 ? "Sensor3" : "";
-                identTitle = (result?.AllChipConfigurations?.Count ?? 0) > 3 ? "Sensor4" : "";
+                sensor3Header = (result?.AllChipConfigurations?.Count ?? 0) > 2 ? "Sensor3" : "";
+                sensor4Header = (result?.AllChipConfigurations?.Count ?? 0) > 3 ? "Sensor4" : "";
             }
 
-            CSVStringBuilder.AppendLine(", Sensor1, Sensor2, " + lutTitle + ", " + identTitle);
+            CSVStringBuilder.AppendLine(", Sensor1, Sensor2, " + sensor3Header + ", " + sensor4Header);
 
             // Row count follows the single-track LUT length, while values come from every chip's
             // LUT at the same index, so each chip LUT must be at least that long.
@@ -113,7 +113,7 @@ namespace Quanorix.API.FileWriter
             bool firstDate = false;
             var startDate = DateTime.Now;
 
-            int i2 = 0;
+            int sampleIndex = 0;
             // A null result or a null Points list leaves null here, and the foreach throws.
             foreach (var p in (result?.Points ?? null))
             {
@@ -123,7 +123,7 @@ namespace Quanorix.API.FileWriter
                     firstDate = true;
                 }
 
-                CSVStringBuilder.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}, {4}, {5}", i2++, (p.Item1-startDate).TotalSeconds, p.Item2, p.Item3, p.Item4, p.Item5));
+                CSVStringBuilder.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}, {4}, {5}", sampleIndex++, (p.Item1-startDate).TotalSeconds, p.Item2, p.Item3, p.Item4, p.Item5));
             }
         }
 
