@@ -31,15 +31,15 @@ namespace Quanorix.API.FileWriter
 
         private void saveToFile1_0(LinearisationBase result)
         {
-            // dualSensor1 and dualSensor2 gate every column for track 1 and track 2, so indexing
+            // hasTrack1 and hasTrack2 gate every column for track 1 and track 2, so indexing
             // [1] or [2] is reached only when AllTracksResult has that many entries.
-            bool dualSensor1 = result?.AllTracksResult.Count > 1;
-            bool dualSensor2 = result?.AllTracksResult.Count > 2;
-            // The dualSensor flags only say that a track entry exists. The singleSensor flags also
+            bool hasTrack1 = result?.AllTracksResult.Count > 1;
+            bool hasTrack2 = result?.AllTracksResult.Count > 2;
+            // The hasTrack flags only say that a track entry exists. The trackNHasPoints flags also
             // require that the track has measured points, and only the non-linearity rows check
             // them, so a track with no points gets empty non-linearity cells.
-            bool singleSensor1 = dualSensor1 && result?.AllTracksResult[1].Points.Count > 0;
-            bool singleSensor2 = dualSensor2 && result?.AllTracksResult[2].Points.Count > 0;
+            bool track1HasPoints = hasTrack1 && result?.AllTracksResult[1].Points.Count > 0;
+            bool track2HasPoints = hasTrack2 && result?.AllTracksResult[2].Points.Count > 0;
 
             // Every header row is "label, value". Null parts of the chain fall back to "N/A", "-"
             // or "Unknown" so that the row is still written.
@@ -60,8 +60,8 @@ namespace Quanorix.API.FileWriter
             // own LUT, so every track's LUT must hold at least as many entries.
             for (int i = 0; i < result?.Result.SingleTrackConfiguration.LUT?.Entries?.Length; i++)
                 CSVStringBuilder.AppendLine($"LUT Value {i}, {result?.AllTracksResult[0].SingleTrackConfiguration.LUT.Entries[i].DecValue ?? 0}, " +
-                    ((dualSensor1) ? result?.AllTracksResult[1].SingleTrackConfiguration.LUT.Entries[i].DecValue.ToString() ?? "" : "") + ", " +
-                    ((dualSensor2) ? result?.AllTracksResult[2].SingleTrackConfiguration.LUT.Entries[i].DecValue.ToString() ?? "" : "")
+                    ((hasTrack1) ? result?.AllTracksResult[1].SingleTrackConfiguration.LUT.Entries[i].DecValue.ToString() ?? "" : "") + ", " +
+                    ((hasTrack2) ? result?.AllTracksResult[2].SingleTrackConfiguration.LUT.Entries[i].DecValue.ToString() ?? "" : "")
                     );
 
 
@@ -71,21 +71,21 @@ namespace Quanorix.API.FileWriter
             // "-". Each track's period column is written only when that track exists.
             CSVStringBuilder.AppendLine((result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionDescription ?? "Target Period") +
                 ", " + (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[0].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "],"
-                + ((dualSensor1) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[1].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
+                + ((hasTrack1) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[1].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
                 + ","
-                + ((dualSensor2) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[2].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
+                + ((hasTrack2) ? (result?.Result.SingleTrackConfiguration.Core.Target?.Tracks[2].PeriodValue.ToString(CultureInfo.InvariantCulture) ?? "Unknown") + " [" + (result?.Result.SingleTrackConfiguration.Core.Target?.ResolutionUnit ?? "-") + "]" : "")
             );
             CSVStringBuilder.AppendLine($"Reference Resolution, {InterfaceBoard.Instance?.ReferenceEncoderResolution.ToString(CultureInfo.InvariantCulture)} [{result?.Result.SingleTrackConfiguration.Core.Target?.RefEncResolutionUnit}]");
 
             CSVStringBuilder.AppendLine("Sampling, " + (result?.Configuration?.Mode.ToString() ?? "N/A"));
             CSVStringBuilder.AppendLine("Method, " + (result?.Configuration?.Method.ToString() ?? "N/A"));
             CSVStringBuilder.AppendLine("Direction, " + (result?.Configuration?.TrackDirection[0].ToString() ?? "N/A") + ", "
-                + ((dualSensor1) ? result?.Configuration?.TrackDirection[1].ToString() ?? "N/A" : "") + ", "
-                + ((dualSensor2) ? result?.Configuration?.TrackDirection[2].ToString() ?? "N/A" : "")
+                + ((hasTrack1) ? result?.Configuration?.TrackDirection[1].ToString() ?? "N/A" : "") + ", "
+                + ((hasTrack2) ? result?.Configuration?.TrackDirection[2].ToString() ?? "N/A" : "")
             );
             CSVStringBuilder.AppendLine("Inverted, " + (result?.Configuration?.TrackInvert[0].ToString() ?? "N/A") + ", "
-                + ((dualSensor1) ? result?.Configuration?.TrackInvert[1].ToString() ?? "N/A" : "") + ", "
-                + ((dualSensor2) ? result?.Configuration?.TrackInvert[2].ToString() ?? "N/A" : "")
+                + ((hasTrack1) ? result?.Configuration?.TrackInvert[1].ToString() ?? "N/A" : "") + ", "
+                + ((hasTrack2) ? result?.Configuration?.TrackInvert[2].ToString() ?? "N/A" : "")
             );
 
             // Values are written as plus or minus the F3-rounded figure, for example ±0.012,
@@ -96,25 +96,25 @@ namespace Quanorix.API.FileWriter
             if (result != null && result.Configuration.Goal == LinearisationConfiguration.GoalEnum.NEW_LINEARISATION)
             {
                 CSVStringBuilder.AppendLine($"Non-linearity before linearisation, {deltaSymbol}{result?.NonLinearityPrior(0).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}], " +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPrior(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPrior(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
+                    ((track1HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPrior(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((track2HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPrior(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
                 CSVStringBuilder.AppendLine($"Non-linearity after linearisation, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3", CultureInfo.InvariantCulture) ?? "0.0"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]," +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
+                    ((track1HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((track2HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
             }
             else
             {
                 CSVStringBuilder.AppendLine($"Non-linearity evaluation result, {deltaSymbol}{result?.NonLinearityPost(0).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]," +
-                    ((singleSensor1) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
-                    ((singleSensor2) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
+                    ((track1HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPost(1).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "") + "," +
+                    ((track2HasPoints) ? $"{deltaSymbol}{result?.NonLinearityPost(2).ToString("F3", CultureInfo.InvariantCulture) ?? "N/A"} [{result?.Result.SingleTrackConfiguration.Core.Target?.PositionUnit ?? "N/A"}]" : "")
                 );
             }
             // The row count comes from Parameters, and each row is indexed into every track's
             // AllTracksParameters, so each track's array must be at least that long.
             for (int i = 0; i < result?.Parameters.Length; i++)
-                CSVStringBuilder.AppendLine($"Fit Parameter {i}, {result?.AllTracksParameters[0][i].ToString(CultureInfo.InvariantCulture)}, {((dualSensor1) ? result?.AllTracksParameters[1][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}, {((dualSensor2) ? result?.AllTracksParameters[2][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}");
+                CSVStringBuilder.AppendLine($"Fit Parameter {i}, {result?.AllTracksParameters[0][i].ToString(CultureInfo.InvariantCulture)}, {((hasTrack1) ? result?.AllTracksParameters[1][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}, {((hasTrack2) ? result?.AllTracksParameters[2][i].ToString(CultureInfo.InvariantCulture) ?? "" : "")}");
 
             int seriesPoint = 0;
             // With exactly one track result, the rows come from MeasurementClusters rather than
@@ -148,12 +148,12 @@ namespace Quanorix.API.FileWriter
                 }
                 for (int i = 0; i < maxDataSetLength; i++)
                 {
-                    // Track 0 has no dualSensor guard because the multi-track branch is only
+                    // Track 0 has no hasTrack guard because the multi-track branch is only
                     // reached when more than one track result exists, so dataSets[0] is always
                     // present here.
                     bool existSensor1 = i < dataSets[0].Count;
-                    bool existSensor2 = dualSensor1 && i < dataSets[1].Count;
-                    bool existSensor3 = dualSensor2 && i < dataSets[2].Count;
+                    bool existSensor2 = hasTrack1 && i < dataSets[1].Count;
+                    bool existSensor3 = hasTrack2 && i < dataSets[2].Count;
                     CSVStringBuilder.AppendLine($"{i}, {(existSensor1 ? dataSets[0][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor1 ? dataSets[0][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}, " +
                         $"{(existSensor2 ? dataSets[1][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor2 ? dataSets[1][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}, " +
                         $"{(existSensor3 ? dataSets[2][i].refPos.ToString(CultureInfo.InvariantCulture) : "")}, {(existSensor3 ? dataSets[2][i].measPos.ToString(CultureInfo.InvariantCulture) : "")}");
