@@ -140,11 +140,11 @@ namespace Quanorix.API.FileWriter
                 // by equal positions.
                 for (int track = 0; track < result?.AllTracksMeasurementClusters.Count; track++)
                 {
-                    List<(double, double)> tmp = new List<(double, double)>();
+                    List<(double, double)> dataSet = new List<(double, double)>();
                     foreach (var cluster in result?.AllTracksMeasurementClusters[track].Values.OrderBy(x => x.QuanorixPosition))
                         foreach (var point in cluster.Points.OrderBy(x => x.ReferencePosition))
-                            tmp.Add((point.ReferencePosition, point.QuanorixPosition));
-                    dataSets.Add(tmp); maxDataSetLength = System.Math.Max(tmp.Count, maxDataSetLength);
+                            dataSet.Add((point.ReferencePosition, point.QuanorixPosition));
+                    dataSets.Add(dataSet); maxDataSetLength = System.Math.Max(dataSet.Count, maxDataSetLength);
                 }
                 for (int i = 0; i < maxDataSetLength; i++)
                 {
