@@ -13,14 +13,14 @@ namespace Quanorix.API.FileWriter
         {
             // Shorter names sort first, so name2 comes before name10 and the parts merge in
             // numeric order.
-            var f = Directory.GetFiles(directory, inputFileNamePattern);
-            Array.Sort(f, (a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b));
+            var files = Directory.GetFiles(directory, inputFileNamePattern);
+            Array.Sort(files, (a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b));
 
             using (var output = File.Create(outputFile))
             {
                 // Each input is deleted right after it is copied, so a failure midway leaves some
                 // parts only in the output.
-                foreach (var file in f)
+                foreach (var file in files)
                 {
                     using (var input = File.OpenRead(file))
                     {
