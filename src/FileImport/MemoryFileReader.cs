@@ -15,7 +15,6 @@ namespace Quanorix.API.FileImport {
             var lineCounter = 0;
             while (!reader.EndOfStream) {
                 var line = reader.ReadLine();
-                var columns = line.Split('\t');
 
                 switch (lineCounter) {
                     case 0: // file type
