@@ -115,7 +115,7 @@ namespace Quanorix.API.FileWriter
 
             int sampleIndex = 0;
             // A null result or a null Points list leaves null here, and the foreach throws.
-            foreach (var p in (result?.Points ?? null))
+            foreach (var p in result?.Points)
             {
                 if (!firstDate)
                 {
