@@ -49,7 +49,7 @@ namespace Quanorix.API.Database
                 // A parameter cannot stand for a schema name, so dbname is pasted into the text
                 // while the file path goes in as a parameter.
                 sqlcmd.CommandText = "ATTACH @dbFile AS " + dbname;
-                sqlcmd.Parameters.AddWithValue("@dbFile", (object)dbFile ?? string.Empty);
+                sqlcmd.Parameters.AddWithValue("@dbFile", dbFile ?? string.Empty);
                 sqlcmd.ExecuteReader(CommandBehavior.SingleResult).Dispose();
             }
         }
@@ -171,7 +171,7 @@ namespace Quanorix.API.Database
 
         public void Delete(string cmd)
         {
-            DbCommand sqlCmd = (DbCommand)_connection.CreateCommand();
+            DbCommand sqlCmd = _connection.CreateCommand();
             sqlCmd.CommandText = "DELETE FROM " + cmd;
             sqlCmd.ExecuteNonQuery();
         }
@@ -207,7 +207,7 @@ namespace Quanorix.API.Database
 
         protected int getLastInsertRowID()
         {
-            DbCommand sqlcmd = (System.Data.Common.DbCommand)_connection.CreateCommand();
+            DbCommand sqlcmd = _connection.CreateCommand();
             sqlcmd.CommandText = "SELECT last_insert_rowid()";
 
             // The rowid belongs to the last insert on this connection, so it must run right after
@@ -250,8 +250,8 @@ namespace Quanorix.API.Database
                 // Only Name and ProductFile are written here. LimitFile and MemoryFile stay at the
                 // column default until Update is called.
                 sqlcmd.CommandText = "INSERT INTO Products (Name, ProductFile) VALUES (@name, @productFile)";
-                sqlcmd.Parameters.AddWithValue("@name", (object)prod.Name ?? string.Empty);
-                sqlcmd.Parameters.AddWithValue("@productFile", (object)prod.ProductFile ?? string.Empty);
+                sqlcmd.Parameters.AddWithValue("@name", prod.Name ?? string.Empty);
+                sqlcmd.Parameters.AddWithValue("@productFile", prod.ProductFile ?? string.Empty);
                 sqlcmd.ExecuteNonQuery();
 
                 return this.getLastInsertRowID();
@@ -270,10 +270,10 @@ namespace Quanorix.API.Database
 
             SqliteCommand sqlcmd = _connection.CreateCommand();
             sqlcmd.CommandText = "UPDATE Products SET Name=@name, ProductFile=@productFile, LimitFile=@limitFile, MemoryFile=@memoryFile WHERE ProductID=@id";
-            sqlcmd.Parameters.AddWithValue("@name", (object)prod.Name ?? string.Empty);
-            sqlcmd.Parameters.AddWithValue("@productFile", (object)prod.ProductFile ?? string.Empty);
-            sqlcmd.Parameters.AddWithValue("@limitFile", (object)prod.LimitFile ?? string.Empty);
-            sqlcmd.Parameters.AddWithValue("@memoryFile", (object)prod.MemoryFile ?? string.Empty);
+            sqlcmd.Parameters.AddWithValue("@name", prod.Name ?? string.Empty);
+            sqlcmd.Parameters.AddWithValue("@productFile", prod.ProductFile ?? string.Empty);
+            sqlcmd.Parameters.AddWithValue("@limitFile", prod.LimitFile ?? string.Empty);
+            sqlcmd.Parameters.AddWithValue("@memoryFile", prod.MemoryFile ?? string.Empty);
             sqlcmd.Parameters.AddWithValue("@id", prod.ID);
             sqlcmd.ExecuteNonQuery();
         }

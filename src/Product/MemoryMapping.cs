@@ -510,8 +510,8 @@ namespace Quanorix.API.Product
           if ((bytePreserveOff10 != 0xFF) || (bytePreserveOff11 != 0xFF))
           {
             // When both were 0xFF, the shadow bytes from 0x3CC and 0x3CD are written instead.
-            memDic[addresses[10]].RAMData = (byte)bytePreserveOff10;
-            memDic[addresses[11]].RAMData = (byte)bytePreserveOff11;
+            memDic[addresses[10]].RAMData = bytePreserveOff10;
+            memDic[addresses[11]].RAMData = bytePreserveOff11;
           }
           // RAMConfigEntries is mutated as a side effect, so it keeps the values just scripted.
           foreach (ushort add in addresses)
