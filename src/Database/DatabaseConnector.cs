@@ -212,9 +212,7 @@ namespace Quanorix.API.Database
 
             // The rowid belongs to the last insert on this connection, so it must run right after
             // the INSERT on the same connection.
-            int id = Convert.ToInt32(sqlcmd.ExecuteScalar());
-
-            return id;
+            return Convert.ToInt32(sqlcmd.ExecuteScalar());
         }
 
         public static T GetRowValue<T>(DataRow row, string fieldname, T defaultValue)

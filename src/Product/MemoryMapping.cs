@@ -230,8 +230,7 @@ namespace Quanorix.API.Product
     {
       // The low two bits of b2 become bits 3..2 and the low two bits of b1 become bits 1..0. For
       // example, b1=0x02 and b2=0x01 give 0x06.
-      int retVal = (((b2 & 0x03) << 0x02) | (b1 & 0x03)) & 0x0F;
-      return (byte)retVal;
+      return (byte)((((b2 & 0x03) << 0x02) | (b1 & 0x03)) & 0x0F);
     }
 
     public bool Zone2Lock
