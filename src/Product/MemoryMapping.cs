@@ -55,7 +55,7 @@ namespace Quanorix.API.Product
       RAMConfigEntries.Add(8, new MemoryEntry("Orientation2", 0xFFFF, 0x08, 0xFF, 0xFF));
       RAMConfigEntries.Add(9, new MemoryEntry("", 0xFFFF, 0x09, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x13, new MemoryEntry("", 0xFFFF, 0x13, 0xFF, 0xFF));
-      RAMConfigEntries.Add(20, new MemoryEntry("Interpolation", 0xFFFF, 0x14, 0xFF, 0xFF));
+      RAMConfigEntries.Add(0x14, new MemoryEntry("Interpolation", 0xFFFF, 0x14, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x11, new MemoryEntry("ABIndexMSB", 0xFFFF, 0x11, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x12, new MemoryEntry("ABIndexLSB", 0xFFFF, 0x12, 0xFF, 0xFF));
     }
