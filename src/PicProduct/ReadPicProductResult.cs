@@ -34,7 +34,7 @@ namespace Quanorix.API.PicProduct
         /// Control bit 7 moves to bit 30, the position sits from bit 7 up, and control bits 0 to 6
         /// stay in place.
         /// </summary>
-        private int TransmittedMessage => ((ControlBits & 0b10000000) << 23) + (PositionValue << +7) + (ControlBits & 0b1111111);
+        private int TransmittedMessage => ((ControlBits & 0b10000000) << 23) + (PositionValue << 7) + (ControlBits & 0b1111111);
         
         public bool CheckCRCOK
         {
