@@ -95,13 +95,13 @@ namespace Quanorix.API.Product
     public static byte[] setTaps_0770(int coilMode, CoilTapSelectionEnum selCoilTaps, ChipVersion chipVersion)
     {
       // Chip versions v100 and v130 use the alternate tap table below.
-      bool v140 = chipVersion == ChipVersion.v100 || chipVersion == ChipVersion.v130;
+      bool isV100OrV130 = chipVersion == ChipVersion.v100 || chipVersion == ChipVersion.v130;
 
       // Each tap value takes 3 bits in the register byte.
       byte[] taps = new byte[] { 0, 0, 0, 0 }; // Bits for C1, C2, C3, C4 respectively
 
       byte[][] mytaps = new byte[][] { new byte[] { 0, 7, 7, 0 }, new byte[] { 7, 0, 0, 7 }, new byte[] { 0, 0, 7, 7 }, new byte[] { 7, 7, 0, 0 } };
-      if (v140)
+      if (isV100OrV130)
         mytaps = new byte[][] { new byte[] { 0, 7, 0, 7 }, new byte[] { 7, 0, 7, 0 }, new byte[] { 0, 0, 7, 7 }, new byte[] { 7, 7, 0, 0 } };
 
       // Only 4-bit modes are accepted; any larger value throws.
