@@ -55,7 +55,7 @@ namespace Quanorix.API.Product
       RAMConfigEntries.Add(8, new MemoryEntry("Orientation2", 0xFFFF, 0x08, 0xFF, 0xFF));
       RAMConfigEntries.Add(9, new MemoryEntry("", 0xFFFF, 0x09, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x13, new MemoryEntry("", 0xFFFF, 0x13, 0xFF, 0xFF));
-      RAMConfigEntries.Add(20, new MemoryEntry("Interpolation", 0xFFFF, 0x14, 0xFF, 0xFF));
+      RAMConfigEntries.Add(0x14, new MemoryEntry("Interpolation", 0xFFFF, 0x14, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x11, new MemoryEntry("ABIndexMSB", 0xFFFF, 0x11, 0xFF, 0xFF));
       RAMConfigEntries.Add(0x12, new MemoryEntry("ABIndexLSB", 0xFFFF, 0x12, 0xFF, 0xFF));
     }
@@ -230,8 +230,7 @@ namespace Quanorix.API.Product
     {
       // The low two bits of b2 become bits 3..2 and the low two bits of b1 become bits 1..0. For
       // example, b1=0x02 and b2=0x01 give 0x06.
-      int retVal = (((b2 & 0x03) << 0x02) | (b1 & 0x03)) & 0x0F;
-      return (byte)retVal;
+      return (byte)((((b2 & 0x03) << 0x02) | (b1 & 0x03)) & 0x0F);
     }
 
     public bool Zone2Lock
@@ -510,8 +509,8 @@ namespace Quanorix.API.Product
           if ((bytePreserveOff10 != 0xFF) || (bytePreserveOff11 != 0xFF))
           {
             // When both were 0xFF, the shadow bytes from 0x3CC and 0x3CD are written instead.
-            memDic[addresses[10]].RAMData = (byte)bytePreserveOff10;
-            memDic[addresses[11]].RAMData = (byte)bytePreserveOff11;
+            memDic[addresses[10]].RAMData = bytePreserveOff10;
+            memDic[addresses[11]].RAMData = bytePreserveOff11;
           }
           // RAMConfigEntries is mutated as a side effect, so it keeps the values just scripted.
           foreach (ushort add in addresses)
