@@ -14,7 +14,7 @@ using Status = Quanorix.API.Linearisation.LinearisationBase.LinearisationStatus;
 namespace Quanorix.API.Tests
 {
     /// <summary>
-    /// The absolute and two-track linearisation runs (J15-J17) on the Assist board stand-in: an SSI encoder on
+    /// The absolute and two-track linearisation runs on the Assist board stand-in: an SSI encoder on
     /// the 1000 um scale, and the pic module AP9601 whose chip 0 reads the lead track (16 periods a revolution)
     /// and chip 1 the spiral (1 period, its reading 0.1 period ahead). The board moves Speed lead periods a read.
     /// </summary>

@@ -16,8 +16,9 @@ using Xunit;
 namespace Quanorix.API.Tests
 {
     /// <summary>
-    /// The board jobs (J6-J13) through InterfaceBoard.Instance on the Assist board stand-in. Each test plugs in
-    /// a board carrying the sample product's chip(s); Dispose powers off, closes and re-activates the sample.
+    /// Connecting, identifying, configuring, programming and measuring through InterfaceBoard.Instance on the
+    /// Assist board stand-in. Each test plugs in a board carrying the sample product's chip(s); Dispose powers off,
+    /// closes and re-activates the sample.
     /// </summary>
     public class InterfaceBoardTests : IDisposable
     {

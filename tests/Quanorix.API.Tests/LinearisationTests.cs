@@ -19,7 +19,7 @@ using Status = Quanorix.API.Linearisation.LinearisationBase.LinearisationStatus;
 namespace Quanorix.API.Tests
 {
     /// <summary>
-    /// The linearisation jobs (J14, J18) on the Assist board stand-in carrying the sample chip at resolution option 10
+    /// The automatic linearisation runs on the Assist board stand-in carrying the sample chip at resolution option 10
     /// (1024 counts a 1000 um period), its reading y ahead of the reference by A sin(2 pi (y + Phase)) periods.
     /// </summary>
     public class LinearisationTests : IDisposable

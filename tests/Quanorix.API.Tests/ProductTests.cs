@@ -68,7 +68,7 @@ namespace Quanorix.API.Tests
             }
         }
 
-        /// <summary>The J3 readers on plain definition texts: blank lines in a product text, and a memory file read by its name.</summary>
+        /// <summary>The readers on plain definition texts: blank lines in a product text, and a memory file read by its name.</summary>
         [Fact]
         public void ReadersSkipBlankLinesAndKeepAFileReadByName()
         {

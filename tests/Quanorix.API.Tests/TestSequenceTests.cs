@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Quanorix.API.Tests
 {
-    /// <summary>The production test sequence (J19) of the sample product on the Assist board stand-in.</summary>
+    /// <summary>The production test sequence of the sample product on the Assist board stand-in.</summary>
     public class TestSequenceTests : IDisposable
     {
         /// <summary>The sample chip with its wafer data: lot "LOT_42", wafer 7, die X 12, Y 34.</summary>
