@@ -104,13 +104,13 @@ namespace Quanorix.API.Test
 							ReadParameterResult rpr = InterfaceBoard.Instance.GetVersion();
 							if (tr != null)
 								tr.Value = rpr.Value;
-							ReadParameterResult rrr = InterfaceBoard.Instance.Read(ADDR_CINDY_REVISION);
+							ReadParameterResult revision = InterfaceBoard.Instance.Read(ADDR_CINDY_REVISION);
 							// The board version is the default value; it is replaced by the
 							// revision register only when that register differs from the active
 							// product's expected code, so a wrong chip shows up as a value out of
 							// limits.
-							if (tr != null && (byte)rrr.Value != GlobalDefinitions.ChipVersionCode(EncoderManager.Instance.ActiveProduct.ChipVersion))
-								tr.Value = rrr.Value;
+							if (tr != null && (byte)revision.Value != GlobalDefinitions.ChipVersionCode(EncoderManager.Instance.ActiveProduct.ChipVersion))
+								tr.Value = revision.Value;
 							break;
 						case TEST_NAME_CHIPX:
 							ReadParameterResult chipxrpr = InterfaceBoard.Instance.Read(ADDR_CHIPX);
