@@ -142,10 +142,9 @@ namespace Quanorix.API.Test
 								tr.Value = waferid;
 							break;
 						case TEST_NAME_TSMC:
-							ushort[] tsmcids = ADDR_TSMC_LOT_ID;
-							for (int i = 0; i < tsmcids.Length; i++)
+							for (int i = 0; i < ADDR_TSMC_LOT_ID.Length; i++)
 							{
-								ushort addr = tsmcids[i];
+								ushort addr = ADDR_TSMC_LOT_ID[i];
 								ReadParameterResult rpri = InterfaceBoard.Instance.Read(addr);
 								if (tr != null)
 									tr.MemoryData.Add(addr, (byte)rpri.Value);
