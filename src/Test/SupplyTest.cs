@@ -211,7 +211,7 @@ namespace Quanorix.API.Test
 									}
 									else
 										ver2 = ver1;
-									// Same accepted version set as the 5 V path; both blocks have
+									// Same accepted version set as the 3.3 V path; both blocks have
 									// to be kept in step.
 									if ((ver1.Value == 0x800 || ver1.Value == 0x703 || ver1.Value == 0x500) &&
 										(ver2.Value == 0x800 || ver2.Value == 0x703 || ver2.Value == 0x500))
