@@ -104,13 +104,13 @@ namespace Quanorix.API.Test
 							ReadParameterResult rpr = InterfaceBoard.Instance.GetVersion();
 							if (tr != null)
 								tr.Value = rpr.Value;
-							ReadParameterResult rrr = InterfaceBoard.Instance.Read(ADDR_CINDY_REVISION);
+							ReadParameterResult revision = InterfaceBoard.Instance.Read(ADDR_CINDY_REVISION);
 							// The board version is the default value; it is replaced by the
 							// revision register only when that register differs from the active
 							// product's expected code, so a wrong chip shows up as a value out of
 							// limits.
-							if (tr != null && (byte)rrr.Value != GlobalDefinitions.ChipVersionCode(EncoderManager.Instance.ActiveProduct.ChipVersion))
-								tr.Value = rrr.Value;
+							if (tr != null && (byte)revision.Value != GlobalDefinitions.ChipVersionCode(EncoderManager.Instance.ActiveProduct.ChipVersion))
+								tr.Value = revision.Value;
 							break;
 						case TEST_NAME_CHIPX:
 							ReadParameterResult chipxrpr = InterfaceBoard.Instance.Read(ADDR_CHIPX);
@@ -142,10 +142,9 @@ namespace Quanorix.API.Test
 								tr.Value = waferid;
 							break;
 						case TEST_NAME_TSMC:
-							ushort[] tsmcids = ADDR_TSMC_LOT_ID;
-							for (int i = 0; i < tsmcids.Length; i++)
+							for (int i = 0; i < ADDR_TSMC_LOT_ID.Length; i++)
 							{
-								ushort addr = tsmcids[i];
+								ushort addr = ADDR_TSMC_LOT_ID[i];
 								ReadParameterResult rpri = InterfaceBoard.Instance.Read(addr);
 								if (tr != null)
 									tr.MemoryData.Add(addr, (byte)rpri.Value);
